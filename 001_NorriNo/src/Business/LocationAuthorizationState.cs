@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace NorriNo.Business
+{
+    /// <summary>
+    /// Opt-in serialization stores only the state property under the key "state".
+    /// </summary>
+    [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+    public sealed class LocationAuthorizationState
+    {
+        [JsonProperty("state")]
+        public LocationAuthorization state { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+namespace NorriNo.Controls
+{
+    using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
+
+
+    [XamlCompilation (XamlCompilationOptions.Compile)]
+    [XamlFilePath("Controls/TextCustomFieldEntry.xaml")]
+    public partial class TextCustomFieldEntry : StackLayout
+    {
+        /// <summary>
+        /// Content comes from the XAML, which binds Name, Value, IsEnabled and IsVisible.
+        /// </summary>
+        public TextCustomFieldEntry()
+        {
+            InitializeComponent();   
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Newtonsoft.Json;
+using System;
+using PelbeRa.Core.Models.Lookups;
+
+namespace PelbeRa.Core.Requests
+{
+    /// <summary>
+    /// Request to get the clocking status of a group of employees
+    /// </summary>
+    public sealed class GroupStatusRequest : BaseRequest
+    {
+        /// <summary>
+        /// Group Guid
+        /// </summary>
+        public Guid GroupGuid { get; set; }
+    }
+}
