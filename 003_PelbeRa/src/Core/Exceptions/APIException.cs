@@ -61,6 +61,7 @@ namespace PelbeRa.Core.Exceptions
             /// it through FromJsonString.
             /// </summary>
             OfflineUnavailable = 39,
+            FailedCallingProcedure = 40,
         }
 
         public class DetailClass
@@ -268,6 +269,9 @@ namespace PelbeRa.Core.Exceptions
                     break;
                 case "InvalidContent":
                     ret = ExceptionCode.InvalidContent;
+                    break;
+                case "FailedCallingProcedure":
+                    ret = ExceptionCode.FailedCallingProcedure;
                     break;
             }
 

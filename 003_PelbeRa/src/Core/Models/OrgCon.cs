@@ -356,7 +356,7 @@ namespace PelbeRa.Core.Models
             // the fallback when there is no rule.
             if (JobRules.TryGetValue(this.Employee.Guid, out rule))
             {
-                if (rule.Setting == JobRuleSetting.Off)
+                if (rule.Setting == JobRuleSetting.Disabled)
                 {
                     return JobSetting.Disabled;
                 }

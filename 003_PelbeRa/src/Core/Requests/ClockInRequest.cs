@@ -64,9 +64,8 @@ namespace PelbeRa.Core.Requests
 		{
 			//Add top-level data to the JObject
 			JObject jsonObject = JObject.FromObject(this);
-			// JObject.Add throws when the key already exists, and FromObject writes employeeGuid
-			// whenever it is non-null, so this line only succeeds when EmployeeGuid is null.
-			jsonObject.Add("employeeGuid", EmployeeGuid);
+			// FromObject leaves out a null EmployeeGuid; the key is always written.
+			jsonObject["employeeGuid"] = EmployeeGuid;
 
 			//Return it as an actual string
 			return jsonObject.ToString();

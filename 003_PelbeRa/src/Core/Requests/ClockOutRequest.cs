@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using PelbeRa.Core.Models.Lookups;
 
 namespace PelbeRa.Core.Requests
 {
@@ -39,9 +38,8 @@ namespace PelbeRa.Core.Requests
 		{
 			//Add top-level data to the JObject
 			JObject jsonObject = JObject.FromObject(this);
-			// Add throws on a duplicate key, so this only succeeds when FromObject skipped a null
-			// EmployeeGuid.
-			jsonObject.Add("employeeGuid", EmployeeGuid);
+			// FromObject leaves out a null EmployeeGuid; the key is always written.
+			jsonObject["employeeGuid"] = EmployeeGuid;
 
 			//Return it as an actual string
 			return jsonObject.ToString();

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System;
-using PelbeRa.Core.Models.Lookups;
 
 namespace PelbeRa.Core.Requests
 {

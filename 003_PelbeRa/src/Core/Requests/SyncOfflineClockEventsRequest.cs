@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using PelbeRa.Core.Models;
-using PelbeRa.Core.Models.Lookups;
 
 namespace PelbeRa.Core.Requests
 {

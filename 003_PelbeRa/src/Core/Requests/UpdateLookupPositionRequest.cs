@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using PelbeRa.Core.Models;
-using PelbeRa.Core.Models.Lookups;
 using PelbeRa.Helpers.Converters;
 
 namespace PelbeRa.Core.Requests

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using PelbeRa.Core.Models;
-using PelbeRa.Core.Models.Lookups;
 using PelbeRa.Helpers.Converters;
 
 namespace PelbeRa.Core.Requests

@@ -8,8 +8,8 @@ namespace PelbeRa.Core.Validators
     {
         public static void ValidateServiceItem(OrgCon orgCon, Job job, ServiceItem serviceItem)
         {
-            // None and Optional never block a clock event, whatever job or item is given.
-            if (orgCon.ServiceItemSetting == ServiceItemSetting.None 
+            // Disabled and Optional never block a clock event, whatever job or item is given.
+            if (orgCon.ServiceItemSetting == ServiceItemSetting.Disabled
                 || orgCon.ServiceItemSetting == ServiceItemSetting.Optional)
             {
                 return;
