@@ -33,6 +33,8 @@ namespace PelbeRa
         [EnumMember(Value = "manualEntry")]
         ManualEntry,
         [EnumMember(Value = "machine")]
-        Machine
+        Machine,
+        [EnumMember(Value = "break")]
+        Break
     }
 }

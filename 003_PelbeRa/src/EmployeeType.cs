@@ -16,6 +16,8 @@ namespace PelbeRa
 	    [EnumMember(Value = "admin")]
 	    Admin,
 	    [EnumMember(Value = "normal")]
-	    Normal
+	    Normal,
+	    [EnumMember(Value = "merchantEmployee")]
+	    MerchantEmployee
     }
 }

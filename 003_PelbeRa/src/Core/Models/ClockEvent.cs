@@ -10,6 +10,15 @@ namespace PelbeRa.Core.Models
     [JsonObject(MemberSerialization.OptIn)]
     public sealed class ClockEvent
     {
+        /// <summary>
+        /// Bits of a clock-out request's flags.
+        /// </summary>
+        [Flags]
+        public enum ClockOutFlags
+        {
+            GeofenceWarning = 65536
+        }
+
         [JsonProperty("guid", NullValueHandling = NullValueHandling.Ignore)]
         public Guid? Guid { get; set; }
 

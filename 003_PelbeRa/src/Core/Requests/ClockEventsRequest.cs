@@ -28,7 +28,10 @@ namespace PelbeRa.Core.Requests
 			InOutTimeInclusive,
 
 			[EnumMember(Value = "inTimeInclusive")]
-			InTimeInclusive
+			InTimeInclusive,
+
+			[EnumMember(Value = "overlaps")]
+			Overlaps
 		}
 
 		/// <summary>
