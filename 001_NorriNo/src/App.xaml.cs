@@ -11,7 +11,6 @@ using NorriNo.Pages;
 using NorriNo.Models;
 using NorriNo.Notifications;
 using NorriNo.Exceptions;
-using PelbeRa.Core.Api;
 using PelbeRa.Core.Models;
 using PelbeRa.Core.Exceptions;
 using NorriNo.Business;
@@ -178,9 +177,9 @@ namespace NorriNo
                 if (AccountManager.Instance.CurrentAccount != null && AccountManager.Instance.IsLocationTrackingNeeded ()) {
                     Logger.LogInfo ("Current account changed, starting location tracking");
                     if (IsBackground)
-                        await LocationService.Instance.StartLocationTrackingBalancedPowerAsync (restartOnServerErrorOnly: true);
+                        await LocationService.Instance.StartLocationTrackingBalancedPowerAsync ();
                     else
-                        await LocationService.Instance.StartLocationTrackingHighPowerAsync (restartOnServerErrorOnly: true);
+                        await LocationService.Instance.StartLocationTrackingHighPowerAsync ();
                 } else {
                     Logger.LogInfo ("Current account changed, no account available, stopping location tracking");
                     await LocationService.Instance.StopForegroundLocationTrackingAsync ();
@@ -206,7 +205,7 @@ namespace NorriNo
 
             var apiEx = ex as APIException;
             if (apiEx != null) {
-                if (apiEx.Code == APIException.ExceptionCode.OBSOLETE_CLIENT) {
+                if (apiEx.Code == APIException.ExceptionCode.ObsoleteClientVersion) {
                     Navigation.DisableNavigation = false;
                     // The URL is never null. It stays empty when Detail or UpgradeURL is missing.
                     var url = "";
@@ -214,7 +213,7 @@ namespace NorriNo
                        url = apiEx.Detail.UpgradeURL;
                     Navigation.NavigateToObsoleteClientPage (url);
                     return;
-                } else if (apiEx.Code == APIException.ExceptionCode.ACCOUNT_DISABLED) {
+                } else if (apiEx.Code == APIException.ExceptionCode.EmployeeNotActive) {
                     await DisplayAlertIfAble ("Error", ErrorMessages.GetUserFriendlyMessage (apiEx), true);
                     // The alert is awaited before the account is marked disabled and navigation
                     // moves on. CurrentAccount must be non-null here.

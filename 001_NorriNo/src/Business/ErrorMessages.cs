@@ -11,11 +11,11 @@ namespace NorriNo.Business
             //
             // Allow some exceptions to go through based on an exception code.
             //
-            if (ex.Code == PelbeRa.Core.Exceptions.APIException.ExceptionCode.DuplicateEntryException)
+            if (ex.Code == PelbeRa.Core.Exceptions.APIException.ExceptionCode.Conflict)
             {
                 return "There was a conflict in the data. Please refresh and try again.";
             }
-            if (ex.Code == PelbeRa.Core.Exceptions.APIException.ExceptionCode.NotLoggedInException)
+            if (ex.Code == PelbeRa.Core.Exceptions.APIException.ExceptionCode.AuthtokenNotFound)
             {
                 return "You have been logged out.  Please log in again.";
             }

@@ -3,19 +3,13 @@ using System.Collections.Generic;
 
 using Newtonsoft.Json;
 
-using Plugin.FileUploader.Abstractions;
 using Plugin.Geofence.Abstractions;
-using Plugin.Settings;
-using Plugin.Settings.Abstractions;
 
 using NorriNo.Models;
 using NorriNo.Notifications;
-using NorriNo.Services;
 using NorriNo.Toolkit;
-using NorriNo.Views.GoogleMaps;
 
 using PelbeRa.Core;
-using PelbeRa.Services;
 
 using Xamarin.Forms;
 
@@ -222,7 +216,7 @@ namespace NorriNo.Business
 
             if (LocationService.Instance.IsStarted)
             {
-                LocationService.Instance.setNewPosition(new Plugin.Geolocator.Abstractions.PositionEventArgs(pos));
+                LocationService.Instance.setNewPosition(new Plugin.Geolocator.Abstractions.PositionEventArgs(pos), null);
             }
         }
 

@@ -908,7 +908,7 @@ namespace NorriNo.Business
             IGeolocator locator = CrossGeolocator.Current;
             if (!locator.IsGeolocationAvailable)
             {
-                return GeoLocationAuthStatus.ServiceOff;
+                return GeoLocationAuthStatus.Unknown;
             }
 
             if (!locator.IsGeolocationEnabled)

@@ -10,11 +10,10 @@ using PelbeRa;
 using PelbeRa.Core;
 using PelbeRa.Core.Exceptions;
 using PelbeRa.Core.Models;
+using Location = PelbeRa.Core.Models.Location;
 using PelbeRa.Core.Requests;
-using PelbeRa.Core.Resources;
 using PelbeRa.Core.Responses;
 using PelbeRa.Core.Validators;
-using PelbeRa.Core.ExtensionMethods;
 
 using NorriNo.Models;
 using NorriNo.Toolkit;
@@ -100,7 +99,7 @@ namespace NorriNo.Business
                 // client instead.
                 if (_vcApi != null)
                 {
-                    _vcApi.Host = this.Environments[this.SelectedEnvironment].URL;
+                    _vcApi.Host = System.Environment.GetEnvironmentVariable("NORRINO_API_URL") ?? this.Environments[this.SelectedEnvironment].URL;
                     _vcApi.ApiKey = Guid.Parse(this.Environments[this.SelectedEnvironment].APIKey);
                     SetApiParams();
                 }
@@ -135,7 +134,7 @@ namespace NorriNo.Business
             this.SelectedEnvironment = Settings.Environment;
 
           
-            _vcApi = new PelbeRa.Core.API(Guid.Parse(Environments[this.SelectedEnvironment].APIKey), Environments[this.SelectedEnvironment].URL);
+            _vcApi = new PelbeRa.Core.API(Guid.Parse(Environments[this.SelectedEnvironment].APIKey), System.Environment.GetEnvironmentVariable("NORRINO_API_URL") ?? Environments[this.SelectedEnvironment].URL);
             SetApiParams();
 
             switch (Device.RuntimePlatform)
@@ -305,7 +304,7 @@ namespace NorriNo.Business
                     // clock out for this account sends flag 65536 (see ClockOutGeneric).
                     notification.account.GeofenceWarning = true;
                     AccountManager.Instance.Save();
-                    if (apiEx.Code == APIException.ExceptionCode.OfflineNotEnabled)
+                    if (apiEx.Code == APIException.ExceptionCode.OfflineUnavailable)
                     {
                         offlineUnavailable = true;
                         Logger.LogInfo("Unable to auto clock out because offline mode is unavailable.");
@@ -581,9 +580,9 @@ namespace NorriNo.Business
             request.Domain = account.OrgCon.Domain;
             request.DevicePlatform = _devicePlatform;
 
-            // Location, GPS status and GPS error are sent only for orgs set to TrueMobile
+            // Location, GPS status and GPS error are sent only for orgs set to Enabled
             // location; other orgs send no location even when one is given.
-            if (account.OrgCon.GetLocationSettingsPreference() == LocationSettingsPreference.TrueMobile)
+            if (account.OrgCon.GetLocationSettingsPreference() == LocationSettingsPreference.Enabled)
             {
                 request.Location = location;
                 request.GpsAuthStatus = LocationService.Instance.GetGeoLocationAuthStatus();
@@ -602,37 +601,37 @@ namespace NorriNo.Business
             var sdkGeofences = new Dictionary<Guid, ClockInGeofence>();
             foreach (var g in geofences)
             {
-                ClockInGeofence.GeofenceAction onClockIn = ClockInGeofence.GeofenceAction.None;
+                GeofenceAction onClockIn = GeofenceAction.Nothing;
 
                 // Block takes precedence over Warn when both are set. For exits, WarnOnExit takes
                 // precedence over ClockOutOnExit.
                 if (g.GeofenceSettings.ClockInBlockIfNotIn)
                 {
-                    onClockIn = ClockInGeofence.GeofenceAction.BlockIfNotIn;
+                    onClockIn = GeofenceAction.Block;
                 }
                 else if (g.GeofenceSettings.ClockInWarnIfNotIn)
                 {
-                    onClockIn = ClockInGeofence.GeofenceAction.WarnIfNotIn;
+                    onClockIn = GeofenceAction.Warn;
                 }
 
-                ClockInGeofence.GeofenceAction onClockOut = ClockInGeofence.GeofenceAction.None;
+                GeofenceAction onClockOut = GeofenceAction.Nothing;
                 if (g.GeofenceSettings.ClockOutBlockIfNotIn)
                 {
-                    onClockOut = ClockInGeofence.GeofenceAction.BlockIfNotIn;
+                    onClockOut = GeofenceAction.Block;
                 }
                 else if (g.GeofenceSettings.ClockOutWarnIfNotIn)
                 {
-                    onClockOut = ClockInGeofence.GeofenceAction.WarnIfNotIn;
+                    onClockOut = GeofenceAction.Warn;
                 }
 
-                ClockInGeofence.GeofenceAction whileClockedIn = ClockInGeofence.GeofenceAction.None;
+                GeofenceAction whileClockedIn = GeofenceAction.Nothing;
                 if (g.GeofenceSettings.WarnOnExit)
                 {
-                    whileClockedIn = ClockInGeofence.GeofenceAction.WarnIfNotIn;
+                    whileClockedIn = GeofenceAction.Warn;
                 }
                 else if (g.GeofenceSettings.ClockOutOnExit)
                 {
-                    whileClockedIn = ClockInGeofence.GeofenceAction.ClockOutIfNotIn;
+                    whileClockedIn = GeofenceAction.AutoClockOut;
                 }
 
                 // LocationId has to be a valid Guid string, and a repeated LocationId throws
@@ -683,7 +682,7 @@ namespace NorriNo.Business
                 ClockInResponse response = null;
                 // Order of fallback: try online first. On timeout or no internet, queue offline if
                 // the org allows it, otherwise rethrow. When online calls are not allowed at all,
-                // queue offline or throw OfflineNotEnabled.
+                // queue offline or throw OfflineUnavailable.
                 if (OfflineEventsManager.Instance.IsOnlineOperationAllowed())
                 {
                     try
@@ -729,7 +728,7 @@ namespace NorriNo.Business
                 }
                 else
                 {
-                    throw new APIException(APIException.ExceptionCode.OfflineNotEnabled, Localization.get("OFFLINE_NOT_ENABLED"));
+                    throw new APIException(APIException.ExceptionCode.OfflineUnavailable, Localization.get("OFFLINE_NOT_ENABLED"));
                 }
 
                 // response can only be null if an offline path returns null; every other path has
@@ -829,7 +828,7 @@ namespace NorriNo.Business
                 }
                 else
                 {
-                    throw new APIException(APIException.ExceptionCode.OfflineNotEnabled, Localization.get("OFFLINE_NOT_ENABLED"));
+                    throw new APIException(APIException.ExceptionCode.OfflineUnavailable, Localization.get("OFFLINE_NOT_ENABLED"));
                 }
 
                 newState = response.State;
@@ -841,7 +840,7 @@ namespace NorriNo.Business
 
                 // Geofences are reset from the new clock state, so the geofences watched while
                 // clocked in are not left active after this clock out.
-                LocationService.Instance.SetGeofences(account);
+                LocationService.Instance.SetGeofences(account, null);
             }
 
             return newState;
@@ -1120,7 +1119,7 @@ namespace NorriNo.Business
                 } 
                 else
                 {
-                    throw new APIException(APIException.ExceptionCode.OfflineNotEnabled, Localization.get("OFFLINE_NOT_ENABLED"));
+                    throw new APIException(APIException.ExceptionCode.OfflineUnavailable, Localization.get("OFFLINE_NOT_ENABLED"));
                 }
 
                 // Gather all the employees that clocked in, save that off into the database.
@@ -1149,7 +1148,7 @@ namespace NorriNo.Business
                 AccountManager.Instance.CurrentAccount.UpdateEmployeesClockInState(employeeStatus);
                 AccountManager.Instance.Save();
 
-                LocationService.Instance.SetGeofences(account);
+                LocationService.Instance.SetGeofences(account, null);
             }
 
             return numClockedIn;
@@ -1223,7 +1222,7 @@ namespace NorriNo.Business
                 }
                 else
                 {
-                    throw new APIException(APIException.ExceptionCode.OfflineNotEnabled, Localization.get("OFFLINE_NOT_ENABLED"));
+                    throw new APIException(APIException.ExceptionCode.OfflineUnavailable, Localization.get("OFFLINE_NOT_ENABLED"));
                 }
                 
                 foreach (var i in response.ClockedOut)
@@ -1243,7 +1242,7 @@ namespace NorriNo.Business
                             // Geofences are reset only when the current user is among those
                             // clocked out. Other employees' clock outs do not touch this device's
                             // geofences.
-                            LocationService.Instance.SetGeofences(account);
+                            LocationService.Instance.SetGeofences(account, null);
                         }
                     }
                 }
@@ -1508,11 +1507,11 @@ namespace NorriNo.Business
             request.RegistrationId = registrationId;
             if (pushNotificationsAllowed)
             {
-                request.PushNotificationsAllowed = NotificationsRegisterRequest.PushNotificationsAllowedType.Allowed;
+                request.PushNotificationsAllowed = NotificationsRegisterRequest.PushNotificationsAllowedType.Yes;
             }
             else
             {
-                request.PushNotificationsAllowed = NotificationsRegisterRequest.PushNotificationsAllowedType.NotAllowed;
+                request.PushNotificationsAllowed = NotificationsRegisterRequest.PushNotificationsAllowedType.No;
             }
 
             Logger.LogInfo("[API.RegisterForNotifications - Request]");

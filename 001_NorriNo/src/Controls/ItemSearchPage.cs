@@ -7,14 +7,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using NorriNo.Business;
-using NorriNo.Enumerations;
 using NorriNo.Helpers;
 using NorriNo.Pages;
-using NorriNo.Resources;
 using NorriNo.Toolkit;
 using PelbeRa.Core.Models;
-using PelbeRa.Mappers;
-using PelbeRa.Utility;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -5,7 +5,6 @@ namespace NorriNo.Controls
 
 
     [XamlCompilation (XamlCompilationOptions.Compile)]
-    [XamlFilePath("Controls/NumberCustomFieldEntry.xaml")]
     public partial class NumberCustomFieldEntry : StackLayout
     {
         /// <summary>

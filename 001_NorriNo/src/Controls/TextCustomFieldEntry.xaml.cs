@@ -5,7 +5,6 @@ namespace NorriNo.Controls
 
 
     [XamlCompilation (XamlCompilationOptions.Compile)]
-    [XamlFilePath("Controls/TextCustomFieldEntry.xaml")]
     public partial class TextCustomFieldEntry : StackLayout
     {
         /// <summary>

@@ -94,7 +94,7 @@ namespace NorriNo.Database
             }
         }
 
-        public int Insert<T>(object obj) where T : BaseEntity, new()
+        public int Insert<T>(T obj) where T : BaseEntity, new()
         {
             lock (_lock)
             {
@@ -110,7 +110,7 @@ namespace NorriNo.Database
             }
         }
 
-        public int Update<T>(object obj)
+        public int Update<T>(T obj)
         {
             lock (_lock)
             {

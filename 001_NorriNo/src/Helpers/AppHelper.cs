@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Plugin.Geofence;
-using Plugin.Geofence.Abstractions;
 using NorriNo.Business;
-using NorriNo.Controls.ItemSearchPage;
+using static NorriNo.Controls.ItemSearchPage;
 using PelbeRa.Core.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -95,7 +93,7 @@ namespace NorriNo.Helpers
                 }
 
                 // None job is only valid for selecting for job selection filtering
-                if (orgCon.GetJobSetting() == JobSetting.NotRequired && orgCon.AvailableJobs.Count > 0)
+                if (orgCon.GetJobSetting() == PelbeRa.JobSetting.Optional && orgCon.AvailableJobs.Count > 0)
                     AvailableJobs.Add(new SearchableItem("None", null));
             }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using vcSettings = Plugin.Settings.CrossSettings;
-using Xamarin.Essentials;
 
 namespace NorriNo.Models
 {
@@ -303,7 +301,7 @@ namespace NorriNo.Models
                             // Could be a Manager, Per design we have to check each group
                             if (theEmployee.Guid.Equals(thePair.Key))
                             {
-                                theEmployee.ClockState = PelbeRa.ClockState.In;
+                                theEmployee.ClockState = PelbeRa.ClockState.ClockedIn;
                                 break;
                             }
                         }
@@ -331,7 +329,7 @@ namespace NorriNo.Models
                             // Could be a Manager, Per design we have to check each group
                             if (theEmployee.Guid.Equals(theGuid))
                             {
-                                theEmployee.ClockState = PelbeRa.ClockState.Out;
+                                theEmployee.ClockState = PelbeRa.ClockState.ClockedOut;
                                 break;
                             }
                         }

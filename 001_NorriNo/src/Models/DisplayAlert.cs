@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Plugin.Settings.Abstractions;
 
 namespace NorriNo.Models
 {

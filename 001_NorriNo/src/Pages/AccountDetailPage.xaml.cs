@@ -1,6 +1,5 @@
 using System;
 
-using NorriNo.Globals;
 using NorriNo.Models;
 using NorriNo.ViewModels;
 

@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using PelbeRa.Models;
 using PelbeRa;
 using NorriNo.Controls;
 using NorriNo.ViewModels;

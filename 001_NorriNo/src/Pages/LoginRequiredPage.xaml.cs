@@ -1,4 +1,3 @@
-using NorriNo.SDK.Interfaces;
 using NorriNo.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

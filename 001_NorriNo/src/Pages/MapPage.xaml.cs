@@ -71,7 +71,7 @@ namespace NorriNo.Pages
 
 			// Pins are shown only while clocked in; zooming below still uses shift locations
 			// regardless of clock state.
-			if (currentAccount != null && currentAccount.GetClockState().ClockState == ClockState.Working)
+			if (currentAccount != null && currentAccount.GetClockState().ClockState == ClockState.ClockedIn)
 			{
 				foreach (var location in locations)
 				{

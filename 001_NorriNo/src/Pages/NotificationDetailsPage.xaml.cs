@@ -1,5 +1,4 @@
 using System;
-using NorriNo.Classes;
 using NorriNo.Toolkit;
 using NorriNo.ViewModels;
 using Xamarin.Forms;

@@ -1,6 +1,3 @@
-using NorriNo.Auth.Exceptions;
-using NorriNo.Dtos;
-using NorriNo.Utils;
 using NorriNo.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -328,11 +328,11 @@ namespace NorriNo.ViewModels
         {
             // Fills the existing list in place rather than assigning a new one. AvailableJobs
             // therefore raises no property change for this rebuild.
-            AppHelper.BuildAvailableJobList(_availableJobs, SelectedJob, false);
+            AppHelper.BuildAvailableJobList(_availableJobs, SelectedJob, false, true);
 
             // Jobs are shown when job use is enabled and at least one job is available. They are
             // also shown whenever a job is specified, even if the list is empty.
-            JobsVisible = (AccountManager.Instance.CurrentAccount?.OrgCon.GetJobSetting() != JobSetting.None && AvailableJobs.Count > 0) ||
+            JobsVisible = (AccountManager.Instance.CurrentAccount?.OrgCon.GetJobSetting() != JobSetting.Disabled && AvailableJobs.Count > 0) ||
                 AccountManager.Instance.CurrentAccount?.OrgCon.IsJobSpecified() == true;
         }
 
@@ -342,13 +342,13 @@ namespace NorriNo.ViewModels
 
             // The last flag limits the list when service items are required. A false result means
             // the current selection no longer fits, so the selection is cleared.
-            if (AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, orgCon.ServiceItemSetting == ServiceItemSetting.Required) == false)
+            if (AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, orgCon.ServiceItemSetting == ServiceItemSetting.Required) == false)
             {
                 UpdateServiceItem(null);
             }
 
             // In Select mode the list stays visible even when it is empty.
-            ServiceItemsVisible = (orgCon.ServiceItemSetting != ServiceItemSetting.None && AvailableServiceItems.Count > 0) || orgCon.ServiceItemBehaviorSetting == ServiceItemBehaviorSetting.Select;
+            ServiceItemsVisible = (orgCon.ServiceItemSetting != ServiceItemSetting.Disabled && AvailableServiceItems.Count > 0) || orgCon.ServiceItemBehaviorSetting == ServiceItemBehaviorSetting.UseRules;
         }
 
         protected Job MakeUnassignedJob(Guid jobGuid)
@@ -375,7 +375,7 @@ namespace NorriNo.ViewModels
             {
                 // A pre-selected job rule locks the job. The selector command is removed, and the
                 // job is selected even when the employee cannot see it.
-                if (rule.Setting == JobRuleSetting.ShowPick && rule.RuleType == JobRuleType.ServicePreSelectedJob && rule.JobGuid != null)
+                if (rule.Setting == JobRuleSetting.Custom && rule.RuleType == JobRuleType.Specified && rule.JobGuid != null)
                 {
                     SelectJobCommand = null;
                     var job = account.OrgCon.GetJob(rule.JobGuid);
@@ -414,7 +414,7 @@ namespace NorriNo.ViewModels
 
             // Outside Select mode only the initial item is applied. An initial Guid that does not
             // resolve is ignored, and no placeholder is made.
-            if (account.OrgCon.ServiceItemBehaviorSetting != ServiceItemBehaviorSetting.Select)
+            if (account.OrgCon.ServiceItemBehaviorSetting != ServiceItemBehaviorSetting.UseRules)
             {
                 if (serviceItem != null)
                 {
@@ -434,7 +434,7 @@ namespace NorriNo.ViewModels
 
             if (rule != null)
             {
-                if (rule.RuleType == ServiceItemRuleType.PreSelected)
+                if (rule.RuleType == ServiceItemRuleType.Specified)
                 {
                     UpdateSelectedServiceItemByGuid(rule.ServiceItemGuid);
 
@@ -449,9 +449,9 @@ namespace NorriNo.ViewModels
                 }
                 else
                 {
-                    // This rebuild applies the limiting flag only for PreSelectedLimited. It
+                    // This rebuild applies the limiting flag only for Required. It
                     // replaces the list InitializeServiceItems built in the same job change.
-                    var success = AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, rule.RuleType == ServiceItemRuleType.PreSelectedLimited);
+                    var success = AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, rule.RuleType == ServiceItemRuleType.Required);
 
                     EnableSericeItemSelector();
 

@@ -74,7 +74,7 @@ namespace NorriNo.ViewModels
                 ShowLoadingText("Refreshing, please wait...");
                 try
                 {
-                    NorriNoService.Instance.RefreshOrgCon(unlockRefreshButtonWhenComplete: true);
+                    NorriNoService.Instance.RefreshOrgCon(sendNotifications: true);
                 }
                 catch (Exception e)
                 {
@@ -94,7 +94,7 @@ namespace NorriNo.ViewModels
             ShowMapCommand = new Command(async () =>
                 {
                     var status = LocationService.Instance.GetGeoLocationAuthStatus();
-                    if (status != PelbeRa.Core.Requests.GeoLocationAuthStatus.Enabled)
+                    if (status != PelbeRa.Core.Requests.GeoLocationAuthStatus.Authorized)
                     {
                         NotificationCenter.Send("Alert", new AlertNotification()
                         {
@@ -328,7 +328,7 @@ namespace NorriNo.ViewModels
             Account currentAccount = AccountManager.Instance.CurrentAccount;
             Location clockLocation = null;
             Location location = null;
-            if (currentAccount.OrgCon.GetLocationSettingsPreference() == PelbeRa.LocationSettingsPreference.SendLocation)
+            if (currentAccount.OrgCon.GetLocationSettingsPreference() == PelbeRa.LocationSettingsPreference.Enabled)
             {
                 // Check permissions if not set properly
                 if (await CheckLocationPermissions(currentAccount) == false)

@@ -8,11 +8,9 @@ using NorriNo.Controls;
 using NorriNo.Exceptions;
 using NorriNo.Models;
 using NorriNo.Toolkit;
-using NorriNo.Toolkit.Extensions;
 using NorriNo.Toolkit.ValueConverters;
 using PelbeRa.Core.Models;
 using PelbeRa.Toolkit.Extensions;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels

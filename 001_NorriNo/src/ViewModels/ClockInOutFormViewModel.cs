@@ -110,15 +110,15 @@ namespace NorriNo.ViewModels
                     {
                         // The value's Type decides which cast is used. Any type other than TEXT,
                         // NUMBER or LIST sets nothing, but the search still stops at the match.
-                        if(value.Type == CustomFieldType.TEXT)
+                        if(value.Type == CustomFieldType.Text)
                         {
                             (vm as TextCustomFieldValueViewModel).Value = (value as TextCustomFieldValue).Value;
                         }
-                        else if(value.Type == CustomFieldType.NUMBER)
+                        else if(value.Type == CustomFieldType.Number)
                         {
                             (vm as NumberCustomFieldValueViewModel).Value = (value as NumberCustomFieldValue).ValueString;
                         }
-                        else if(value.Type == CustomFieldType.LIST)
+                        else if(value.Type == CustomFieldType.List)
                         {
                             (vm as ListCustomFieldValueViewModel).SelectedItem = (value as ListCustomFieldValue).Value;
                         }

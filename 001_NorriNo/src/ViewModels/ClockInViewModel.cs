@@ -172,7 +172,7 @@ namespace NorriNo.ViewModels
             ButtonVisible = true;
 
             // if already clocked in, go directly to clock out page
-            if(account.OrgCon.Employee.ClockState == ClockState.WORKING)
+            if(account.OrgCon.Employee.ClockState == ClockState.ClockedIn)
             {
                 Logger.LogInfo("Already Clocked in, going to clock out page");
                 // Already working, so custom fields, report visibility and geofences are not set
@@ -185,7 +185,7 @@ namespace NorriNo.ViewModels
                 InitializeCustomFields();
 
                 // The report editor is hidden only when the setting is NotAvailable.
-                ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockInReportSetting() != OrgSettings.ClockReportSetting.NotAvailable;
+                ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockInReportSetting() != PelbeRa.ClockReportSetting.Disabled;
 
                 // set geofences
                 LocationService.Instance.SetGeofences(account, SelectedJob?.Guid);
@@ -201,7 +201,7 @@ namespace NorriNo.ViewModels
 
         public override void OnClockStatusRefreshComplete(object sender)
         {
-            if(AccountManager.Instance.CurrentAccount.OrgCon.Employee.ClockState == ClockState.WORKING)
+            if(AccountManager.Instance.CurrentAccount.OrgCon.Employee.ClockState == ClockState.ClockedIn)
             {
                 Logger.LogInfo("OnClockStatusRefreshComplete() clocked in, auto nav to clock out page");
                 Navigation.NavigateToClockPage();

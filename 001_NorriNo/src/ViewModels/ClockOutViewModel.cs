@@ -10,7 +10,6 @@ using NorriNo.Toolkit;
 using PelbeRa;
 using PelbeRa.Core.Exceptions;
 using PelbeRa.Core.Models;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels
@@ -297,7 +296,7 @@ namespace NorriNo.ViewModels
 
             // Already clocked out, for example from another device, so the saved event root is
             // cleared and the app returns to the clock page.
-            if (account.OrgCon.Employee.ClockState == ClockState.Out)
+            if (account.OrgCon.Employee.ClockState == ClockState.ClockedOut)
             {
                 AccountManager.Instance.CurrentAccount.ClearLocalClockEventRootGuidForMainUser();
 
@@ -315,7 +314,7 @@ namespace NorriNo.ViewModels
             UpdateSelectedJobByGuid(state.CurrentJobGuid);
             UpdateSelectedServiceItemByGuid(state.CurrentServiceItemGuid);
             ClockFormViewModel.ClockReportViewModel.IsVisible =
-                account.OrgCon.GetClockOutReportSetting() != ClockOutReportSetting.Off;
+                account.OrgCon.GetClockOutReportSetting() != PelbeRa.ClockReportSetting.Disabled;
 
             // Duration is a bound property, so it is set on the main thread.
             Device.BeginInvokeOnMainThread(() => { Duration = UpdateDuration(); });
@@ -408,7 +407,7 @@ namespace NorriNo.ViewModels
         public override void OnClockStatusRefreshComplete(object sender)
         {
             // It is possible the User clocked out on web. Resume can cause this as well.
-            if (AccountManager.Instance.CurrentAccount.OrgCon.Employee.ClockState == ClockState.Out) {
+            if (AccountManager.Instance.CurrentAccount.OrgCon.Employee.ClockState == ClockState.ClockedOut) {
                 Logger.LogInfo($"OnClockStatusRefreshComplete() clocked out, auto nav to clock in page");
                 AccountManager.Instance.CurrentAccount.ClearLocalClockEventRootGuidForMainUser();
                 Navigation.NavigateToClockPage();

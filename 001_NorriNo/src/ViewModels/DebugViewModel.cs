@@ -8,7 +8,6 @@ using NorriNo.Models;
 using NorriNo.Resx;
 using NorriNo.Toolkit;
 using PelbeRa.Helpers;
-using PelbeRa.PCLHelpers;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels

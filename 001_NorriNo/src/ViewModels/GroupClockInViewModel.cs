@@ -149,7 +149,7 @@ namespace NorriNo.ViewModels
             
             Account account = AccountManager.Instance.CurrentAccount;
             // Requires a current account; a null account throws here.
-            ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockInReportSetting() != ReportSetting.Disabled;
+            ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockInReportSetting() != PelbeRa.ClockReportSetting.Disabled;
 
             // Reset the multi clock in geofence distance list.
             LocationService.Instance.SetGeofences(account, SelectedJob?.Guid);
@@ -169,7 +169,7 @@ namespace NorriNo.ViewModels
                 extraSearchGuids.Add(groupGuid);
             }
 
-            var customFields = account.OrgCon.GetCustomFields(requirePersonalReport: true, employeeGuid: account.EmployeeGuid, jobGuid: SelectedJob?.Guid, serviceItemGuid: SelectedServiceItem?.Guid, listToPrepend: extraSearchGuids, hasToBeEditable: true);
+            var customFields = account.OrgCon.GetCustomFields(clockIn: true, employeeGuids: account.EmployeeGuid, jobGuid: SelectedJob?.Guid, serviceItemGuid: SelectedServiceItem?.Guid, groupGuids: extraSearchGuids, ignoreAdminOnlyFields: true);
             SetCustomFields(customFields);
         }
 

@@ -74,7 +74,7 @@ namespace NorriNo.ViewModels
                         currentAccount.ClockingOut = true;
                     }
 
-                    int groupedSucessCount = await NorriNoService.Instance.GroupClockOut(selectedEmployeeGuids, ClockFormViewModel.ClockReportViewModel.EditorValue, customFieldData, location, flags);
+                    int groupedSucessCount = await NorriNoService.Instance.GroupClockOut(selectedEmployeeGuids, ClockFormViewModel.ClockReportViewModel.EditorValue, customFieldData, location, (int)flags);
                     // Any nonzero success count is reported as success; zero is thrown and shown
                     // as an error.
                     if (groupedSucessCount == selectedEmployeeGuids.Count)
@@ -131,16 +131,16 @@ namespace NorriNo.ViewModels
             base.Initialize();
             InitializeCustomFields();
             Account account = AccountManager.Instance.CurrentAccount;
-            ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockOutReportSetting() != ReportSetting.Disabled;
+            ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockOutReportSetting() != PelbeRa.ClockReportSetting.Disabled;
         }
         protected override void InitializeCustomFields()
         {
             Account account = AccountManager.Instance.CurrentAccount;
-            ClockState employeeClockState = account.OrgCon.CurrentState;
+            ClockState employeeClockState = account.OrgCon.CurrentState.ClockState;
 
             // Unlike clock-in, these fields do not depend on a job or service item, and a personal
             // report is not required.
-            var customFields = account.OrgCon.GetCustomFields(requirePersonalReport: false, employeeGuid: account.OrgCon.Employee.Guid, listToPrepend: account.OrgCon.MemberOfGroups, hasToBeEditable: true);
+            var customFields = account.OrgCon.GetCustomFields(clockIn: false, employeeGuids: account.OrgCon.Employee.Guid, jobGuid: null, serviceItemGuid: null, groupGuids: account.OrgCon.MemberOfGroups, ignoreAdminOnlyFields: true);
             SetCustomFields(customFields);
         }
     }

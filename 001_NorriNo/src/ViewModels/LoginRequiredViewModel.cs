@@ -142,7 +142,7 @@ namespace NorriNo.ViewModels
                         // An unauthorized response ends startup here. initialized stays false, the
                         // loading text stays up and no navigation happens; the error handler owns
                         // what comes next.
-                        if (avEx != null && avEx.Code == APIException.ExceptionCode.Unauthorized)
+                        if (avEx != null && avEx.Code == APIException.ExceptionCode.AuthorizationRequired)
                         {
                             NotificationCenter.SendOnMainThread("Error", ex);
                             return;

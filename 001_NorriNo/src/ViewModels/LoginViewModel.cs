@@ -8,8 +8,6 @@ using NorriNo.Models;
 using NorriNo.Pages;
 using NorriNo.Toolkit;
 using PelbeRa.Core.Exceptions;
-using PelbeRa.Core.Extensions;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels

@@ -17,6 +17,7 @@ using PelbeRa.Core.Models;
 using PelbeRa.Helpers;
 
 using ProcessedOfflineEvent = PelbeRa.Core.Models.ProcessedOfflineEvent;
+using OfflineEvent = PelbeRa.Core.Models.OfflineEvent;
 
 namespace NorriNo.ViewModels
 {
@@ -242,7 +243,7 @@ namespace NorriNo.ViewModels
         OfflineEvents.Clear();
         Account account = AccountManager.Instance.CurrentAccount;
         // Idempotent Requests (server sync) first
-        List<IdempotentRequest> idempotents = OfflineEventDatabase.GetIdempotentRequests(
+        IEnumerable<IdempotentRequest> idempotents = OfflineEventDatabase.GetIdempotentRequests(
           account.EmployeeGuid,
           "timesheet/syncofflineevents");
 
@@ -270,7 +271,7 @@ namespace NorriNo.ViewModels
           // Location batches look up the name directly and throw if the employee is not in the
           // map; other events read employeeGuid from their JSON details and fall back to
           // "Unknown".
-          if (offlineEvent.Type == OfflineEvent.EventType.GpsTracking) {
+          if (offlineEvent.Type == OfflineEvent.EventType.GpsUpdate) {
             event_.Name = _employeeGuidNameDictionary[offlineEvent.EmployeeGuid];
           } else {
             Guid guid = GuidHelper.ParseString(JObject.Parse(offlineEvent.EventDetailsJsonString).Value<string>("employeeGuid"));
@@ -282,7 +283,7 @@ namespace NorriNo.ViewModels
             event_.EventType = "Clock In";
           } else if (offlineEvent.Type == OfflineEvent.EventType.ClockOut) {
             event_.EventType = "Clock Out";
-          } else if (offlineEvent.Type == OfflineEvent.EventType.GpsTracking) {
+          } else if (offlineEvent.Type == OfflineEvent.EventType.GpsUpdate) {
             event_.EventType = $"{offlineEventGroup.GpsLocations.Count} Locations";
           }
 

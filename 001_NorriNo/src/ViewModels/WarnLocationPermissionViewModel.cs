@@ -443,7 +443,7 @@ namespace NorriNo.ViewModels
       if(ForceGPSPermissions) {
         DoneButton.IsVisible = false;
       }
-      if(result == LocationService.PermssionCheckEnum.PermissionCheckPassed) {
+      if(result == LocationService.PermssionCheckEnum.Correct) {
         WarningText = null ;
       }
 
@@ -482,7 +482,7 @@ namespace NorriNo.ViewModels
           goToAppSettings = false;
           SettingsText = getAndroidLocationEnableSetting() ;
         }
-      } else if(result == LocationService.PermssionCheckEnum.PermissionCheckPassed) {
+      } else if(result == LocationService.PermssionCheckEnum.Correct) {
         // tell the user things are ok
         DoneButton.Text = "Continue";
         DoneButton.IsVisible = true;

@@ -7,7 +7,6 @@ namespace NorriNo.ViewModels
     using NorriNo.Models;
     using NorriNo.Toolkit;
     using NorriNo.ViewModels;
-    using NorriNo.Views.Controls;
     using Xamarin.Forms;
 
     /// <summary>

@@ -1,0 +1,9 @@
+namespace NorriNo.Business
+{
+    public enum AppTelemetryEventType
+    {
+        AppTerminated,
+        HighPrecisionModeChanged,
+        LocationAuthorizationChanged
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorriNo.Business
+{
+    public enum DeviceOS
+    {
+        iOS,
+        Android
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorriNo.Business
+{
+    public enum LocationAuthorization
+    {
+        Always,
+        WhenInUse,
+        Never
+    }
+}
