@@ -191,6 +191,7 @@ namespace NorriNo.Droid
             DependencyService.Register<DeviceDataStore>();
             DependencyService.Register<LegacyDataStore>();
             DependencyService.Register<PlatformInfo>();
+            DependencyService.Register<AccountDataStore>();
 
             //use fragments as pages
             LoadApplication(new App());

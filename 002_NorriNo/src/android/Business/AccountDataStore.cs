@@ -12,7 +12,7 @@ using Xamarin.Auth;
 // .mop - Metadata Object Persistence file
 // Use a .mop file extension to reduce the likelihood of inappropriate viewing/editing
 
-namespace NorriNo.android.Business
+namespace NorriNo.Droid.Business
 {
     /// <summary>
     /// Keeps one JSON string AES-encrypted in a file under the app's databases directory. The key,

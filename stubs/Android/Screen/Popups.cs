@@ -1,0 +1,104 @@
+// Stand-in for the Android dialogs Xamarin.Forms' platform opens for Page.DisplayAlert and
+// Page.DisplayActionSheet: the pages send them through MessagingCenter once they are platform-enabled;
+// each stays open on the screen until answered.
+using System.Collections.Generic;
+using System.Linq;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace AndroidStandIn
+{
+    internal sealed class Popup
+    {
+        public string Kind;
+        public string Title;
+        public string Message;
+        public readonly List<string> Buttons = new List<string>();
+        public AlertArguments Alert;
+        public ActionSheetArguments Sheet;
+
+        public IEnumerable<string> Lines()
+        {
+            yield return "--- " + Kind + " ---";
+            if (!string.IsNullOrEmpty(Title))
+                yield return ScreenView.Clean(Title);
+            if (!string.IsNullOrEmpty(Message))
+                yield return ScreenView.Clean(Message);
+            if (Kind == "alert")
+                yield return string.Join(" ", Buttons.Select(b => "[" + b + "]"));
+            else
+                foreach (var b in Buttons)
+                    yield return "[" + b + "]";
+        }
+
+        // The dialog's button with this text; its answer goes back to the awaiting page.
+        public bool Answer(string button)
+        {
+            var match = Buttons.FirstOrDefault(b => string.Equals(b.Trim(), button.Trim(), System.StringComparison.OrdinalIgnoreCase));
+            if (match == null)
+                return false;
+            if (Alert != null)
+                Alert.SetResult(match == Alert.Accept);
+            else
+                Sheet.SetResult(match);
+            return true;
+        }
+
+        // Android's back key cancels a dialog.
+        public void Cancel()
+        {
+            if (Alert != null)
+                Alert.SetResult(false);
+            else
+                Sheet.SetResult(Sheet.Cancel);
+        }
+    }
+
+    internal sealed class Popups
+    {
+        readonly List<Popup> open = new List<Popup>();
+
+        public void Subscribe()
+        {
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) =>
+            {
+                var popup = new Popup { Kind = "alert", Title = args.Title, Message = args.Message, Alert = args };
+                if (args.Accept != null)
+                    popup.Buttons.Add(args.Accept);
+                if (args.Cancel != null)
+                    popup.Buttons.Add(args.Cancel);
+                Open(popup);
+            });
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, args) =>
+            {
+                var popup = new Popup { Kind = "action sheet", Title = args.Title, Sheet = args };
+                if (args.Buttons != null)
+                    popup.Buttons.AddRange(args.Buttons.Where(b => b != null));
+                if (args.Destruction != null)
+                    popup.Buttons.Add(args.Destruction);
+                if (args.Cancel != null)
+                    popup.Buttons.Add(args.Cancel);
+                Open(popup);
+            });
+        }
+
+        void Open(Popup popup)
+        {
+            lock (open)
+                open.Add(popup);
+        }
+
+        // Oldest first: the last one is on top.
+        public List<Popup> Showing()
+        {
+            lock (open)
+                return open.ToList();
+        }
+
+        public void Close(Popup popup)
+        {
+            lock (open)
+                open.Remove(popup);
+        }
+    }
+}

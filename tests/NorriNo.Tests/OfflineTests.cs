@@ -1,0 +1,107 @@
+using Microsoft.AspNetCore.Builder;
+using NorriNo.Business;
+using NorriNo.Database;
+using NorriNo.Toolkit;
+using PelbeRa;
+using PelbeRa.Core.Models;
+using PelbeRa.Core.Requests;
+using Xamarin.Forms;
+using Xunit;
+
+namespace NorriNo.Tests
+{
+    /// <summary>
+    /// The offline queue (OfflineEventsManager) with the app's own service against the stand-in
+    /// server: what is stored while offline reaches the server on the next sync.
+    /// </summary>
+    [Collection("NorriNoApp")]
+    public class OfflineTests : IDisposable
+    {
+        readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
+
+        public OfflineTests()
+        {
+            server.StartAsync().GetAwaiter().GetResult();
+            StartApp(server.Urls.First());
+        }
+
+        public void Dispose() => server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+
+        /// <summary>
+        /// What the Android head does before the app's services run, with the app's interfaces
+        /// answered in memory. NorriNoService is built once per process, so each test points its
+        /// API at this test's server.
+        /// </summary>
+        static void StartApp(string url)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
+            Environment.SetEnvironmentVariable("NORRINO_API_URL", url);
+            Forms.Init(null, null);
+            NorriNoDatabase.InitDatabase(dir);
+            LogDatabase.LogInitialize(dir);
+            DependencyService.RegisterSingleton<IPlatformInfo>(new TestPlatformInfo());
+            DependencyService.RegisterSingleton<IAccountDataStore>(new MemoryAccountStore());
+            SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
+            NorriNoService.Instance.API.Host = url;
+            OfflineEventsManager.Instance.ForceOfflineMode = false;
+            OfflineEventsManager.Instance.InternetAvailable = true;
+        }
+
+        [Fact]
+        public async Task OfflineClockIn_IsStoredAndTheSyncSendsItToTheServer()
+        {
+            var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
+            AccountManager.Instance.AddAccount(account);
+            var manager = OfflineEventsManager.Instance;
+            var request = new ClockInRequest { EmployeeGuid = account.EmployeeGuid, DevicePlatform = DevicePlatform.Android, Report = "on the road" };
+
+            // The clock call failed for lack of connection: the clock in is queued.
+            var response = await manager.ClockIn(account, request);
+            account.UpdateClockState(response.State);
+
+            Assert.False(manager.IsOnlineOperationAllowed());
+            Assert.Equal(ClockState.ClockedIn, response.State.ClockState);
+            Assert.Equal(1, OfflineEventDatabase.Count(account.EmployeeGuid));
+
+            // The connection is back.
+            manager.InternetAvailable = true;
+            await manager.SyncEventsAsync(account);
+
+            Assert.Equal(0, OfflineEventDatabase.Count(account.EmployeeGuid));
+            var status = await NorriNoService.Instance.API.GetEmployeeClockStatus(new EmployeeClockStatusRequest
+            {
+                AuthToken = account.AuthToken,
+                Domain = account.OrgCon.Domain,
+                EmployeeGuid = account.EmployeeGuid
+            });
+            Assert.Equal(ClockState.ClockedIn, status.State.ClockState);
+            Assert.Equal(response.State.RootGuid, status.State.RootGuid);
+        }
+
+        class TestPlatformInfo : IPlatformInfo
+        {
+            public void LogDeviceTelemetry() { }
+            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
+            public string GetAppVersion() => "2.0";
+            public string GetDeviceModel() => "test";
+            public string GetDeviceName() => "test";
+            public string GetDeviceOsVersion() => "14";
+            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
+            public void OpenPermissionSettings(bool goToAppSettings) { }
+        }
+
+        class MemoryAccountStore : IAccountDataStore
+        {
+            string json;
+            public string LoadAccountAsJSON() => json;
+            public void SaveAccountAsJSON(string jsonString) => json = jsonString;
+        }
+
+        class UploadDependency : FileUploadDependency
+        {
+            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
+        }
+    }
+}
