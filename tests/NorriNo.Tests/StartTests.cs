@@ -1,74 +1,22 @@
-using System.Diagnostics;
-using System.Text;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace NorriNo.Tests
 {
-    /// <summary>
-    /// The app started as the host program starts it (stubs/AndroidHost, a child process with its own
-    /// NORRINO_HOME), against the stand-in server, driven through the screen's commands.
-    /// </summary>
-    public class StartTests : IDisposable
+    public class StartTests
     {
-        readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
-        readonly string home = Directory.CreateTempSubdirectory("norrino-start").FullName;
-        readonly StringBuilder output = new StringBuilder();
-        readonly Process host;
-
-        public StartTests()
-        {
-            server.StartAsync().GetAwaiter().GetResult();
-            var bin = new DirectoryInfo(AppContext.BaseDirectory); // tests/NorriNo.Tests/bin/<config>/net10.0
-            var root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(root, "stubs", "AndroidHost", "bin", bin.Parent.Name, "net10.0", "AndroidHost.dll"));
-            info.Environment["NORRINO_HOME"] = home;
-            info.Environment["NORRINO_API_URL"] = server.Urls.First();
-            host = Process.Start(info);
-            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            host.BeginOutputReadLine();
-        }
-
-        public void Dispose()
-        {
-            host.StandardInput.WriteLine("quit");
-            if (!host.WaitForExit(20000))
-                host.Kill(true);
-            server.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            Directory.Delete(home, true);
-        }
-
-        // Sends the commands; returns what the screen printed for the last one.
-        string Screen(params string[] commands)
-        {
-            foreach (var command in commands)
-                host.StandardInput.WriteLine(command);
-            var echo = "> " + commands[^1];
-            for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until; Thread.Sleep(100))
-            {
-                string text;
-                lock (output)
-                    text = output.ToString();
-                int at = text.LastIndexOf(echo);
-                if (at >= 0 && text.IndexOf("=== end ===", at) > 0)
-                    return text.Substring(at);
-            }
-            throw new TimeoutException(output.ToString());
-        }
-
         [Fact]
         public void SeedUserSignsInToClockInAfterTheServerRefusesAWrongPassword()
         {
-            Assert.Contains("=== Sign In ===", Screen("wait Forgot Your Password 60"));
+            using var app = new AppHost();
+            Assert.Contains("=== Sign In ===", app.Screen("wait Forgot Your Password 60"));
 
-            var refused = Screen("type username lee@easy.example", "type password wrong", "tap Sign In", "wait The user name or password is not correct 30");
+            var refused = app.Screen("type username lee@easy.example", "type password wrong", "tap Sign In", "wait The user name or password is not correct 30");
             Assert.Contains("--- alert ---", refused);
             Assert.DoesNotContain("wait failed", refused);
 
-            var signedIn = Screen("answer Ok", "type password easy1", "tap Sign In", "wait Clock In 30");
+            var signedIn = app.Screen("answer Ok", "type password easy1", "tap Sign In", "wait Clock In 30");
             Assert.Contains("=== Clock In ===", signedIn);
-            Assert.Contains("Lee Lenient", Screen("menu"));
+            Assert.Contains("Lee Lenient", app.Screen("menu"));
         }
     }
 }

@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace NorriNo.Tests
+{
+    /// <summary>
+    /// The app started as the host program starts it (stubs/AndroidHost, a child process with its own
+    /// NORRINO_HOME), against the stand-in server, driven through the screen's commands. Job tests use it.
+    /// </summary>
+    public class AppHost : IDisposable
+    {
+        public readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        readonly string home = Directory.CreateTempSubdirectory("norrino-start").FullName;
+        readonly StringBuilder output = new StringBuilder();
+        readonly Process host;
+
+        public AppHost()
+        {
+            server.StartAsync().GetAwaiter().GetResult();
+            var bin = new DirectoryInfo(AppContext.BaseDirectory); // tests/NorriNo.Tests/bin/<config>/net10.0
+            var root = bin.Parent.Parent.Parent.Parent.Parent.FullName;
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(root, "stubs", "AndroidHost", "bin", bin.Parent.Name, "net10.0", "AndroidHost.dll"));
+            info.Environment["NORRINO_HOME"] = home;
+            info.Environment["NORRINO_API_URL"] = server.Urls.First();
+            host = Process.Start(info);
+            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            host.BeginOutputReadLine();
+        }
+
+        public void Dispose()
+        {
+            host.StandardInput.WriteLine("quit");
+            if (!host.WaitForExit(20000))
+                host.Kill(true);
+            server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            Directory.Delete(home, true);
+        }
+
+        // Signs a seed user in from the first Sign In page; returns the screen after the clock page shows.
+        public string SignIn(string username, string password, string landsOn = "Clock In")
+        {
+            Screen("wait Forgot Your Password 60");
+            return Screen("type username " + username, "type password " + password, "tap Sign In", "wait " + landsOn + " 30");
+        }
+
+        // Sends the commands; returns what the screen printed for the last one.
+        public string Screen(params string[] commands)
+        {
+            foreach (var command in commands)
+                host.StandardInput.WriteLine(command);
+            var echo = "> " + commands[^1];
+            for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until; Thread.Sleep(100))
+            {
+                string text;
+                lock (output)
+                    text = output.ToString();
+                int at = text.LastIndexOf(echo);
+                if (at >= 0 && text.IndexOf("=== end ===", at) > 0)
+                    return text.Substring(at);
+            }
+            throw new TimeoutException(output.ToString());
+        }
+    }
+}
