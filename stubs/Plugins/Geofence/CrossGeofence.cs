@@ -129,9 +129,10 @@ namespace Plugin.Geofence
             var listener = Listener;
             if (listener == null || changed.Count == 0)
                 return;
-            listener.OnLocationChanged(new GeofenceLocation { Latitude = fix.Latitude, Longitude = fix.Longitude, Accuracy = fix.Accuracy, Date = fix.Timestamp.UtcDateTime });
+            // The transitions go first, then the fix that caused them.
             foreach (var result in changed)
                 listener.OnRegionStateChanged(result);
+            listener.OnLocationChanged(new GeofenceLocation { Latitude = fix.Latitude, Longitude = fix.Longitude, Accuracy = fix.Accuracy, Date = fix.Timestamp.UtcDateTime });
         }
 
         static double Distance(double lat1, double lon1, double lat2, double lon2)
