@@ -1,7 +1,7 @@
 // Stand-in for Plugin.Geolocator.CrossGeolocator (Xam.Plugin.Geolocator): the device's GPS. It reports
 // the position set on the device (StandIn.Device.SetPosition, the screen's `gps` command); location
 // permissions are the device's answers (Xamarin.Essentials.DeviceStandIn: LocationWhenInUse,
-// LocationAlways, PreciseLocation).
+// LocationAlways, PreciseLocation), and so is the location switch (Location).
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,10 +32,11 @@ namespace Plugin.Geolocator
 
         public bool IsListening { get; private set; }
 
-        // The stand-in device has a GPS and it is switched on.
+        // The stand-in device has a GPS; its location switch is the device answer "Location"
+        // (`permission deny Location` turns location off).
         public bool IsGeolocationAvailable => true;
 
-        public bool IsGeolocationEnabled => true;
+        public bool IsGeolocationEnabled => DeviceStandIn.IsGranted("Location");
 
         public bool IsGeolocationPermitted => DeviceStandIn.IsGranted(WhenInUse);
 
