@@ -93,8 +93,10 @@ namespace NorriNo.Tests
         {
             await using var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
             await server.StartAsync();
+            Environment.SetEnvironmentVariable("NORRINO_API_URL", server.Urls.First());
             var api = NorriNoService.Instance.API;
             api.Host = server.Urls.First();
+            OfflineEventsManager.Instance.InternetAvailable = true;
             AccountManager.Instance.RemoveAllAccounts();
             var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
             AccountManager.Instance.AddAccount(account);
