@@ -1,5 +1,3 @@
-using System.Threading.Tasks;
-
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -33,7 +31,7 @@ namespace NorriNo.Droid.Services
             StartForeground(MainActivity.NOTIFICATION_ID, notification);
 
             // Background tracking runs at balanced power, without asking for permission.
-            Task.Run(async () => await NorriNo.Business.LocationService.Instance.StartLocationTrackingBalancedPowerAsync(false));
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => await NorriNo.Business.LocationService.Instance.StartLocationTrackingBalancedPowerAsync(false));
 
             return StartCommandResult.Sticky;
         }

@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Essentials.Platform's Android part (Init, OnRequestPermissionsResult): kept in the Android
 // stand-in because the Essentials stand-in (netstandard) has no Android types. Its permission requests are
-// answered by the same device stand-in, so a forwarded result only completes a request still waiting.
+// answered at once by the same device stand-in, so no request of it waits for a forwarded result.
 using Android.App;
 using Android.OS;
 
