@@ -216,8 +216,9 @@ namespace NorriNo
                 } else if (apiEx.Code == APIException.ExceptionCode.EmployeeNotActive) {
                     await DisplayAlertIfAble ("Error", ErrorMessages.GetUserFriendlyMessage (apiEx), true);
                     // The alert is awaited before the account is marked disabled and navigation
-                    // moves on. CurrentAccount must be non-null here.
-                    AccountManager.Instance.CurrentAccount.Disabled = true;
+                    // moves on. A sign-in with no account yet has no current account to mark.
+                    if (AccountManager.Instance.CurrentAccount != null)
+                        AccountManager.Instance.CurrentAccount.Disabled = true;
                     Navigation.DisableNavigation = false;
                     Navigation.NavigateToManageAccountsPage ();
 

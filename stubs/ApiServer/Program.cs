@@ -606,7 +606,8 @@ namespace ApiServer
         JsonNode Unregister(Call c)
         {
             var id = S(c.Body, "registrationId");
-            foreach (var k in registrations.Where(r => S(r.Value, "registrationId") == id).Select(r => r.Key).ToList()) registrations.Remove(k);
+            // The device's one push token is registered for each of its accounts: only the caller's registration goes.
+            if (registrations.TryGetValue(c.Emp.Guid(), out var mine) && S(mine, "registrationId") == id) registrations.Remove(c.Emp.Guid());
             return new JsonObject();
         }
         #endregion
