@@ -14,7 +14,7 @@ namespace NorriNo.Tests
         public readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
         readonly string home = Directory.CreateTempSubdirectory("norrino-start").FullName;
         readonly StringBuilder output = new StringBuilder();
-        readonly Process host;
+        Process host;
 
         public AppHost()
         {
@@ -62,6 +62,20 @@ namespace NorriNo.Tests
                     return text.Substring(at);
             }
             throw new TimeoutException(output.ToString());
+        }
+
+        // Quits the host program and starts it again on the same home (the app's stored data) and server.
+        public void Restart()
+        {
+            host.StandardInput.WriteLine("quit");
+            if (!host.WaitForExit(20000))
+                host.Kill(true);
+            host.WaitForExit();
+            lock (output)
+                output.Clear();
+            host = Process.Start(host.StartInfo);
+            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            host.BeginOutputReadLine();
         }
     }
 }
