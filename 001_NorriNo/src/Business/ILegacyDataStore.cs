@@ -3,7 +3,8 @@ using NorriNo.Models;
 namespace NorriNo.Business
 {
     /// <summary>
-    /// Access to account data left by an older install; null from CheckForLegacyData means none.
+    /// Access to account data left by an older install; CheckForLegacyData never answers null (isValid
+    /// false means none), as AccountManager.Load reads it unchecked.
     /// </summary>
     public interface ILegacyDataStore
     {
