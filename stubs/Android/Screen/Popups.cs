@@ -1,6 +1,6 @@
 // Stand-in for the Android dialogs Xamarin.Forms' platform opens for Page.DisplayAlert and
 // Page.DisplayActionSheet: the pages send them through MessagingCenter once they are platform-enabled;
-// each stays open on the screen until answered.
+// each stays open on the screen until answered. A long-pressed list row's context actions open here too.
 using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
@@ -16,6 +16,7 @@ namespace AndroidStandIn
         public readonly List<string> Buttons = new List<string>();
         public AlertArguments Alert;
         public ActionSheetArguments Sheet;
+        public System.Action<string> Picked;
 
         public IEnumerable<string> Lines()
         {
@@ -39,8 +40,10 @@ namespace AndroidStandIn
                 return false;
             if (Alert != null)
                 Alert.SetResult(match == Alert.Accept);
-            else
+            else if (Sheet != null)
                 Sheet.SetResult(match);
+            else
+                Picked(match);
             return true;
         }
 
@@ -49,7 +52,7 @@ namespace AndroidStandIn
         {
             if (Alert != null)
                 Alert.SetResult(false);
-            else
+            else if (Sheet != null)
                 Sheet.SetResult(Sheet.Cancel);
         }
     }
@@ -82,7 +85,7 @@ namespace AndroidStandIn
             });
         }
 
-        void Open(Popup popup)
+        public void Open(Popup popup)
         {
             lock (open)
                 open.Add(popup);

@@ -288,6 +288,8 @@ namespace AndroidStandIn
                     return Tap(Take(), Unquote(rest));
                 case "select":
                     return Select(rest);
+                case "hold":
+                    return Hold(rest);
                 case "pick":
                 case "date":
                 case "time":
@@ -320,7 +322,7 @@ namespace AndroidStandIn
                     background = false;
                     return null;
                 default:
-                    return "unknown command: " + word + " (show, type, tap, select, pick, date, time, toggle, menu, back, answer, gps, permission, wait, sleep, resume, quit)";
+                    return "unknown command: " + word + " (show, type, tap, select, hold, pick, date, time, toggle, menu, back, answer, gps, permission, wait, sleep, resume, quit)";
             }
         }
 
@@ -469,6 +471,9 @@ namespace AndroidStandIn
                 typeof(Cell).GetMethod("OnTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(row.Cell, null);
                 return null;
             }
+            // A row whose content has its own tap gesture takes the touch there, as on Android.
+            if (row.Cell is ViewCell viewCell && viewCell.View != null && viewCell.View.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                return TapControl(viewCell.View, row.Text);
             if (list.View.IsGroupingEnabled)
                 list.View.NotifyRowTapped(row.Group, row.Index, row.Cell);
             else
@@ -494,6 +499,25 @@ namespace AndroidStandIn
             if (number < 1 || number > list.Rows.Count)
                 return "select: list " + list.Name + " has " + list.Rows.Count + " rows";
             return TapRow(list, list.Rows[number - 1]);
+        }
+
+        // A long press on a row opens its context actions (answered with `answer ITEM`).
+        static string Hold(string rest)
+        {
+            var (name, value) = LastWord(rest);
+            if (!int.TryParse(value, out var number))
+                return "hold: N is a row number (hold N, or hold LIST N)";
+            var view = Take();
+            var list = view.Lists.FirstOrDefault(l => name.Length == 0 || Same(l.Name, name) || Same(l.Name, "#" + name));
+            if (list == null || number < 1 || number > list.Rows.Count)
+                return "hold: no row " + number + " on the screen";
+            var actions = list.Rows[number - 1].Cell.ContextActions.ToList();
+            if (actions.Count == 0)
+                return "hold: the row has no context actions";
+            var popup = new Popup { Kind = "context actions", Picked = text => ((IMenuItemController)actions.First(a => Same(a.Text, text))).Activate() };
+            popup.Buttons.AddRange(actions.Select(a => a.Text));
+            popups.Open(popup);
+            return null;
         }
 
         static string Set(string word, string rest)

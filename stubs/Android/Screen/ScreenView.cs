@@ -54,6 +54,7 @@ namespace AndroidStandIn
         public bool MenuOpen;
 
         string lastLabel;
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object> drawnCells = new System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object>();
 
         public string Text
         {
@@ -348,7 +349,35 @@ namespace AndroidStandIn
         {
             var row = new ScreenRow { Group = group, Index = index, Cell = cell, Text = CellText(cell) };
             screenList.Rows.Add(row);
-            output.Add("  " + screenList.Rows.Count + ". " + row.Text + (cell.IsEnabled ? "" : " (disabled)"));
+            // A row drawn for the first time comes into view, as the list's renderer tells the ListView.
+            if (!drawnCells.TryGetValue(cell, out _))
+            {
+                drawnCells.Add(cell, null);
+                screenList.View.SendCellAppearing(cell);
+            }
+            output.Add("  " + screenList.Rows.Count + ". " + row.Text + (cell is ViewCell v && AllBold(v.View) == true ? " (bold)" : "") + (cell.IsEnabled ? "" : " (disabled)"));
+        }
+
+        // Whether every text shown in the view is bold (null: no text).
+        static bool? AllBold(Element e)
+        {
+            if (e == null || !Shown(e))
+                return null;
+            if (e is Label label)
+            {
+                if (label.FormattedText == null)
+                    return string.IsNullOrWhiteSpace(label.Text) ? (bool?)null : label.FontAttributes.HasFlag(FontAttributes.Bold);
+                var spans = label.FormattedText.Spans.Where(sp => !string.IsNullOrWhiteSpace(sp.Text)).ToList();
+                return spans.Count == 0 ? (bool?)null : spans.All(sp => sp.FontAttributes.HasFlag(FontAttributes.Bold));
+            }
+            bool? all = null;
+            foreach (var child in Children(e))
+            {
+                var bold = AllBold(child);
+                if (bold != null)
+                    all = (all ?? true) && bold.Value;
+            }
+            return all;
         }
 
         string CellText(Cell cell)
