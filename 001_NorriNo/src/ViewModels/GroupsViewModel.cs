@@ -184,7 +184,9 @@ namespace NorriNo.ViewModels
                 {
                     Name = group.Name,
                     Type = BaseGroupsListViewModel.ModelType.Group,
-                    Value = group
+                    Value = group,
+                    // Set while the group has no rows yet, so each member keeps its own selection.
+                    IsSelected = selectedGroupGuids.Contains(group.Guid)
                 };
                 Groups.Add(header);
 
@@ -204,11 +206,6 @@ namespace NorriNo.ViewModels
                     };
                     header.Items.Add(item);
                     Groups.Add(item);
-                }
-
-                if (selectedGroupGuids.Contains(group.Guid))
-                {
-                    header.IsSelected = true;
                 }
             }
 
