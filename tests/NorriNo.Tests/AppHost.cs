@@ -3,6 +3,9 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
+// The app's singletons and each host program share this machine's two cores: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorriNo.Tests
 {
     /// <summary>
@@ -49,16 +52,19 @@ namespace NorriNo.Tests
         // Sends the commands; returns what the screen printed for the last one.
         public string Screen(params string[] commands)
         {
+            int from;
+            lock (output)
+                from = output.Length;
             foreach (var command in commands)
                 host.StandardInput.WriteLine(command);
-            var echo = "> " + commands[^1];
+            var echo = "> " + commands[^1] + Environment.NewLine;
             for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until; Thread.Sleep(100))
             {
                 string text;
                 lock (output)
                     text = output.ToString();
                 int at = text.LastIndexOf(echo);
-                if (at >= 0 && text.IndexOf("=== end ===", at) > 0)
+                if (at >= from && text.IndexOf("=== end ===", at) > 0)
                     return text.Substring(at);
             }
             throw new TimeoutException(output.ToString());

@@ -17,12 +17,17 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class OfflineTests : IDisposable
     {
+        static readonly Guid Olive = Guid.Parse("e0000000-0000-0000-0000-000000000031");
         readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
 
         public OfflineTests()
         {
             server.StartAsync().GetAwaiter().GetResult();
             StartApp(server.Urls.First());
+            // The database lives as long as the process: each test starts with the seed user's queue empty.
+            OfflineEventDatabase.DeleteEvents(OfflineEventDatabase.GetOfflineEvents(Olive).Select(e => e.UniqueId).ToList());
+            foreach (var package in OfflineEventDatabase.GetIdempotentRequests(Olive, "timesheet/syncofflineevents").ToList())
+                OfflineEventDatabase.DeleteIdempotentRequest(package.Id);
         }
 
         public void Dispose() => server.DisposeAsync().AsTask().GetAwaiter().GetResult();
@@ -55,6 +60,7 @@ namespace NorriNo.Tests
             var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
             AccountManager.Instance.AddAccount(account);
             var manager = OfflineEventsManager.Instance;
+            int queued = OfflineEventDatabase.Count(account.EmployeeGuid);
             var request = new ClockInRequest { EmployeeGuid = account.EmployeeGuid, DevicePlatform = DevicePlatform.Android, Report = "on the road" };
 
             // The clock call failed for lack of connection: the clock in is queued.
@@ -63,7 +69,7 @@ namespace NorriNo.Tests
 
             Assert.False(manager.IsOnlineOperationAllowed());
             Assert.Equal(ClockState.ClockedIn, response.State.ClockState);
-            Assert.Equal(1, OfflineEventDatabase.Count(account.EmployeeGuid));
+            Assert.Equal(queued + 1, OfflineEventDatabase.Count(account.EmployeeGuid));
 
             // The connection is back.
             manager.InternetAvailable = true;
@@ -78,6 +84,22 @@ namespace NorriNo.Tests
             });
             Assert.Equal(ClockState.ClockedIn, status.State.ClockState);
             Assert.Equal(response.State.RootGuid, status.State.RootGuid);
+        }
+
+        [Fact]
+        public async Task SyncRefusedByTheServer_KeepsThePackageForTheNextSync()
+        {
+            var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
+            account.AuthToken = Guid.NewGuid();
+            var manager = OfflineEventsManager.Instance;
+            await manager.ClockIn(account, new ClockInRequest { EmployeeGuid = account.EmployeeGuid, DevicePlatform = DevicePlatform.Android });
+
+            manager.InternetAvailable = true;
+            await manager.SyncEventsAsync(account);
+
+            // The clock in now waits as one sync package.
+            Assert.Single(OfflineEventDatabase.GetIdempotentRequests(account.EmployeeGuid, "timesheet/syncofflineevents"));
+            Assert.Equal(1, OfflineEventDatabase.Count(account.EmployeeGuid));
         }
 
         class TestPlatformInfo : IPlatformInfo

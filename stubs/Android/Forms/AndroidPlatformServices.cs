@@ -40,7 +40,11 @@ namespace Xamarin.Forms.Platform.Android
 
         public void BeginInvokeOnMainThread(Action action)
         {
-            Loop.Post(action);
+            // Without the screen (the app's classes run in-process), the caller's thread is the main thread.
+            if (MainLoop.Current == null)
+                action();
+            else
+                Loop.Post(action);
         }
 
         public Ticker CreateTicker()
