@@ -69,7 +69,15 @@ namespace NorriNo.Business
                 {
                     StartConnectivityCheck();
                 }
-                NotificationCenter.Send(ConnectivityStatusChangedNotification);
+                // The menu's status label is bound, so the app hears of it on the main thread.
+                if (Xamarin.Forms.Application.Current != null)
+                {
+                    NotificationCenter.SendOnMainThread(ConnectivityStatusChangedNotification);
+                }
+                else
+                {
+                    NotificationCenter.Send(ConnectivityStatusChangedNotification);
+                }
             }
         }
 
