@@ -525,6 +525,7 @@ namespace ApiServer
         {
             var errors = new List<string>();
             var touched = new List<Guid>();
+            if (c.Body["events"] is not JsonArray { Count: > 0 }) throw new ApiError(400, "ParameterValidationFailure", "At least one offline clock event is required for this operation");
             foreach (var ev in c.Body["events"].AsArray().OrderBy(e => D(e, "createDate")))
             {
                 try

@@ -81,6 +81,11 @@ namespace NorriNo.Business
             {
                 _forceOfflineMode = value;
                 Logger.LogInfo("OfflineEventsManager: ForceOfflineMode=" + value);
+                if (!value && !_internetAvailable)
+                {
+                    // Leaving the forced mode checks the connection at once.
+                    CheckConnectivity();
+                }
             }
         }
 
@@ -167,15 +172,12 @@ namespace NorriNo.Business
         }
 
         /// <summary>
-        /// Called on the offline branches: a clock call that failed for lack of connection means
-        /// the internet is gone until the check finds it again.
+        /// Called on the offline branches: a clock call that failed for lack of connection (or the
+        /// forced offline mode) means the internet is gone until the check finds it again.
         /// </summary>
         void NoteOfflineFallback()
         {
-            if (!ForceOfflineMode)
-            {
-                InternetAvailable = false;
-            }
+            InternetAvailable = false;
         }
         #endregion
 
