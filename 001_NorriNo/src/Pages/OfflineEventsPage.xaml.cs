@@ -49,5 +49,19 @@ namespace NorriNo.Pages
                 vm.EventSelectedCommand.Execute(args.Item);
             }
         }
+
+		/// <summary>
+		/// Relays a row's Delete action to the viewmodel, which deletes that group only. Server sync
+		/// and note rows carry no offline event and are left to the toolbar's Delete.
+		/// </summary>
+		private void OnDeleteEvent (object sender, System.EventArgs args)
+		{
+            var vm = (OfflineEventsViewModel)BindingContext;
+            var item = ((MenuItem)sender).CommandParameter as OfflineEventsViewModel.EventViewModel;
+            if (item?.OfflineEvent != null && vm.DeleteEventCommand.CanExecute(item))
+            {
+                vm.DeleteEventCommand.Execute(item);
+            }
+        }
     }
 }
