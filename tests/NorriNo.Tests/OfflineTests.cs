@@ -32,7 +32,7 @@ namespace NorriNo.Tests
         /// answered in memory. NorriNoService is built once per process, so each test points its
         /// API at this test's server.
         /// </summary>
-        static void StartApp(string url)
+        internal static void StartApp(string url)
         {
             var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(dir);
@@ -78,58 +78,6 @@ namespace NorriNo.Tests
             });
             Assert.Equal(ClockState.ClockedIn, status.State.ClockState);
             Assert.Equal(response.State.RootGuid, status.State.RootGuid);
-        }
-
-        [Fact]
-        public async Task LocationBatchRefusedByTheServer_KeepsItsRowsWithTheErrorOfEachRow()
-        {
-            var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
-            foreach (var latitude in new[] { "45.0", "45.1" })
-                OfflineEventDatabase.Insert(new NorriNo.Database.Models.OfflineEvent { EmployeeGuid = account.EmployeeGuid, Type = NorriNo.Database.Models.OfflineEvent.TypeGpsUpdate, RootId = 7, CreateDate = DateTimeOffset.UtcNow, Body = "[{\"latitude\":" + latitude + ",\"longitude\":-93.0}]" });
-            var rows = OfflineEventDatabase.GetOfflineGpsEvents(account.EmployeeGuid).Select(e => e.UniqueId).ToList();
-
-            // Not clocked in on the server: the batch of the shift is refused as a whole.
-            var errors = await NorriNoService.Instance.SendOfflineEvents(account, OfflineEventsManager.Instance.GetOfflineClockEvents(account, true).ToList(), 1);
-            OfflineEventDatabase.DeleteEvents(rows);
-
-            Assert.Equal(rows, errors.Keys.OrderBy(k => k));
-            Assert.All(errors.Values, error => Assert.Equal("NotClockedIn", error));
-        }
-
-        [Fact]
-        public async Task OfflineSyncPackage_IsKeptAfterAnErrorAndDroppedWhenTheServerReplaysIt()
-        {
-            var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
-            var key = Guid.NewGuid().ToString();
-
-            Assert.False(await NorriNoService.Instance.SendOfflineClockEvents(account, key, new List<OfflineClockEvent>()));
-            Assert.True(await NorriNoService.Instance.SendOfflineClockEvents(account, key, new List<OfflineClockEvent>()));
-        }
-
-        [Fact]
-        public async Task FailedClockPhotoUpload_IsRetriedAndDroppedAtTheSixthFailure()
-        {
-            var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
-            // Uploads go with the current account's credentials; the setter's side effects are not wanted here.
-            var current = typeof(AccountManager).GetField("_currentAccount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            current.SetValue(AccountManager.Instance, account);
-            var file = Path.GetTempFileName();
-            ActivityNoteDatabase.SaveActivityNote(new NorriNo.Database.Models.ActivityNote { EmployeeGuid = account.EmployeeGuid, ClockEventGuid = Guid.NewGuid(), FilePath = file, OriginalFileName = "ClockInPhoto.jpg", Description = "Clock in photo", CreateDate = DateTimeOffset.Now });
-            await server.StopAsync();
-
-            int failures = 0;
-            for (; failures < 10 && ActivityNoteDatabase.GetActivityNotesByFileName(file).Count > 0; failures++)
-            {
-                OfflineEventsManager.Instance.SendActivityNotes(account);
-                // The upload fails in the background: the note leaves Sending (Error) or is dropped.
-                for (int i = 0; i < 100 && ActivityNoteDatabase.GetActivityNotesByFileName(file).Any(n => n.State == NorriNo.Database.Models.ActivityNoteState.Sending); i++)
-                    await Task.Delay(100);
-            }
-
-            current.SetValue(AccountManager.Instance, null);
-
-            Assert.Equal(6, failures);
-            Assert.False(File.Exists(file));
         }
 
         class TestPlatformInfo : IPlatformInfo
