@@ -503,7 +503,9 @@ namespace ApiServer
                         foreach (var gps in element["gpsLocations"]?.AsArray() ?? new JsonArray())
                         {
                             var emp = Managed(c, G(gps, "employeeGuid")).Guid();
-                            var target = shift ?? shifts.FirstOrDefault(s => s.RootId == I(gps, "rootId") && s.Emp == emp) ?? OpenShift(emp)
+                            // A shift opened offline has no root id of the client's: the shift of the positions' time.
+                            var target = shift ?? shifts.FirstOrDefault(s => s.RootId == I(gps, "rootId") && s.Emp == emp)
+                                ?? shifts.FirstOrDefault(s => s.Emp == emp && !s.Deleted && s.Start <= D(gps, "createDate") && s.End >= D(gps, "createDate")) ?? OpenShift(emp)
                                 ?? throw new ApiError(409, "FailedCallingProcedure", "NotClockedIn");
                             foreach (var point in gps["body"].AsArray()) target.Track.Add(point.DeepClone());
                             shift = target;
