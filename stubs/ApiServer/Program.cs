@@ -503,7 +503,9 @@ namespace ApiServer
                         foreach (var gps in element["gpsLocations"]?.AsArray() ?? new JsonArray())
                         {
                             var emp = Managed(c, G(gps, "employeeGuid")).Guid();
-                            var target = shift ?? shifts.FirstOrDefault(s => s.RootId == I(gps, "rootId") && s.Emp == emp) ?? OpenShift(emp)
+                            // A shift opened offline has no root id of the client's: the shift of the positions' time.
+                            var target = shift ?? shifts.FirstOrDefault(s => s.RootId == I(gps, "rootId") && s.Emp == emp)
+                                ?? shifts.FirstOrDefault(s => s.Emp == emp && !s.Deleted && s.Start <= D(gps, "createDate") && s.End >= D(gps, "createDate")) ?? OpenShift(emp)
                                 ?? throw new ApiError(409, "FailedCallingProcedure", "NotClockedIn");
                             foreach (var point in gps["body"].AsArray()) target.Track.Add(point.DeepClone());
                             shift = target;
@@ -525,6 +527,7 @@ namespace ApiServer
         {
             var errors = new List<string>();
             var touched = new List<Guid>();
+            if (c.Body["events"] is not JsonArray { Count: > 0 }) throw new ApiError(400, "ParameterValidationFailure", "At least one offline clock event is required for this operation");
             foreach (var ev in c.Body["events"].AsArray().OrderBy(e => D(e, "createDate")))
             {
                 try

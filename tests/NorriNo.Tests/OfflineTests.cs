@@ -37,7 +37,7 @@ namespace NorriNo.Tests
         /// answered in memory. NorriNoService is built once per process, so each test points its
         /// API at this test's server.
         /// </summary>
-        static void StartApp(string url)
+        internal static void StartApp(string url)
         {
             var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(dir);
