@@ -18,8 +18,7 @@ namespace NorriNo.Pages
                 this.EnvironmentPicker.Items.Add(environment);
             }
 
-            // Picker shows the dictionary keys; the view model receives the chosen key, not a
-            // looked-up value.
+            // Picker shows the dictionary keys; the view model receives the chosen key's guid.
             foreach (string customer in viewModel.CustomerGuids.Keys)
             {
                 this.LocationLookupCustomerPicker.Items.Add(customer);
@@ -41,7 +40,7 @@ namespace NorriNo.Pages
         private void LocationLookupCustomerChanged(object sender, System.EventArgs e)
         {
             string customer = this.LocationLookupCustomerPicker.Items[this.LocationLookupCustomerPicker.SelectedIndex];
-            ((ViewModels.DebugViewModel)this.BindingContext).LocationLookupCustomer = customer;
+            ((ViewModels.DebugViewModel)this.BindingContext).LocationLookupCustomer = ((ViewModels.DebugViewModel)this.BindingContext).CustomerGuids[customer];
         }
     }
 }

@@ -220,6 +220,8 @@ namespace AndroidStandIn
                 foreach (var page in come)
                     page.SendAppearing();
             }
+            foreach (var web in appeared.SelectMany(WebViews).ToList())
+                Load(web, null);
             if (activity != null && activity.IsFinishing)
             {
                 // Finish ends the activity as Android does: paused, stopped and destroyed.
@@ -231,6 +233,42 @@ namespace AndroidStandIn
                 activity.PerformDestroy();
                 End("=== activity finished ===");
             }
+        }
+
+        // The web views of a shown page load their source as Android's renderer does: Navigating, then
+        // Navigated unless the page cancelled it. `link URL` is the user following a link in the page.
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<WebView, WebViewSource> loaded = new System.Runtime.CompilerServices.ConditionalWeakTable<WebView, WebViewSource>();
+
+        static IEnumerable<WebView> WebViews(Element e)
+        {
+            if (e is WebView web)
+                return new[] { web };
+            return ((IElementController)e).LogicalChildren.SelectMany(WebViews);
+        }
+
+        static void Load(WebView web, string link)
+        {
+            var source = link != null ? new UrlWebViewSource { Url = link } : web.Source;
+            if (source == null || (link == null && loaded.TryGetValue(web, out var last) && last == source))
+                return;
+            var url = (source as UrlWebViewSource)?.Url;
+            var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, url);
+            ((IWebViewController)web).SendNavigating(navigating);
+            if (navigating.Cancel)
+                return;
+            if (link != null)
+                web.Source = source;
+            loaded.AddOrUpdate(web, source);
+            ((IWebViewController)web).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url, WebNavigationResult.Success));
+        }
+
+        static string Link(string url)
+        {
+            var web = appeared.SelectMany(WebViews).LastOrDefault();
+            if (web == null)
+                return "link: no web page on the screen";
+            Load(web, url);
+            return null;
         }
 
         static void Collect(Page page, List<Page> all, List<Page> shown)
@@ -298,6 +336,8 @@ namespace AndroidStandIn
                     return Menu(Unquote(rest));
                 case "back":
                     return Back();
+                case "link":
+                    return Link(Unquote(rest));
                 case "answer":
                     return Answer(Unquote(rest));
                 case "gps":
@@ -320,7 +360,7 @@ namespace AndroidStandIn
                     background = false;
                     return null;
                 default:
-                    return "unknown command: " + word + " (show, type, tap, select, pick, date, time, toggle, menu, back, answer, gps, permission, wait, sleep, resume, quit)";
+                    return "unknown command: " + word + " (show, type, tap, select, pick, date, time, toggle, menu, back, link, answer, gps, permission, wait, sleep, resume, quit)";
             }
         }
 

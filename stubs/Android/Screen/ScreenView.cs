@@ -293,6 +293,9 @@ namespace AndroidStandIn
             text = Clean(text);
             if (string.IsNullOrWhiteSpace(text))
                 return;
+            // A label right after a switch or check box (its caption beside it) names it too.
+            if (output.Count > 0 && Controls.Count > 0 && (output[output.Count - 1].StartsWith("Switch") || output[output.Count - 1].StartsWith("CheckBox")))
+                Controls[Controls.Count - 1].Name(text);
             output.Add(text);
             if (Tappable(label))
                 Add(label, text);
