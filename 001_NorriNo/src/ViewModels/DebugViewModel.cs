@@ -313,7 +313,7 @@ namespace NorriNo.ViewModels
             // set.
             GPSGeofenceWarn = new Command(() =>
             {
-                NotificationCenter.Send("GeofenceWarnOnExit", "Debug leaving geofence");
+                NotificationCenter.Send("GeofenceWarnOnExit", new Notifications.GeofenceViolationNotification { message = "Debug leaving geofence" });
             },
             () =>
             {

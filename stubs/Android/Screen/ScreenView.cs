@@ -216,7 +216,8 @@ namespace AndroidStandIn
                         shown = new string('*', shown.Length);
                     var name = Id(input, !string.IsNullOrEmpty(input.Placeholder) ? input.Placeholder : lastLabel);
                     output.Add(kind + (name.Length > 0 ? " " + name : "") + ": " + shown + (input.IsEnabled && !input.IsReadOnly ? "" : " (read-only)"));
-                    Add(input, input.Placeholder);
+                    // A field with no name at all is reached by its kind ("Entry", "Editor").
+                    Add(input, input.Placeholder, name.Length == 0 ? kind : null);
                     return;
                 case Switch sw:
                     output.Add("Switch" + Named(sw) + ": " + (sw.IsToggled ? "on" : "off") + (sw.IsEnabled ? "" : " (disabled)"));
