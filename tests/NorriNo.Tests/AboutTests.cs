@@ -1,0 +1,156 @@
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using NorriNo.Business;
+using NorriNo.Database;
+using NorriNo.Models;
+using NorriNo.Toolkit;
+using NorriNo.ViewModels;
+using PelbeRa;
+using PelbeRa.Core.Models;
+using Xamarin.Forms;
+using Xunit;
+
+namespace NorriNo.Tests
+{
+    /// <summary>
+    /// About, feedback and debug: feedback sent from the running app, then the rules beneath
+    /// (debug unlock taps, web extension menu places, the optional upgrade answer) on the app's classes.
+    /// </summary>
+    [Collection("NorriNoApp")]
+    public class AboutTests
+    {
+        [Fact]
+        public void Feedback_IsSentFromTheAboutPage()
+        {
+            using var app = new AppHost();
+            app.SignIn("lee@easy.example", "easy1");
+            app.Screen("wait Update 10", "answer Later", "menu About", "select 6", "wait Include Debug Logs");
+            var screen = app.Screen("type Feedback The clock in button is slow", "tap Send Feedback", "wait successfully 20");
+
+            Assert.Contains("Feedback sent successfully.", screen);
+        }
+
+        static WebApplication StartApp()
+        {
+            var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            server.StartAsync().GetAwaiter().GetResult();
+            var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
+            Forms.Init(null, null);
+            NorriNoDatabase.InitDatabase(dir);
+            LogDatabase.LogInitialize(dir);
+            DependencyService.RegisterSingleton<IPlatformInfo>(new TestPlatformInfo());
+            DependencyService.RegisterSingleton<IAccountDataStore>(new MemoryAccountStore());
+            SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
+            NorriNoService.Instance.API.Host = server.Urls.First();
+            OfflineEventsManager.Instance.ForceOfflineMode = false;
+            OfflineEventsManager.Instance.InternetAvailable = true;
+            return server;
+        }
+
+        [Fact]
+        public void DebugMenu_UnlocksOnlyAfterTheWholeTapSequenceWhereverItStarts()
+        {
+            using var server = StartApp();
+            Navigation.DebugMenuEnabled = false;
+            var about = new AboutViewModel();
+            void Tap(string taps)
+            {
+                foreach (var t in taps)
+                    about.Items.First(i => i.Name == new[] { "Application Version", "Device Model", "Operating System" }[t - '1']).Action();
+            }
+
+            Tap("33" + "1232123");
+            Assert.False(Navigation.DebugMenuEnabled);
+
+            Tap("3");
+            Assert.True(Navigation.DebugMenuEnabled);
+            Assert.True(about.DebugModeEnabled);
+            Navigation.DebugMenuEnabled = false;
+        }
+
+        [Fact]
+        public void WebExtensions_GoToTheirPlaceReplaceClockInOutAndNeedAnAccessKeyForAuth()
+        {
+            using var server = StartApp();
+            Navigation.DebugMenuEnabled = false;
+            var orgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid(), CanViewOwnTimesheet = true }, AppSettings = new AppSettings() };
+            WebExtension Ext(string name, int location, bool auth = false, string replace = null) =>
+                new WebExtension { Title = name, MenuName = new Dictionary<string, string> { ["en"] = name }, location = location, Auth = auth, replaceMenu = replace, Url = "https://x.example/" + name };
+            orgCon.Settings.WebExtensions.AddRange(new[] { Ext("Portal", 1), Ext("Breaks", -2), Ext("Secret", 0, auth: true), Ext("Kiosk", 0, replace: "clockInOut") });
+            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
+            try
+            {
+                var menu = new NavigationViewModel();
+                menu.SetLoggedInMenu();
+
+                Assert.Equal(new[] { "Kiosk", "Events", "Portal", "Notifications", "Job/Service Item Info", "Sync Events", "Manage Accounts", "Breaks", "About" }, menu.MenuItems.Select(m => m.Name));
+                Assert.Equal("Kiosk", Navigation.GetPageReplacementWebExtension("clockInOut").Title);
+
+                // With the access key, the authenticated extension counts too.
+                orgCon.accessKey = Guid.NewGuid();
+                menu.SetLoggedInMenu();
+                Assert.Equal(new[] { "Kiosk", "Secret", "Events" }, menu.MenuItems.Take(3).Select(m => m.Name));
+            }
+            finally
+            {
+                typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, null);
+            }
+        }
+
+        [Fact]
+        public async Task OptionalUpgradeAnswer_IsAnnouncedOnlyWhenTheRefreshChecksForUpdates()
+        {
+            using var server = StartApp();
+            var api = NorriNoService.Instance.API;
+            var account = (await NorriNoService.Instance.Authenticate("lee@easy.example", "easy1"))[0];
+            AccountManager.Instance.AddAccount(account);
+            var announced = new List<string>();
+            var subscriber = new object();
+            NotificationCenter.Subscribe<string>(subscriber, "OptionalUpdateAvailable", (sender, url) => announced.Add(url));
+            try
+            {
+                // The seed's current version is 2.0: a 2.0 client hears nothing, a 1.0 client hears of the upgrade.
+                api.ClientVersion = "2.0";
+                await NorriNoService.Instance.RefreshOrgConAsync(account, true);
+                api.ClientVersion = "1.0";
+                await NorriNoService.Instance.RefreshOrgConAsync(account, false);
+                Assert.Empty(announced);
+
+                await NorriNoService.Instance.RefreshOrgConAsync(account, true);
+                Assert.Equal(new[] { "https://www.norrino.example/app/upgrade" }, announced);
+            }
+            finally
+            {
+                NotificationCenter.Unsubscribe<string>(subscriber, "OptionalUpdateAvailable");
+                api.ClientVersion = "2.0";
+                AccountManager.Instance.RemoveAccount(account);
+            }
+        }
+
+        class TestPlatformInfo : IPlatformInfo
+        {
+            public void LogDeviceTelemetry() { }
+            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
+            public string GetAppVersion() => "2.0";
+            public string GetDeviceModel() => "test";
+            public string GetDeviceName() => "test";
+            public string GetDeviceOsVersion() => "14";
+            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
+            public void OpenPermissionSettings(bool goToAppSettings) { }
+        }
+
+        class MemoryAccountStore : IAccountDataStore
+        {
+            string json;
+            public string LoadAccountAsJSON() => json;
+            public void SaveAccountAsJSON(string jsonString) => json = jsonString;
+        }
+
+        class UploadDependency : FileUploadDependency
+        {
+            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
+        }
+    }
+}
