@@ -448,7 +448,7 @@ namespace AndroidStandIn
             if (control != null)
                 return TapControl(control.Element, target);
 
-            var item = view.Toolbar.FirstOrDefault(t => Same(t.Text, target) || Same(t.AutomationId, target))
+            var item = view.Toolbar.FirstOrDefault(t => Same(t.Text, target) || Same(t.AutomationId, target) || Same((t.IconImageSource as FileImageSource)?.File, target))
                 ?? view.Toolbar.FirstOrDefault(t => Has(t.Text, target));
             if (item != null)
             {

@@ -122,7 +122,8 @@ namespace AndroidStandIn
             if (view.BackTarget != null && !view.MenuOpen)
                 bar.Add("[<]");
             foreach (var item in view.Toolbar)
-                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + "]" + (item.IsEnabled ? "" : " (disabled)"));
+                // Items that share a text are told apart by their icon, as a phone shows them.
+                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + (view.Toolbar.Count(t => t.Text == item.Text) > 1 && item.IconImageSource is FileImageSource icon ? " (" + icon.File + ")" : "") + "]" + (item.IsEnabled ? "" : " (disabled)"));
             if (bar.Count > 0)
                 view.Lines.Add("toolbar: " + string.Join(" ", bar));
 
