@@ -123,7 +123,8 @@ namespace AndroidStandIn
             if (view.BackTarget != null && !view.MenuOpen)
                 bar.Add("[<]");
             foreach (var item in view.Toolbar)
-                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + "]" + (item.IsEnabled ? "" : " (disabled)"));
+                // Items that share a text are told apart by their icon, as a phone shows them.
+                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + (view.Toolbar.Count(t => t.Text == item.Text) > 1 && item.IconImageSource is FileImageSource icon ? " (" + icon.File + ")" : "") + "]" + (item.IsEnabled ? "" : " (disabled)"));
             if (bar.Count > 0)
                 view.Lines.Add("toolbar: " + string.Join(" ", bar));
 
@@ -217,7 +218,8 @@ namespace AndroidStandIn
                         shown = new string('*', shown.Length);
                     var name = Id(input, !string.IsNullOrEmpty(input.Placeholder) ? input.Placeholder : lastLabel);
                     output.Add(kind + (name.Length > 0 ? " " + name : "") + ": " + shown + (input.IsEnabled && !input.IsReadOnly ? "" : " (read-only)"));
-                    Add(input, input.Placeholder);
+                    // A field with no name at all is reached by its kind ("Entry", "Editor").
+                    Add(input, input.Placeholder, name.Length == 0 ? kind : null);
                     return;
                 case Switch sw:
                     output.Add("Switch" + Named(sw) + ": " + (sw.IsToggled ? "on" : "off") + (sw.IsEnabled ? "" : " (disabled)"));
@@ -294,6 +296,9 @@ namespace AndroidStandIn
             text = Clean(text);
             if (string.IsNullOrWhiteSpace(text))
                 return;
+            // A label right after a switch or check box (its caption beside it) names it too.
+            if (output.Count > 0 && Controls.Count > 0 && (output[output.Count - 1].StartsWith("Switch") || output[output.Count - 1].StartsWith("CheckBox")))
+                Controls[Controls.Count - 1].Name(text);
             output.Add(text);
             if (Tappable(label))
                 Add(label, text);
