@@ -42,11 +42,26 @@ namespace NorriNo.Tests
             Directory.Delete(home, true);
         }
 
-        // Signs a seed user in from the first Sign In page; returns the screen after the clock page shows.
+        // Signs a seed user in from the first Sign In page; returns the screen once the app has settled. The
+        // Sign In page closing makes the start page under it appear again (as Xamarin.Forms does on Android),
+        // which loads the accounts a second time and then opens the clock page anew: the app's log line of
+        // that second load is awaited, so it does not replace a page the test opens next.
         public string SignIn(string username, string password, string landsOn = "Clock In")
         {
             Screen("wait Forgot Your Password 60");
-            return Screen("type username " + username, "type password " + password, "tap Sign In", "wait " + landsOn + " 30");
+            var before = LastLogId("%");
+            Screen("type username " + username, "type password " + password, "tap Sign In", "wait " + landsOn + " 30");
+            for (var until = DateTime.UtcNow.AddSeconds(30); LastLogId("Load complete, %going to %") <= before; Thread.Sleep(100))
+                if (DateTime.UtcNow >= until)
+                    throw new TimeoutException("the start page's second load did not end\n" + output);
+            return Screen("show");
+        }
+
+        // The id of the app's newest log line (Log.db in its databases folder) whose message is like the pattern.
+        long LastLogId(string like)
+        {
+            using var log = new SQLite.SQLiteConnection(Path.Combine(home, "databases", "Log.db"), SQLite.SQLiteOpenFlags.ReadOnly);
+            return log.ExecuteScalar<long>("select ifnull(max(id), 0) from logs where message like ?", like);
         }
 
         // Sends the commands; returns what the screen printed for the last one.
