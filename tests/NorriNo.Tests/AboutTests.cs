@@ -34,18 +34,7 @@ namespace NorriNo.Tests
         {
             var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
             server.StartAsync().GetAwaiter().GetResult();
-            var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
-            Forms.Init(null, null);
-            NorriNoDatabase.InitDatabase(dir);
-            LogDatabase.LogInitialize(dir);
-            DependencyService.RegisterSingleton<IPlatformInfo>(new TestPlatformInfo());
-            DependencyService.RegisterSingleton<IAccountDataStore>(new MemoryAccountStore());
-            SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
-            NorriNoService.Instance.API.Host = server.Urls.First();
-            OfflineEventsManager.Instance.ForceOfflineMode = false;
-            OfflineEventsManager.Instance.InternetAvailable = true;
+            InProcessApp.Start(server.Urls.First());
             return server;
         }
 
@@ -127,30 +116,6 @@ namespace NorriNo.Tests
                 api.ClientVersion = "2.0";
                 AccountManager.Instance.RemoveAccount(account);
             }
-        }
-
-        class TestPlatformInfo : IPlatformInfo
-        {
-            public void LogDeviceTelemetry() { }
-            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
-            public string GetAppVersion() => "2.0";
-            public string GetDeviceModel() => "test";
-            public string GetDeviceName() => "test";
-            public string GetDeviceOsVersion() => "14";
-            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
-            public void OpenPermissionSettings(bool goToAppSettings) { }
-        }
-
-        class MemoryAccountStore : IAccountDataStore
-        {
-            string json;
-            public string LoadAccountAsJSON() => json;
-            public void SaveAccountAsJSON(string jsonString) => json = jsonString;
-        }
-
-        class UploadDependency : FileUploadDependency
-        {
-            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
         }
     }
 }

@@ -25,15 +25,8 @@ namespace NorriNo.Tests
         {
             lock (initLock)
             {
-                var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-                Directory.CreateDirectory(dir);
-                Forms.Init(null, null);
-                NorriNoDatabase.InitDatabase(dir);
-                LogDatabase.LogInitialize(dir);
-                DependencyService.RegisterSingleton<IPlatformInfo>(new PlatformInfo());
-                DependencyService.RegisterSingleton<IAccountDataStore>(new AccountStore());
+                InProcessApp.Start();
                 AppGlobals.Instance.vCDependencyService = new Dependencies();
-                SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
             }
         }
 
@@ -185,30 +178,6 @@ namespace NorriNo.Tests
         {
             var orgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid() }, CurrentState = new State { ClockState = ClockState.ClockedOut }, Settings = settings, AppSettings = new AppSettings(), Geofences = fences };
             return new Account { OrgCon = orgCon };
-        }
-
-        class PlatformInfo : IPlatformInfo
-        {
-            public void LogDeviceTelemetry() { }
-            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
-            public string GetAppVersion() => "2.0";
-            public string GetDeviceModel() => "test";
-            public string GetDeviceName() => "test";
-            public string GetDeviceOsVersion() => "14";
-            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
-            public void OpenPermissionSettings(bool goToAppSettings) { }
-        }
-
-        class AccountStore : IAccountDataStore
-        {
-            string json;
-            public string LoadAccountAsJSON() => json;
-            public void SaveAccountAsJSON(string jsonString) => json = jsonString;
-        }
-
-        class UploadDependency : FileUploadDependency
-        {
-            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
         }
 
         /// <summary>The device: the geofencing stand-in and a device store that keeps nothing.</summary>

@@ -40,7 +40,7 @@ namespace NorriNo.Tests
         {
             await using var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
             await server.StartAsync();
-            StartApp(server.Urls.First());
+            InProcessApp.Start(server.Urls.First());
             var service = NorriNoService.Instance;
             var account = (await service.Authenticate("eddie@acme.example", "worker1"))[0];
             typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, account);
@@ -76,39 +76,6 @@ namespace NorriNo.Tests
             for (var until = DateTime.UtcNow.AddSeconds(15); !done() && DateTime.UtcNow < until;)
                 await Task.Delay(100);
             Assert.True(done());
-        }
-
-        // What the Android head does before the app's services run, with the app's interfaces answered in memory.
-        static void StartApp(string url)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
-            Environment.SetEnvironmentVariable("NORRINO_API_URL", url);
-            Forms.Init(null, null);
-            NorriNoDatabase.InitDatabase(dir);
-            LogDatabase.LogInitialize(dir);
-            DependencyService.RegisterSingleton<IPlatformInfo>(new PlatformInfo());
-            SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
-            NorriNoService.Instance.API.Host = url;
-            OfflineEventsManager.Instance.InternetAvailable = true;
-        }
-
-        class PlatformInfo : IPlatformInfo
-        {
-            public void LogDeviceTelemetry() { }
-            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
-            public string GetAppVersion() => "2.0";
-            public string GetDeviceModel() => "test";
-            public string GetDeviceName() => "test";
-            public string GetDeviceOsVersion() => "14";
-            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
-            public void OpenPermissionSettings(bool goToAppSettings) { }
-        }
-
-        class UploadDependency : FileUploadDependency
-        {
-            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace NorriNo.Tests
         public OfflineSyncRulesTests()
         {
             server.StartAsync().GetAwaiter().GetResult();
-            OfflineTests.StartApp(server.Urls.First());
+            InProcessApp.Start(server.Urls.First());
         }
 
         public void Dispose() => server.DisposeAsync().AsTask().GetAwaiter().GetResult();

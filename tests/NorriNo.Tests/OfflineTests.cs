@@ -23,7 +23,7 @@ namespace NorriNo.Tests
         public OfflineTests()
         {
             server.StartAsync().GetAwaiter().GetResult();
-            StartApp(server.Urls.First());
+            InProcessApp.Start(server.Urls.First());
             // The database lives as long as the process: each test starts with the seed user's queue empty.
             OfflineEventDatabase.DeleteEvents(OfflineEventDatabase.GetOfflineEvents(Olive).Select(e => e.UniqueId).ToList());
             foreach (var package in OfflineEventDatabase.GetIdempotentRequests(Olive, "timesheet/syncofflineevents").ToList())
@@ -31,28 +31,6 @@ namespace NorriNo.Tests
         }
 
         public void Dispose() => server.DisposeAsync().AsTask().GetAwaiter().GetResult();
-
-        /// <summary>
-        /// What the Android head does before the app's services run, with the app's interfaces
-        /// answered in memory. NorriNoService is built once per process, so each test points its
-        /// API at this test's server.
-        /// </summary>
-        internal static void StartApp(string url)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
-            Environment.SetEnvironmentVariable("NORRINO_API_URL", url);
-            Forms.Init(null, null);
-            NorriNoDatabase.InitDatabase(dir);
-            LogDatabase.LogInitialize(dir);
-            DependencyService.RegisterSingleton<IPlatformInfo>(new TestPlatformInfo());
-            DependencyService.RegisterSingleton<IAccountDataStore>(new MemoryAccountStore());
-            SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
-            NorriNoService.Instance.API.Host = url;
-            OfflineEventsManager.Instance.ForceOfflineMode = false;
-            OfflineEventsManager.Instance.InternetAvailable = true;
-        }
 
         [Fact]
         public async Task OfflineClockIn_IsStoredAndTheSyncSendsItToTheServer()
@@ -100,30 +78,6 @@ namespace NorriNo.Tests
             // The clock in now waits as one sync package.
             Assert.Single(OfflineEventDatabase.GetIdempotentRequests(account.EmployeeGuid, "timesheet/syncofflineevents"));
             Assert.Equal(1, OfflineEventDatabase.Count(account.EmployeeGuid));
-        }
-
-        class TestPlatformInfo : IPlatformInfo
-        {
-            public void LogDeviceTelemetry() { }
-            public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
-            public string GetAppVersion() => "2.0";
-            public string GetDeviceModel() => "test";
-            public string GetDeviceName() => "test";
-            public string GetDeviceOsVersion() => "14";
-            public Task<bool> CheckLocationPermission() => Task.FromResult(true);
-            public void OpenPermissionSettings(bool goToAppSettings) { }
-        }
-
-        class MemoryAccountStore : IAccountDataStore
-        {
-            string json;
-            public string LoadAccountAsJSON() => json;
-            public void SaveAccountAsJSON(string jsonString) => json = jsonString;
-        }
-
-        class UploadDependency : FileUploadDependency
-        {
-            public override Plugin.FileUploader.Abstractions.IFileUploader GetFileUpload() => Plugin.FileUploader.CrossFileUploader.Current;
         }
     }
 }
