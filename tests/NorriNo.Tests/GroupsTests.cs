@@ -74,8 +74,8 @@ namespace NorriNo.Tests
             var root = Guid.NewGuid();
             account.UpdateEmployeesClockInState(new List<KeyValuePair<Guid, Guid?>> { new KeyValuePair<Guid, Guid?>(inside.Guid, root) });
             SetCurrentAccount(account);
-            // The app's services started as OfflineTests starts them (no call reaches its server here).
-            using var services = new OfflineTests();
+            // The app's services (no call reaches a server here).
+            InProcessApp.Start();
 
             var status = NorriNoService.Instance.GetOfflineGroupStatus(null);
 
