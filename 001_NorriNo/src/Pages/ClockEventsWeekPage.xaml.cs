@@ -15,6 +15,8 @@ namespace NorriNo.Pages
             // must exist, which InitializeComponent ensures.
             var clockEventsWeekViewModel = new ClockEventsWeekViewModel(OtTimeTotals, EventList);
             BindingContext = clockEventsWeekViewModel;
+            // The date dialog gives the focus back when it closes: the picked week loads then.
+            WeekDatePicker.Unfocused += (sender, args) => clockEventsWeekViewModel.UpdateClockEvents();
 
             // Add is offered only to employees allowed to edit their own timesheet.
             if (Business.AccountManager.Instance.CurrentAccount.OrgCon.Employee.CanEditOwnTimesheet)

@@ -16,6 +16,7 @@ namespace AndroidStandIn
         public readonly List<string> Buttons = new List<string>();
         public AlertArguments Alert;
         public ActionSheetArguments Sheet;
+        public DatePicker DatePicker;
 
         public IEnumerable<string> Lines()
         {
@@ -47,7 +48,9 @@ namespace AndroidStandIn
         // Android's back key cancels a dialog.
         public void Cancel()
         {
-            if (Alert != null)
+            if (DatePicker != null)
+                Popups.SetFocused(DatePicker, false);
+            else if (Alert != null)
                 Alert.SetResult(false);
             else
                 Sheet.SetResult(Sheet.Cancel);
@@ -80,6 +83,45 @@ namespace AndroidStandIn
                     popup.Buttons.Add(args.Cancel);
                 Open(popup);
             });
+        }
+
+        // Xamarin.Forms' Android date picker opens its date dialog when the picker asks for the focus
+        // (DatePicker.Focus(), also for a hidden picker); the dialog gives the focus back when it closes.
+        readonly System.Runtime.CompilerServices.ConditionalWeakTable<DatePicker, object> watched = new System.Runtime.CompilerServices.ConditionalWeakTable<DatePicker, object>();
+
+        public void Watch(DatePicker picker)
+        {
+            if (watched.TryGetValue(picker, out _))
+                return;
+            watched.Add(picker, null);
+            picker.FocusChangeRequested += (sender, args) =>
+            {
+                if (args.Focus)
+                {
+                    SetFocused(picker, true);
+                    Open(new Popup { Kind = "date picker", Message = picker.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), DatePicker = picker });
+                }
+                else
+                {
+                    lock (open)
+                        open.RemoveAll(p => p.DatePicker == picker);
+                    SetFocused(picker, false);
+                }
+                args.Result = true;
+            };
+        }
+
+        // The date the user sets in the open dialog; closing it unfocuses the picker.
+        public void SetDate(Popup dialog, System.DateTime date)
+        {
+            Close(dialog);
+            ((IElementController)dialog.DatePicker).SetValueFromRenderer(DatePicker.DateProperty, date);
+            SetFocused(dialog.DatePicker, false);
+        }
+
+        internal static void SetFocused(DatePicker picker, bool focused)
+        {
+            ((IElementController)picker).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, focused);
         }
 
         void Open(Popup popup)

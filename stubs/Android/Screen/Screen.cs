@@ -134,6 +134,12 @@ namespace AndroidStandIn
             }
         }
 
+        // A date picker's dialog opens when the picker asks for the focus.
+        internal static void Watch(DatePicker picker)
+        {
+            popups?.Watch(picker);
+        }
+
         static ScreenView Take()
         {
             var lines = popups?.Showing().SelectMany(p => p.Lines()) ?? Enumerable.Empty<string>();
@@ -518,6 +524,14 @@ namespace AndroidStandIn
                 }
                 case "date":
                 {
+                    var dialog = target.Length == 0 ? popups?.Showing().LastOrDefault(p => p.DatePicker != null) : null;
+                    if (dialog != null)
+                    {
+                        if (!DateTime.TryParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var picked))
+                            return "date: use yyyy-MM-dd";
+                        popups.SetDate(dialog, picked);
+                        return null;
+                    }
                     var control = target.Length == 0 ? view.Controls.FirstOrDefault(c => c.Element is DatePicker) : Find(view, target, e => e is DatePicker);
                     if (control == null)
                         return "date: no date picker \"" + target + "\" on the screen";
@@ -549,7 +563,7 @@ namespace AndroidStandIn
 
         static string Toggle(string target)
         {
-            var control = Find(Take(), target, e => e is Switch || e is CheckBox);
+            var control = target.Length == 0 ? Take().Controls.FirstOrDefault(c => c.Element is Switch || c.Element is CheckBox) : Find(Take(), target, e => e is Switch || e is CheckBox);
             if (control == null)
                 return "toggle: no switch or check box \"" + target + "\" on the screen";
             var element = (VisualElement)control.Element;

@@ -194,6 +194,8 @@ namespace AndroidStandIn
 
         void Walk(Element e, List<string> output)
         {
+            if (e is DatePicker watched)
+                Screen.Watch(watched);
             if (!Shown(e))
                 return;
             switch (e)
