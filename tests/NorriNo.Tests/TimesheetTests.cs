@@ -1,0 +1,54 @@
+using System.Reflection;
+using NorriNo.Business;
+using NorriNo.Controls;
+using NorriNo.Models;
+using NorriNo.ViewModels;
+using PelbeRa.Core.Models;
+using Xamarin.Forms;
+using Xunit;
+
+namespace NorriNo.Tests
+{
+    /// <summary>
+    /// The timesheet: the week's clock events with their totals, adding and editing an event.
+    /// </summary>
+    [Collection("NorriNoApp")]
+    public class TimesheetTests
+    {
+        [Fact]
+        public void AddedEvent_ShowsInTheWeekWithTheServersOvertimeInTheTotals()
+        {
+            using var app = new AppHost();
+            app.SignIn("erin@acme.example", "worker2");
+            app.Screen("menu Events", "wait Total 30", "tap Add", "wait \"Add Event\" 10");
+            // 9 hours entered as hours only, on today's date, for the job Site Prep.
+            app.Screen("toggle", "time \"\" 09:00", "date \"\" " + DateTime.Today.ToString("yyyy-MM-dd"), "tap Job", "wait \"Select Job\" 10", "select 2", "wait \"Add Event\" 10");
+            app.Screen("tap Save", "wait \"Event created.\" 20", "answer Ok");
+
+            var week = app.Screen("wait \"Job: 100 - Site Prep\" 20");
+            Assert.Contains(DateTime.Today.ToString("ddd, MMM dd") + " | 9h 00m", week);
+            Assert.Contains("Job: 100 - Site Prep | 9h 00m", week);
+            Assert.Contains("Reg\n8h 00m\nOT1\n1h 00m\nOT2\n0h 00m\nBreak\n0h 00m\nTotal\n9h 00m", week.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void SelectedWeekDate_GivesTheWeekFromTheCompanysWeekStartDay()
+        {
+            Forms.Init(null, null);
+            var orgCon = new OrgCon { Employee = new Employee(), CompanySettings = new CompanySettings() };
+            // The setter also starts tracking and a status refresh; the week needs only the value.
+            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
+            var wednesday = new DateTime(2026, 12, 16);
+
+            foreach (DayOfWeek startDay in Enum.GetValues(typeof(DayOfWeek)))
+            {
+                orgCon.CompanySettings.WeekStartDay = startDay;
+                var week = new ClockEventsWeekViewModel(new Grid(), new VCListView()) { SelectedWeekDate = wednesday };
+
+                Assert.Equal(startDay, week.WeekStart.DayOfWeek);
+                Assert.InRange(wednesday, week.WeekStart, week.WeekEnd);
+                Assert.Equal(TimeSpan.FromDays(7) - TimeSpan.FromTicks(1), week.WeekEnd - week.WeekStart);
+            }
+        }
+    }
+}
