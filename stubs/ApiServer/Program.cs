@@ -691,11 +691,19 @@ namespace ApiServer
                 ["originalTime"] = new JsonObject { ["start"] = Iso(s.OrigStart), ["end"] = s.End == null ? null : Iso(s.OrigEnd ?? s.End.Value), ["durationMinutes"] = minutes, ["durationBeforeAdjustments"] = minutes }
             };
             if (s.ManualDuration != null) json["manualDuration"] = s.ManualDuration;
-            if (overtime) json["overtime"] = new JsonObject { ["regularMinutes"] = Math.Min(minutes, 480), ["ot1Minutes"] = Math.Clamp(minutes - 480, 0, 240), ["ot2Minutes"] = Math.Max(minutes - 720, 0), ["customOtTypes"] = new JsonArray() };
+            if (overtime) json["overtime"] = new JsonObject { ["regularMinutes"] = Math.Min(minutes, 480), ["ot1Minutes"] = Math.Clamp(minutes - 480, 0, 240), ["ot2Minutes"] = Math.Max(minutes - 720, 0), ["customOtTypes"] = CustomOt(org, minutes) };
             foreach (var k in json.Where(p => p.Value == null && p.Key != "end").Select(p => p.Key).ToList()) json.Remove(k);
             return json;
         }
         #endregion
+
+        /// <summary>The org's own overtime types (server-side "overtimeTypes", each from its start minute to the next one's), else none.</summary>
+        static JsonArray CustomOt(JsonObject org, int minutes)
+        {
+            var types = (org["overtimeTypes"] as JsonArray)?.ToList() ?? new List<JsonNode>();
+            return new JsonArray(types.Select((t, i) => (JsonNode)new JsonObject { ["displayName"] = S(t, "displayName"),
+                ["minutes"] = Math.Clamp(Math.Min(minutes, i + 1 < types.Count ? I(types[i + 1], "fromMinutes") : int.MaxValue) - I(t, "fromMinutes"), 0, int.MaxValue) }).ToArray());
+        }
 
         #region notifications
         IEnumerable<JsonObject> Mine(Guid emp) => notifications.Where(n => G(n, "employeeGuid") == emp && !B(n, "deleted"));

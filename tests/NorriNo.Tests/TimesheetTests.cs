@@ -32,6 +32,19 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void CompanysCustomOvertimeTypes_ReplaceRegOt1Ot2InTheTotals()
+        {
+            using var app = new AppHost();
+            app.SignIn("tess@shift.example", "shift1");
+            app.Screen("menu Events", "wait Total 30", "tap Add", "wait \"Add Event\" 10");
+            app.Screen("toggle", "time \"\" 11:00", "date \"\" " + DateTime.Today.ToString("yyyy-MM-dd"), "tap Save", "wait \"Event created.\" 20", "answer Ok");
+
+            var week = app.Screen("wait \"11h 00m\" 20").Replace("\r", "");
+            Assert.Contains("Straight\n8h 00m\nTime and a half\n2h 00m\nDouble\n1h 00m\nBreak\n0h 00m\nTotal\n11h 00m", week);
+            Assert.DoesNotContain("OT1", week);
+        }
+
+        [Fact]
         public void SelectedWeekDate_GivesTheWeekFromTheCompanysWeekStartDay()
         {
             Forms.Init(null, null);
