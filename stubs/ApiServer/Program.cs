@@ -667,7 +667,8 @@ namespace ApiServer
                 if (!deleted && manual == null && shifts.Any(s => s != shift && s.Emp == shift.Emp && !s.Deleted && s.ManualDuration == null
                         && s.Start < (end ?? DateTimeOffset.MaxValue) && (s.End ?? DateTimeOffset.MaxValue) > start))
                     throw new ApiError(409, "TimeConflict", "The clock event overlaps another clock event");
-                if (!edit) { shift.OrigStart = start; shift.OrigEnd = end; shifts.Add(shift); }
+                (shift.OrigStart, shift.OrigEnd) = (start, end); // no rounding here: the entered times are the original ones
+                if (!edit) shifts.Add(shift);
                 (shift.Start, shift.End, shift.ManualDuration, shift.Job, shift.Item, shift.Deleted) = (start, end, manual, job, item, deleted);
                 shift.In = ev["inDetails"]?.DeepClone().AsObject() ?? new JsonObject { ["method"] = method };
                 shift.Out = ev["outDetails"]?.DeepClone().AsObject() ?? new JsonObject { ["method"] = method };
