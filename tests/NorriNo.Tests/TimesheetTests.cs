@@ -4,6 +4,7 @@ using NorriNo.Controls;
 using NorriNo.Models;
 using NorriNo.ViewModels;
 using PelbeRa.Core.Models;
+using PelbeRa.Core.Requests;
 using Xamarin.Forms;
 using Xunit;
 
@@ -42,6 +43,16 @@ namespace NorriNo.Tests
             var week = app.Screen("wait \"11h 00m\" 20").Replace("\r", "");
             Assert.Contains("Straight\n8h 00m\nTime and a half\n2h 00m\nDouble\n1h 00m\nBreak\n0h 00m\nTotal\n11h 00m", week);
             Assert.DoesNotContain("OT1", week);
+        }
+
+        [Fact]
+        public void EventStartingAfterItsEnd_IsRefusedBeforeSending()
+        {
+            var now = DateTimeOffset.Now;
+            var request = new CreateClockEventsRequest { Domain = "acme", AuthToken = Guid.NewGuid() };
+            request.ClockEvents.Add(new ClockEvent { ClockInTimestamp = now, ClockOutTimestamp = now.AddMinutes(-1) });
+
+            Assert.Equal("Clock event start time must not be after end time", Assert.Throws<ArgumentException>(request.Validate).Message);
         }
 
         [Fact]
