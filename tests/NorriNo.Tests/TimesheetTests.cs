@@ -61,17 +61,25 @@ namespace NorriNo.Tests
             Forms.Init(null, null);
             var orgCon = new OrgCon { Employee = new Employee(), CompanySettings = new CompanySettings() };
             // The setter also starts tracking and a status refresh; the week needs only the value.
-            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
+            var current = typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance);
+            var previous = current.GetValue(AccountManager.Instance);
+            current.SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
             var wednesday = new DateTime(2026, 12, 16);
-
-            foreach (DayOfWeek startDay in Enum.GetValues(typeof(DayOfWeek)))
+            try
             {
-                orgCon.CompanySettings.WeekStartDay = startDay;
-                var week = new ClockEventsWeekViewModel(new Grid(), new VCListView()) { SelectedWeekDate = wednesday };
+                foreach (DayOfWeek startDay in Enum.GetValues(typeof(DayOfWeek)))
+                {
+                    orgCon.CompanySettings.WeekStartDay = startDay;
+                    var week = new ClockEventsWeekViewModel(new Grid(), new VCListView()) { SelectedWeekDate = wednesday };
 
-                Assert.Equal(startDay, week.WeekStart.DayOfWeek);
-                Assert.InRange(wednesday, week.WeekStart, week.WeekEnd);
-                Assert.Equal(TimeSpan.FromDays(7) - TimeSpan.FromTicks(1), week.WeekEnd - week.WeekStart);
+                    Assert.Equal(startDay, week.WeekStart.DayOfWeek);
+                    Assert.InRange(wednesday, week.WeekStart, week.WeekEnd);
+                    Assert.Equal(TimeSpan.FromDays(7) - TimeSpan.FromTicks(1), week.WeekEnd - week.WeekStart);
+                }
+            }
+            finally
+            {
+                current.SetValue(AccountManager.Instance, previous);
             }
         }
     }
