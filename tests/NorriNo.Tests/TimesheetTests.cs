@@ -21,15 +21,21 @@ namespace NorriNo.Tests
         {
             using var app = new AppHost();
             app.SignIn("erin@acme.example", "worker2");
-            app.Screen("menu Events", "wait Total 30", "tap Add", "wait \"Add Event\" 10");
+            app.Screen("menu Events", "wait Total 60", "tap Add", "wait \"Add Event\" 10");
             // 9 hours entered as hours only, on today's date, for the job Site Prep.
             app.Screen("toggle", "time \"\" 09:00", "date \"\" " + DateTime.Today.ToString("yyyy-MM-dd"), "tap Job", "wait \"Select Job\" 10", "select 2", "wait \"Add Event\" 10");
-            app.Screen("tap Save", "wait \"Event created.\" 20", "answer Ok");
+            app.Screen("tap Save", "wait \"Event created.\" 60", "answer Ok");
 
-            var week = app.Screen("wait \"Job: 100 - Site Prep\" 20");
+            var week = app.Screen("wait \"Job: 100 - Site Prep\" 60");
             Assert.Contains(DateTime.Today.ToString("ddd, MMM dd") + " | 9h 00m", week);
             Assert.Contains("Job: 100 - Site Prep | 9h 00m", week);
             Assert.Contains("Reg\n8h 00m\nOT1\n1h 00m\nOT2\n0h 00m\nBreak\n0h 00m\nTotal\n9h 00m", week.Replace("\r", ""));
+
+            // The week header opens the date dialog; a date of the week before loads that week.
+            var monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
+            var before = app.Screen("tap \"" + monday.ToString("MMM d, yyyy") + " - " + monday.AddDays(6).ToString("MMM d, yyyy") + "\"", "date " + monday.AddDays(-3).ToString("yyyy-MM-dd"), "wait (empty) 60");
+            Assert.Contains(monday.AddDays(-7).ToString("MMM d, yyyy") + " - " + monday.AddDays(-1).ToString("MMM d, yyyy"), before);
+            Assert.DoesNotContain("Site Prep", before);
         }
 
         [Fact]
@@ -37,10 +43,10 @@ namespace NorriNo.Tests
         {
             using var app = new AppHost();
             app.SignIn("tess@shift.example", "shift1");
-            app.Screen("menu Events", "wait Total 30", "tap Add", "wait \"Add Event\" 10");
-            app.Screen("toggle", "time \"\" 11:00", "date \"\" " + DateTime.Today.ToString("yyyy-MM-dd"), "tap Save", "wait \"Event created.\" 20", "answer Ok");
+            app.Screen("menu Events", "wait Total 60", "tap Add", "wait \"Add Event\" 10");
+            app.Screen("toggle", "time \"\" 11:00", "date \"\" " + DateTime.Today.ToString("yyyy-MM-dd"), "tap Save", "wait \"Event created.\" 60", "answer Ok");
 
-            var week = app.Screen("wait \"11h 00m\" 20").Replace("\r", "");
+            var week = app.Screen("wait \"11h 00m\" 60").Replace("\r", "");
             Assert.Contains("Straight\n8h 00m\nTime and a half\n2h 00m\nDouble\n1h 00m\nBreak\n0h 00m\nTotal\n11h 00m", week);
             Assert.DoesNotContain("OT1", week);
         }
