@@ -340,9 +340,9 @@ namespace NorriNo.ViewModels
         {
             var orgCon = AccountManager.Instance.CurrentAccount?.OrgCon;
 
-            // The last flag limits the list when service items are required. A false result means
-            // the current selection no longer fits, so the selection is cleared.
-            if (AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, orgCon.ServiceItemSetting == ServiceItemSetting.Required) == false)
+            // The clock page's list leaves out items the job's assignments block. A false result
+            // means the current selection no longer fits, so the selection is cleared.
+            if (AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, true) == false)
             {
                 UpdateServiceItem(null);
             }
@@ -449,9 +449,9 @@ namespace NorriNo.ViewModels
                 }
                 else
                 {
-                    // This rebuild applies the limiting flag only for Required. It
-                    // replaces the list InitializeServiceItems built in the same job change.
-                    var success = AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, rule.RuleType == ServiceItemRuleType.Required);
+                    // This rebuild replaces the list InitializeServiceItems built in the same job
+                    // change.
+                    var success = AppHelper.BuildAvailableServiceItemList(_availableServiceItems, SelectedServiceItem, SelectedJob?.Guid, false, false, true);
 
                     EnableSericeItemSelector();
 
