@@ -68,7 +68,7 @@ namespace NorriNo.ViewModels
                 // there is no connection.
                 if (OfflineEventsManager.Instance.InternetAvailable == false)
                 {
-                    NotificationCenter.Send("Error", new InternetRequiredException("Refresh is only available with an internet connection."));
+                    NotificationCenter.Send<Exception>("Error", new InternetRequiredException("Refresh is only available with an internet connection."));
                     return;
                 }
                 ShowLoadingText("Refreshing, please wait...");
