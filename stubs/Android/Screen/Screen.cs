@@ -409,7 +409,8 @@ namespace AndroidStandIn
                 return TapControl(control.Element, target);
 
             var item = view.Toolbar.FirstOrDefault(t => Same(t.Text, target) || Same(t.AutomationId, target))
-                ?? view.Toolbar.FirstOrDefault(t => Has(t.Text, target));
+                ?? view.Toolbar.FirstOrDefault(t => Has(t.Text, target))
+                ?? view.Toolbar.FirstOrDefault(t => t.IconImageSource is FileImageSource f && Has(f.File, target));
             if (item != null)
             {
                 if (!item.IsEnabled)

@@ -122,7 +122,11 @@ namespace AndroidStandIn
             if (view.BackTarget != null && !view.MenuOpen)
                 bar.Add("[<]");
             foreach (var item in view.Toolbar)
-                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + "]" + (item.IsEnabled ? "" : " (disabled)"));
+            {
+                // Items that share a text (the search page's add and close are both "add") also show their icon.
+                var icon = view.Toolbar.Count(t => t.Text == item.Text) > 1 && item.IconImageSource is FileImageSource f ? " (" + f.File + ")" : "";
+                bar.Add("[" + Clean(item.Text ?? item.AutomationId ?? "") + icon + "]" + (item.IsEnabled ? "" : " (disabled)"));
+            }
             if (bar.Count > 0)
                 view.Lines.Add("toolbar: " + string.Join(" ", bar));
 
