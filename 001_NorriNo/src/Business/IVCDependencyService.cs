@@ -9,8 +9,6 @@ namespace NorriNo.Business
     /// </summary>
     public interface IVCDependencyService
     {
-        void InitializeGeolocator();
-
         IGeofence GetGeofence();
 
         void SendLocationNofication(string title, string message);

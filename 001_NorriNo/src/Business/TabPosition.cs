@@ -6,7 +6,6 @@ namespace NorriNo.Business
     /// </summary>
     public static class TabPosition
     {
-        public const int Left = 0;
         public const int Right = -1;
     }
 }

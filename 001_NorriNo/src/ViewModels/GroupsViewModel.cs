@@ -33,21 +33,6 @@ namespace NorriNo.ViewModels
         {
             RefreshCommand = new Command(async () =>
             {
-                // The organisation is refreshed first when online, so new groups and members show.
-                if (OfflineEventsManager.Instance.IsOnlineOperationAllowed())
-                {
-                    try
-                    {
-                        ShowLoadingText("Refreshing, please wait...");
-                        await NorriNoService.Instance.RefreshOrgConAsync(false);
-                    }
-                    catch (Exception ex)
-                    {
-                        HideLoadingText();
-                        NotificationCenter.Send<Exception>("Error", ex);
-                        return;
-                    }
-                }
                 await RefreshGroupStatusAsync(false);
             }, () => !IsLoading);
 
