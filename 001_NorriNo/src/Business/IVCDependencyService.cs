@@ -9,6 +9,8 @@ namespace NorriNo.Business
     /// </summary>
     public interface IVCDependencyService
     {
+        void InitializeGeolocator();
+
         IGeofence GetGeofence();
 
         void SendLocationNofication(string title, string message);
