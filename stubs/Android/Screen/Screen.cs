@@ -105,17 +105,19 @@ namespace AndroidStandIn
         {
             if (ended)
                 return;
+            End("=== quit ===");
+        }
+
+        // Ends the activity as Android does (paused and stopped unless already in the background, then
+        // destroyed), and with it the program.
+        static void End(string line)
+        {
             if (!background)
             {
                 activity?.PerformPause();
                 activity?.PerformStop();
             }
             activity?.PerformDestroy();
-            End("=== quit ===");
-        }
-
-        static void End(string line)
-        {
             ended = true;
             Console.WriteLine(line);
             loop.Stop();
@@ -229,16 +231,7 @@ namespace AndroidStandIn
             foreach (var web in appeared.SelectMany(WebViews).ToList())
                 Load(web, null);
             if (activity != null && activity.IsFinishing)
-            {
-                // Finish ends the activity as Android does: paused, stopped and destroyed.
-                if (!background)
-                {
-                    activity.PerformPause();
-                    activity.PerformStop();
-                }
-                activity.PerformDestroy();
                 End("=== activity finished ===");
-            }
         }
 
         // The web views of a shown page load their source as Android's renderer does: Navigating, then
