@@ -33,19 +33,15 @@ namespace AndroidStandIn
                     yield return "[" + b + "]";
         }
 
-        // The dialog's button with this text; its answer goes back to the awaiting page.
-        public bool Answer(string button)
+        // The dialog's button (one of Buttons) was pressed; its answer goes back to the awaiting page.
+        public void Answer(string button)
         {
-            var match = Buttons.FirstOrDefault(b => string.Equals(b.Trim(), button.Trim(), System.StringComparison.OrdinalIgnoreCase));
-            if (match == null)
-                return false;
             if (Alert != null)
-                Alert.SetResult(match == Alert.Accept);
+                Alert.SetResult(button == Alert.Accept);
             else if (Sheet != null)
-                Sheet.SetResult(match);
+                Sheet.SetResult(button);
             else
-                Picked(match);
-            return true;
+                Picked(button);
         }
 
         // Android's back key cancels a dialog.

@@ -682,10 +682,11 @@ namespace AndroidStandIn
             for (int i = open.Count - 1; i >= 0; i--)
             {
                 var popup = open[i];
-                if (popup.Buttons.Any(b => Same(b, button)))
+                var match = popup.Buttons.FirstOrDefault(b => Same(b, button));
+                if (match != null)
                 {
                     popups.Close(popup);
-                    popup.Answer(button);
+                    popup.Answer(match);
                     return null;
                 }
             }
