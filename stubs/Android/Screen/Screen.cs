@@ -432,7 +432,7 @@ namespace AndroidStandIn
 
         static bool IsTappable(Element e)
         {
-            return e is Button || e is ImageButton || e is Span || (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+            return e is Button || e is ImageButton || e is Span || (e is View v && ScreenView.Tappable(v));
         }
 
         static string Tap(ScreenView view, string target)
@@ -512,7 +512,7 @@ namespace AndroidStandIn
                 return null;
             }
             // A row whose content has its own tap gesture takes the touch there, as on Android.
-            if (row.Cell is ViewCell viewCell && viewCell.View != null && viewCell.View.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            if (row.Cell is ViewCell viewCell && viewCell.View != null && ScreenView.Tappable(viewCell.View))
                 return TapControl(viewCell.View, row.Text);
             if (list.View.IsGroupingEnabled)
                 list.View.NotifyRowTapped(row.Group, row.Index, row.Cell);

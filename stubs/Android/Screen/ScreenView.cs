@@ -189,7 +189,7 @@ namespace AndroidStandIn
             return id;
         }
 
-        static bool Tappable(View v)
+        internal static bool Tappable(IGestureRecognizers v)
         {
             return v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
         }
@@ -306,7 +306,7 @@ namespace AndroidStandIn
                 Add(label, text);
             if (label.FormattedText != null)
                 foreach (var span in label.FormattedText.Spans)
-                    if (span.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                    if (Tappable(span))
                     {
                         var control = new ScreenControl { Element = span };
                         control.Name(span.Text);
