@@ -394,6 +394,12 @@ namespace AndroidStandIn
                 ?? candidates.FirstOrDefault(c => Has(c.Label, target));
         }
 
+        // An empty target is the first control of its kind on the screen.
+        static ScreenControl FindOrFirst(ScreenView view, string target, Func<Element, bool> kind)
+        {
+            return target.Length == 0 ? view.Controls.FirstOrDefault(c => kind(c.Element)) : Find(view, target, kind);
+        }
+
         // The element the page's XAML names x:Name="name".
         static object FindByName(Page page, string name)
         {
@@ -529,16 +535,18 @@ namespace AndroidStandIn
             var view = Take();
             if (view.Lists.Count == 0)
                 return "select: no list on the screen";
-            ScreenList list = view.Lists[0];
-            if (name.Length > 0)
-            {
-                list = view.Lists.FirstOrDefault(l => Same(l.Name, name) || Same(l.Name, "#" + name));
-                if (list == null)
-                    return "select: no list \"" + name + "\" (lists: " + string.Join(", ", view.Lists.Select(l => l.Name)) + ")";
-            }
+            var list = ListNamed(view, name);
+            if (list == null)
+                return "select: no list \"" + name + "\" (lists: " + string.Join(", ", view.Lists.Select(l => l.Name)) + ")";
             if (number < 1 || number > list.Rows.Count)
                 return "select: list " + list.Name + " has " + list.Rows.Count + " rows";
             return TapRow(list, list.Rows[number - 1]);
+        }
+
+        // The list called name (with or without its "#"); no name: the first list on the screen.
+        static ScreenList ListNamed(ScreenView view, string name)
+        {
+            return view.Lists.FirstOrDefault(l => name.Length == 0 || Same(l.Name, name) || Same(l.Name, "#" + name));
         }
 
         // A long press on a row opens its context actions (answered with `answer ITEM`).
@@ -548,7 +556,7 @@ namespace AndroidStandIn
             if (!int.TryParse(value, out var number))
                 return "hold: N is a row number (hold N, or hold LIST N)";
             var view = Take();
-            var list = view.Lists.FirstOrDefault(l => name.Length == 0 || Same(l.Name, name) || Same(l.Name, "#" + name));
+            var list = ListNamed(view, name);
             if (list == null || number < 1 || number > list.Rows.Count)
                 return "hold: no row " + number + " on the screen";
             var actions = list.Rows[number - 1].Cell.ContextActions.ToList();
@@ -568,7 +576,7 @@ namespace AndroidStandIn
             {
                 case "pick":
                 {
-                    var control = target.Length == 0 ? view.Controls.FirstOrDefault(c => c.Element is Picker) : Find(view, target, e => e is Picker);
+                    var control = FindOrFirst(view, target, e => e is Picker);
                     if (control == null)
                         return "pick: no picker \"" + target + "\" on the screen";
                     var picker = (Picker)control.Element;
@@ -590,7 +598,7 @@ namespace AndroidStandIn
                         popups.SetDate(dialog, picked);
                         return null;
                     }
-                    var control = target.Length == 0 ? view.Controls.FirstOrDefault(c => c.Element is DatePicker) : Find(view, target, e => e is DatePicker);
+                    var control = FindOrFirst(view, target, e => e is DatePicker);
                     if (control == null)
                         return "date: no date picker \"" + target + "\" on the screen";
                     if (!DateTime.TryParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
@@ -605,7 +613,7 @@ namespace AndroidStandIn
                 }
                 default:
                 {
-                    var control = target.Length == 0 ? view.Controls.FirstOrDefault(c => c.Element is TimePicker) : Find(view, target, e => e is TimePicker);
+                    var control = FindOrFirst(view, target, e => e is TimePicker);
                     if (control == null)
                         return "time: no time picker \"" + target + "\" on the screen";
                     if (!TimeSpan.TryParseExact(value, @"hh\:mm", System.Globalization.CultureInfo.InvariantCulture, out var time))
@@ -621,7 +629,7 @@ namespace AndroidStandIn
 
         static string Toggle(string target)
         {
-            var control = target.Length == 0 ? Take().Controls.FirstOrDefault(c => c.Element is Switch || c.Element is CheckBox) : Find(Take(), target, e => e is Switch || e is CheckBox);
+            var control = FindOrFirst(Take(), target, e => e is Switch || e is CheckBox);
             if (control == null)
                 return "toggle: no switch or check box \"" + target + "\" on the screen";
             var element = (VisualElement)control.Element;
