@@ -14,7 +14,6 @@ namespace Xamarin.Forms.Platform.Android
         enum LifecycleState { None, Create, Start, Resume, Pause, Stop, Restart, Destroy }
 
         LifecycleState currentState = LifecycleState.None;
-        LifecycleState previousState = LifecycleState.None;
         Xamarin.Forms.Application application;
 
         // Layouts the AppCompat activity inflates for its tab bar and toolbar.
@@ -87,7 +86,7 @@ namespace Xamarin.Forms.Platform.Android
         // going to the background.
         void SetState(LifecycleState state)
         {
-            previousState = currentState;
+            var previousState = currentState;
             currentState = state;
             if (application == null)
                 return;
