@@ -85,7 +85,7 @@ namespace NorriNo.Business
             }
 
             bool allowed = true;
-            var dependencyService = AppGlobals.Instance.vCDependencyService as VCDependencyService;
+            var dependencyService = AppGlobals.Instance.vCDependencyService;
             if (dependencyService != null)
             {
                 allowed = await dependencyService.IsPushNotificationAllowed();
