@@ -456,7 +456,7 @@ namespace NorriNo.ViewModels
                 var events = new List<ClockEvent>();
                 if (create)
                 {
-                    var employeeGuids = _selectedEmployees != null ? _selectedEmployees.Select(e => e.Guid).Distinct().ToList()
+                    var employeeGuids = _selectedEmployees != null ? _selectedEmployees.Select(e => e.Guid).ToList()
                                                                    : new List<Guid> { (Guid)_employeeGuid };
                     foreach (var employeeGuid in employeeGuids)
                     {
