@@ -10,6 +10,7 @@ using PelbeRa.Core.Exceptions;
 using PelbeRa.Core.Models;
 using PelbeRa.Core.Requests;
 using PelbeRa.Core.Responses;
+using PelbeRa.Helpers;
 using Plugin.FileUploader.Abstractions;
 
 namespace PelbeRa.Core
@@ -281,7 +282,7 @@ namespace PelbeRa.Core
             var headers = new Dictionary<string, string>
             {
                 { "api_key", ApiKey.ToString() },
-                { "client_platform", JsonConvert.SerializeObject(ClientPlatform).Trim('"') },
+                { "client_platform", EnumUtils.ToString(ClientPlatform, typeof(ClientPlatform)) },
                 { "client_version", ClientVersion },
                 { "device_model", DeviceModel },
                 { "device_name", DeviceName },
