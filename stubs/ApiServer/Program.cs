@@ -290,7 +290,7 @@ namespace ApiServer
         {
             var emp = Managed(c, G(c.Body, "employeeGuid"));
             Validate(c.Org, c.Body, true);
-            Open(c.Org, emp, c.Body, DateTimeOffset.UtcNow, Guid.NewGuid(), c);
+            Open(emp, c.Body, DateTimeOffset.UtcNow, Guid.NewGuid(), c);
             return new JsonObject { ["currentState"] = State(emp.Guid()) };
         }
 
@@ -366,11 +366,11 @@ namespace ApiServer
         }
 
         /// <summary>Opens a shift for the employee at the given time; the request gives job, service item and clock-in details.</summary>
-        Shift Open(JsonObject org, JsonObject emp, JsonNode req, DateTimeOffset at, Guid rootGuid, Call c)
+        Shift Open(JsonObject emp, JsonNode req, DateTimeOffset at, Guid rootGuid, Call c)
         {
             if (OpenShift(emp.Guid()) != null) throw new ApiError(409, "AlreadyClockedInError", $"{Name(emp)} is already clocked in");
             var shift = new Shift { Guid = rootGuid, Emp = emp.Guid(), RootId = ++nextRootId, Job = G(req, "jobGuid"), Item = G(req, "serviceItemGuid"), Start = at, OrigStart = at, Flags = I(req, "flags") };
-            shift.In = Details(org, req, c);
+            shift.In = Details(req, c);
             shifts.Add(shift);
             if (S(req, "deviceToken") != null) registrations[shift.Emp] = new JsonObject { ["registrationId"] = S(req, "deviceToken"), ["pushNotificationsAllowed"] = B(req, "notificationsEnabled") ? "yes" : "no" };
             return shift;
@@ -382,18 +382,18 @@ namespace ApiServer
             if (shift == null) throw new ApiError(409, "AlreadyClockedOutError", $"{Name(employees[emp].emp)} is already clocked out");
             if (at < shift.Start) at = shift.Start;
             shift.End = shift.OrigEnd = at;
-            shift.Out = Details(employees[emp].org, req, c);
+            shift.Out = Details(req, c);
             shift.Flags |= I(req, "flags");
             return shift;
         }
 
         /// <summary>Clock event details (method, report, custom field values, device) from a clock request.</summary>
-        JsonObject Details(JsonObject org, JsonNode req, Call c)
+        JsonObject Details(JsonNode req, Call c)
         {
             var fields = new JsonArray();
             foreach (var (name, v) in Values(req?["customFieldData"]))
             {
-                var field = org["config"]["customFields"].AsArray().FirstOrDefault(f => S(f, "name") == name);
+                var field = c.Org["config"]["customFields"].AsArray().FirstOrDefault(f => S(f, "name") == name);
                 var type = S(v, "type") ?? S(field, "type");
                 var value = new JsonObject { ["guid"] = S(field, "guid") ?? Guid.Empty.ToString(), ["type"] = type, ["name"] = name };
                 var code = S(v, "listItemValue") ?? S(v, "value");
@@ -409,9 +409,9 @@ namespace ApiServer
             }
             var details = new JsonObject
             {
-                ["method"] = "api", ["customFields"] = fields, ["userAgent"] = "NorriNo/" + c?.Header("client_version"),
-                ["appVersion"] = c?.Header("client_version"), ["device"] = c?.Header("device_model"), ["osVersion"] = c?.Header("device_os_version"),
-                ["appPlatform"] = (c?.Header("client_platform")) switch { "ios" => 10, "windows" => 30, "android" => 40, "blackberry" => 80, _ => 0 }
+                ["method"] = "api", ["customFields"] = fields, ["userAgent"] = "NorriNo/" + c.Header("client_version"),
+                ["appVersion"] = c.Header("client_version"), ["device"] = c.Header("device_model"), ["osVersion"] = c.Header("device_os_version"),
+                ["appPlatform"] = c.Header("client_platform") switch { "ios" => 10, "windows" => 30, "android" => 40, "blackberry" => 80, _ => 0 }
             };
             if (!string.IsNullOrEmpty(S(req, "report"))) details["report"] = new JsonObject { ["type"] = "text", ["value"] = S(req, "report") };
             if (req?["gpsData"] != null) details["gps"] = req["gpsData"].DeepClone();
@@ -454,7 +454,7 @@ namespace ApiServer
             foreach (var id in c.Body["employeeGuids"].AsArray().Select(e => G(e, null)))
             {
                 Shift shift = null;
-                try { var emp = Managed(c, id); if (B(emp, "active")) shift = Open(c.Org, emp, c.Body, DateTimeOffset.UtcNow, Guid.NewGuid(), c); }
+                try { var emp = Managed(c, id); if (B(emp, "active")) shift = Open(emp, c.Body, DateTimeOffset.UtcNow, Guid.NewGuid(), c); }
                 catch (ApiError) { }
                 result[id.ToString()] = new JsonObject { ["clockedIn"] = shift != null, ["clockedInRootId"] = shift?.RootId ?? 0, ["clockedInRootGuid"] = (shift?.Guid ?? Guid.Empty).ToString() };
             }
@@ -496,7 +496,7 @@ namespace ApiServer
                         {
                             var emp = Managed(c, G(inEvent["body"], "employeeGuid") ?? G(inEvent, "employeeGuid"));
                             Validate(c.Org, inEvent["body"], true);
-                            shift = Open(c.Org, emp, inEvent["body"], D(inEvent, "createDate") ?? DateTimeOffset.UtcNow, Guid.NewGuid(), c);
+                            shift = Open(emp, inEvent["body"], D(inEvent, "createDate") ?? DateTimeOffset.UtcNow, Guid.NewGuid(), c);
                         }
                         if (outEvent != null)
                             shift = Close(Managed(c, G(outEvent["body"], "employeeGuid") ?? G(outEvent, "employeeGuid")).Guid(), outEvent["body"], D(outEvent, "createDate") ?? DateTimeOffset.UtcNow, shift?.Guid, c);
@@ -540,7 +540,7 @@ namespace ApiServer
                     {
                         if (shifts.Any(s => s.Guid == root)) continue;
                         Validate(c.Org, ev, true);
-                        Open(c.Org, emp, ev, at, root, c);
+                        Open(emp, ev, at, root, c);
                     }
                     else if (!shifts.Any(s => s.Guid == root && !s.Open)) Close(emp.Guid(), ev, at, root, c);
                 }
