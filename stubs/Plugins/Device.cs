@@ -1,6 +1,6 @@
 // Stand-in hooks of the device for the plugins (no package): the console screen's `gps` command moves
 // the device here; the GPS (Plugin.Geolocator) reports the fix and geofencing (Plugin.Geofence)
-// computes enter/exit from it. Files go under FilesDir, the same folder as Xamarin.Essentials.DeviceStandIn.FilesDir.
+// computes enter/exit from it.
 using Plugin.Geofence;
 using Plugin.Geolocator;
 
@@ -19,13 +19,6 @@ namespace StandIn
             var fix = CrossGeolocator.Implementation.SetPosition(latitude, longitude, accuracy);
             CrossGeofence.Implementation.OnDevicePosition(fix);
             CrossGeolocator.Implementation.Report(fix);
-        }
-
-        /// <summary>The app's files folder (same value as Xamarin.Essentials.DeviceStandIn.FilesDir).</summary>
-        public static string FilesDir
-        {
-            get { return Xamarin.Essentials.DeviceStandIn.FilesDir; }
-            set { Xamarin.Essentials.DeviceStandIn.FilesDir = value; }
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in hooks of the device for Xamarin.Essentials and the plugins (no package): where the app's
-// files go and how the device answers permission requests. The console screen sets these; Preferences,
+// files go and how the device answers permission requests. The console screen sets the answers; Preferences,
 // Permissions and the plugins in stubs/Plugins read them.
 using System;
 using System.Collections.Generic;
@@ -30,15 +30,10 @@ namespace Xamarin.Essentials
                         if (string.IsNullOrEmpty(home))
                             home = Path.Combine(Path.GetTempPath(), "norrino");
                         filesDir = Path.Combine(home, "files");
+                        Directory.CreateDirectory(filesDir);
                     }
-                    Directory.CreateDirectory(filesDir);
                     return filesDir;
                 }
-            }
-            set
-            {
-                lock (gate)
-                    filesDir = value;
             }
         }
 

@@ -61,7 +61,7 @@ namespace Plugin.Media
             0x56, 0x37, 0x00, 0x00, 0x00, 0x00, 0x49, 0x45, 0x4E, 0x44, 0xAE, 0x42, 0x60, 0x82,
         };
 
-        static string PicturesDir => Path.Combine(StandIn.Device.FilesDir, "Pictures");
+        static string PicturesDir => Path.Combine(Xamarin.Essentials.DeviceStandIn.FilesDir, "Pictures");
 
         public Task<bool> Initialize()
         {

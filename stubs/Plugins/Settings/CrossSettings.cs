@@ -1,5 +1,5 @@
 // Stand-in for Plugin.Settings (Xam.Plugins.Settings): the app's string settings kept in a file under
-// the device's files folder (StandIn.Device.FilesDir), so they survive restarts as Android's shared
+// the device's files folder (Xamarin.Essentials.DeviceStandIn.FilesDir), so they survive restarts as Android's shared
 // preferences do.
 using Plugin.Settings.Abstractions;
 using StandIn;
