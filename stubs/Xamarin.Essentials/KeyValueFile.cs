@@ -20,7 +20,7 @@ namespace StandIn
 
         string FilePath => Path.Combine(Xamarin.Essentials.DeviceStandIn.FilesDir, fileName);
 
-        static DataContractJsonSerializer Serializer => new DataContractJsonSerializer(typeof(Dictionary<string, string>),
+        static readonly DataContractJsonSerializer Serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>),
             new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
         Dictionary<string, string> Load()
