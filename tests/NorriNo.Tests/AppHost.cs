@@ -28,16 +28,27 @@ namespace NorriNo.Tests
             info.ArgumentList.Add(Path.Combine(root, "stubs", "AndroidHost", "bin", bin.Parent.Name, "net10.0", "AndroidHost.dll"));
             info.Environment["NORRINO_HOME"] = home;
             info.Environment["NORRINO_API_URL"] = server.Urls.First();
+            Start(info);
+        }
+
+        void Start(ProcessStartInfo info)
+        {
             host = Process.Start(info);
             host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             host.BeginOutputReadLine();
         }
 
-        public void Dispose()
+        void Quit()
         {
             host.StandardInput.WriteLine("quit");
             if (!host.WaitForExit(20000))
                 host.Kill(true);
+            host.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Quit();
             server.DisposeAsync().AsTask().GetAwaiter().GetResult();
             Directory.Delete(home, true);
         }
@@ -88,15 +99,10 @@ namespace NorriNo.Tests
         // Quits the host program and starts it again on the same home (the app's stored data) and server.
         public void Restart()
         {
-            host.StandardInput.WriteLine("quit");
-            if (!host.WaitForExit(20000))
-                host.Kill(true);
-            host.WaitForExit();
+            Quit();
             lock (output)
                 output.Clear();
-            host = Process.Start(host.StartInfo);
-            host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            host.BeginOutputReadLine();
+            Start(host.StartInfo);
         }
     }
 }
