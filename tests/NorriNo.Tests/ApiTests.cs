@@ -52,13 +52,6 @@ namespace NorriNo.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordIsInvalidCredentials()
-        {
-            var ex = await Assert.ThrowsAsync<APIException>(() => SignIn("sam@multi.example", "nope"));
-            Assert.Equal(APIException.ExceptionCode.InvalidCredentials, ex.Code);
-        }
-
-        [Fact]
         public async Task EmptyUserIsRejectedByTheRequest()
         {
             var ex = await Assert.ThrowsAsync<ArgumentException>(() => SignIn("", "multi1"));
@@ -66,8 +59,11 @@ namespace NorriNo.Tests
         }
 
         [Fact]
-        public async Task InactiveEmployeeAndOldClientAreRefused()
+        public async Task WrongPasswordInactiveEmployeeAndOldClientAreRefused()
         {
+            var wrong = await Assert.ThrowsAsync<APIException>(() => SignIn("sam@multi.example", "nope"));
+            Assert.Equal(APIException.ExceptionCode.InvalidCredentials, wrong.Code);
+
             var inactive = await Assert.ThrowsAsync<APIException>(() => SignIn("ivan@acme.example", "gone1"));
             Assert.Equal(APIException.ExceptionCode.EmployeeNotActive, inactive.Code);
 
