@@ -1,5 +1,3 @@
-using System.Reflection;
-using Microsoft.AspNetCore.Builder;
 using NorriNo.Business;
 using NorriNo.Database;
 using NorriNo.Models;
@@ -30,18 +28,10 @@ namespace NorriNo.Tests
             Assert.Contains("Feedback sent successfully.", screen);
         }
 
-        static WebApplication StartApp()
-        {
-            var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            server.StartAsync().GetAwaiter().GetResult();
-            InProcessApp.Start(server.Urls.First());
-            return server;
-        }
-
         [Fact]
         public void DebugMenu_UnlocksOnlyAfterTheWholeTapSequenceWhereverItStarts()
         {
-            using var server = StartApp();
+            using var server = InProcessApp.StartWithServer();
             Navigation.DebugMenuEnabled = false;
             var about = new AboutViewModel();
             void Tap(string taps)
@@ -62,13 +52,13 @@ namespace NorriNo.Tests
         [Fact]
         public void WebExtensions_GoToTheirPlaceReplaceClockInOutAndNeedAnAccessKeyForAuth()
         {
-            using var server = StartApp();
+            using var server = InProcessApp.StartWithServer();
             Navigation.DebugMenuEnabled = false;
             var orgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid(), CanViewOwnTimesheet = true }, AppSettings = new AppSettings() };
             WebExtension Ext(string name, int location, bool auth = false, string replace = null) =>
                 new WebExtension { Title = name, MenuName = new Dictionary<string, string> { ["en"] = name }, location = location, Auth = auth, replaceMenu = replace, Url = "https://x.example/" + name };
             orgCon.Settings.WebExtensions.AddRange(new[] { Ext("Portal", 1), Ext("Breaks", -2), Ext("Secret", 0, auth: true), Ext("Kiosk", 0, replace: "clockInOut") });
-            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
+            InProcessApp.SetCurrentAccount(new Account { OrgCon = orgCon });
             try
             {
                 var menu = new NavigationViewModel();
@@ -84,14 +74,14 @@ namespace NorriNo.Tests
             }
             finally
             {
-                typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, null);
+                InProcessApp.SetCurrentAccount(null);
             }
         }
 
         [Fact]
         public async Task OptionalUpgradeAnswer_IsAnnouncedOnlyWhenTheRefreshChecksForUpdates()
         {
-            using var server = StartApp();
+            using var server = InProcessApp.StartWithServer();
             var api = NorriNoService.Instance.API;
             var account = (await NorriNoService.Instance.Authenticate("lee@easy.example", "easy1"))[0];
             AccountManager.Instance.AddAccount(account);

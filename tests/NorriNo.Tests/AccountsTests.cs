@@ -1,9 +1,7 @@
 using NorriNo.Business;
-using NorriNo.Database;
 using NorriNo.Droid.Business;
 using NorriNo.Models;
 using PelbeRa.Core.Models;
-using Xamarin.Forms;
 using Xunit;
 
 namespace NorriNo.Tests
@@ -15,15 +13,9 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class AccountsTests
     {
-        static readonly string dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-
         public AccountsTests()
         {
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("NORRINO_HOME", dir);
-            Forms.Init(null, null);
-            NorriNoDatabase.InitDatabase(dir);
-            LogDatabase.LogInitialize(dir);
+            InProcessApp.Start();
             // The head's application context, as the host program has it.
             if (Android.App.Application.Context == null)
                 new Android.App.Application(IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);

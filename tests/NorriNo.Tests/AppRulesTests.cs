@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NorriNo.Business;
@@ -23,17 +22,9 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class AppRulesTests
     {
-        static readonly object _initLock = new object();
-
         public AppRulesTests()
         {
-            lock (_initLock)
-            {
-                var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-                Directory.CreateDirectory(dir);
-                NorriNoDatabase.InitDatabase(dir);
-                LogDatabase.LogInitialize(dir);
-            }
+            InProcessApp.Start();
         }
 
         static DbOfflineEvent ClockEvent(Guid employee, int type, Guid? root, DateTimeOffset at, string body = null)
@@ -52,12 +43,6 @@ namespace NorriNo.Tests
             };
             orgCon.ManagedGroups.Add(new Group { Employees = managed.ToList() });
             return new Account { OrgCon = orgCon };
-        }
-
-        static void SetCurrentAccount(Account account)
-        {
-            // The setter also starts tracking and a status refresh; these rules need only the value.
-            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, account);
         }
 
         // ---- databases
@@ -173,7 +158,7 @@ namespace NorriNo.Tests
             account.OrgCon.AvailableJobs.AddRange(jobs);
             account.OrgCon.JobSetting = JobSetting.Optional;
             account.RecentlyUsedJobs.AddRange(new[] { new Job { Guid = jobs[0].Guid }, new Job { Guid = Guid.NewGuid() }, new Job { Guid = jobs[2].Guid } });
-            SetCurrentAccount(account);
+            InProcessApp.SetCurrentAccount(account);
             var list = new List<SearchableItem>();
 
             AppHelper.BuildAvailableJobList(list, null, false, true);
@@ -192,7 +177,7 @@ namespace NorriNo.Tests
             var notForThisJob = new ServiceItem { Guid = Guid.NewGuid(), Code = 3, Name = "Blocked", JobAccessControl = JobAcccessControlType.BlockAssigned };
             notForThisJob.JobAssignment.JobGuids.Add(job);
             account.OrgCon.AvailableServiceItems.AddRange(new[] { open, otherJobsOnly, notForThisJob });
-            SetCurrentAccount(account);
+            InProcessApp.SetCurrentAccount(account);
             var list = new List<SearchableItem>();
 
             Assert.True(AppHelper.BuildAvailableServiceItemList(list, open, job, true, false, true));

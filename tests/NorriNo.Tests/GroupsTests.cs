@@ -1,6 +1,4 @@
-using System.Reflection;
 using NorriNo.Business;
-using NorriNo.Database;
 using NorriNo.Models;
 using NorriNo.ViewModels;
 using PelbeRa;
@@ -16,17 +14,9 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class GroupsTests
     {
-        static readonly object _initLock = new object();
-
         public GroupsTests()
         {
-            lock (_initLock)
-            {
-                var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
-                Directory.CreateDirectory(dir);
-                NorriNoDatabase.InitDatabase(dir);
-                LogDatabase.LogInitialize(dir);
-            }
+            InProcessApp.Start();
         }
 
         [Fact]
@@ -56,7 +46,7 @@ namespace NorriNo.Tests
         [Fact]
         public void SelectionPhrase_NamesFullySelectedGroupsThenTheOtherEmployees()
         {
-            SetCurrentAccount(new Account { OrgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid() } } });
+            InProcessApp.SetCurrentAccount(new Account { OrgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid() } } });
             Employee x = Person("Xia"), y = Person("Yan"), z = Person("Zed");
             var a = new Group { Name = "A", Employees = new List<Employee> { x, y } };
             var b = new Group { Name = "B", Employees = new List<Employee> { z, Person("Wes") } };
@@ -73,9 +63,7 @@ namespace NorriNo.Tests
             account.OrgCon.ManagedGroups.Add(new Group { Employees = new List<Employee> { inside, outside } });
             var root = Guid.NewGuid();
             account.UpdateEmployeesClockInState(new List<KeyValuePair<Guid, Guid?>> { new KeyValuePair<Guid, Guid?>(inside.Guid, root) });
-            SetCurrentAccount(account);
-            // The app's services (no call reaches a server here).
-            InProcessApp.Start();
+            InProcessApp.SetCurrentAccount(account);
 
             var status = NorriNoService.Instance.GetOfflineGroupStatus(null);
 
@@ -84,12 +72,6 @@ namespace NorriNo.Tests
         }
 
         static Employee Person(string name) => new Employee { Guid = Guid.NewGuid(), FirstName = name };
-
-        static void SetCurrentAccount(Account account)
-        {
-            // The setter also starts tracking and a status refresh; these rules need only the value.
-            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, account);
-        }
 
         /// <summary>The group clock pages' phrase, without their form (location, geofences, custom fields).</summary>
         class Phrase : BaseGroupClockViewModel

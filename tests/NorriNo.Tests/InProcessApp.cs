@@ -1,5 +1,8 @@
 using NorriNo.Business;
 using NorriNo.Database;
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using NorriNo.Models;
 using PelbeRa;
 using PelbeRa.Core.Models;
 using Xamarin.Forms;
@@ -13,7 +16,7 @@ namespace NorriNo.Tests
     /// </summary>
     static class InProcessApp
     {
-        public static void Start(string url = null)
+        public static void Start()
         {
             var dir = Path.Combine(Path.GetTempPath(), "norrino-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(dir);
@@ -24,12 +27,29 @@ namespace NorriNo.Tests
             DependencyService.RegisterSingleton<IPlatformInfo>(new TestPlatformInfo());
             DependencyService.RegisterSingleton<IAccountDataStore>(new MemoryAccountStore());
             SdkGlobals.Instance.fileUploadDependency = new UploadDependency();
-            if (url == null)
-                return;
+        }
+
+        /// <summary>Start, with the API pointed at a stand-in server of its own, started here; the caller disposes it.</summary>
+        public static WebApplication StartWithServer()
+        {
+            var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            server.StartAsync().GetAwaiter().GetResult();
+            var url = server.Urls.First();
+            Start();
             Environment.SetEnvironmentVariable("NORRINO_API_URL", url);
             NorriNoService.Instance.API.Host = url;
             OfflineEventsManager.Instance.ForceOfflineMode = false;
             OfflineEventsManager.Instance.InternetAvailable = true;
+            return server;
+        }
+
+        /// <summary>Makes ACCOUNT current without the setter's side effects (tracking, a status refresh); returns the one before.</summary>
+        public static Account SetCurrentAccount(Account account)
+        {
+            var current = typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance);
+            var previous = (Account)current.GetValue(AccountManager.Instance);
+            current.SetValue(AccountManager.Instance, account);
+            return previous;
         }
 
         class TestPlatformInfo : IPlatformInfo

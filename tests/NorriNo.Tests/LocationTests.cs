@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Builder;
 using NorriNo.Business;
 using NorriNo.Database;
 using NorriNo.Models;
@@ -19,15 +18,10 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class LocationTests
     {
-        static readonly object initLock = new object();
-
         public LocationTests()
         {
-            lock (initLock)
-            {
-                InProcessApp.Start();
-                AppGlobals.Instance.vCDependencyService = new Dependencies();
-            }
+            InProcessApp.Start();
+            AppGlobals.Instance.vCDependencyService = new Dependencies();
         }
 
         [Fact]
@@ -84,12 +78,8 @@ namespace NorriNo.Tests
         [Fact]
         public async Task SendStoredLocations_SendsTheBatchAndTheNotClockedInAnswerClocksTheAccountOut()
         {
-            await using var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            Environment.SetEnvironmentVariable("NORRINO_API_URL", server.Urls.First());
+            await using var server = InProcessApp.StartWithServer();
             var api = NorriNoService.Instance.API;
-            api.Host = server.Urls.First();
-            OfflineEventsManager.Instance.InternetAvailable = true;
             AccountManager.Instance.RemoveAllAccounts();
             var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
             AccountManager.Instance.AddAccount(account);

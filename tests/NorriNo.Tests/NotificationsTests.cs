@@ -1,5 +1,3 @@
-using System.Reflection;
-using Microsoft.AspNetCore.Builder;
 using NorriNo.Business;
 using NorriNo.Database;
 using NorriNo.Models;
@@ -38,12 +36,10 @@ namespace NorriNo.Tests
         [Fact]
         public async Task PendingReadAndDeleteOverrideTheServerListAndAreSentOnTheNextRefresh()
         {
-            await using var server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            InProcessApp.Start(server.Urls.First());
+            await using var server = InProcessApp.StartWithServer();
             var service = NorriNoService.Instance;
             var account = (await service.Authenticate("eddie@acme.example", "worker1"))[0];
-            typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(AccountManager.Instance, account);
+            InProcessApp.SetCurrentAccount(account);
             var online = await service.GetUserNotifications(0, 20);
             await Until(() => UserNotificationDatabase.GetUserNotifications(account.EmployeeGuid).Count == 3);
 

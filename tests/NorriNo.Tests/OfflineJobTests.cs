@@ -40,13 +40,7 @@ namespace NorriNo.Tests
     [Collection("NorriNoApp")]
     public class OfflineSyncRulesTests : IDisposable
     {
-        readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
-
-        public OfflineSyncRulesTests()
-        {
-            server.StartAsync().GetAwaiter().GetResult();
-            InProcessApp.Start(server.Urls.First());
-        }
+        readonly WebApplication server = InProcessApp.StartWithServer();
 
         public void Dispose() => server.DisposeAsync().AsTask().GetAwaiter().GetResult();
 
@@ -82,9 +76,8 @@ namespace NorriNo.Tests
         public async Task FailedClockPhotoUpload_IsRetriedAndDroppedAtTheSixthFailure()
         {
             var account = (await NorriNoService.Instance.Authenticate("olive@roam.example", "offline1"))[0];
-            // Uploads go with the current account's credentials; the setter's side effects are not wanted here.
-            var current = typeof(AccountManager).GetField("_currentAccount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            current.SetValue(AccountManager.Instance, account);
+            // Uploads go with the current account's credentials.
+            InProcessApp.SetCurrentAccount(account);
             var file = Path.GetTempFileName();
             ActivityNoteDatabase.SaveActivityNote(new NorriNo.Database.Models.ActivityNote { EmployeeGuid = account.EmployeeGuid, ClockEventGuid = Guid.NewGuid(), FilePath = file, OriginalFileName = "ClockInPhoto.jpg", Description = "Clock in photo", CreateDate = DateTimeOffset.Now });
             await server.StopAsync();
@@ -98,7 +91,7 @@ namespace NorriNo.Tests
                     await Task.Delay(100);
             }
 
-            current.SetValue(AccountManager.Instance, null);
+            InProcessApp.SetCurrentAccount(null);
 
             Assert.Equal(6, failures);
             Assert.False(File.Exists(file));

@@ -18,12 +18,10 @@ namespace NorriNo.Tests
     public class OfflineTests : IDisposable
     {
         static readonly Guid Olive = Guid.Parse("e0000000-0000-0000-0000-000000000031");
-        readonly WebApplication server = ApiServer.Program.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        readonly WebApplication server = InProcessApp.StartWithServer();
 
         public OfflineTests()
         {
-            server.StartAsync().GetAwaiter().GetResult();
-            InProcessApp.Start(server.Urls.First());
             // The database lives as long as the process: each test starts with the seed user's queue empty.
             OfflineEventDatabase.DeleteEvents(OfflineEventDatabase.GetOfflineEvents(Olive).Select(e => e.UniqueId).ToList());
             foreach (var package in OfflineEventDatabase.GetIdempotentRequests(Olive, "timesheet/syncofflineevents").ToList())

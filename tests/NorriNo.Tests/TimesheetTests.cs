@@ -1,4 +1,3 @@
-using System.Reflection;
 using NorriNo.Business;
 using NorriNo.Controls;
 using NorriNo.Models;
@@ -66,10 +65,7 @@ namespace NorriNo.Tests
         {
             Forms.Init(null, null);
             var orgCon = new OrgCon { Employee = new Employee(), CompanySettings = new CompanySettings() };
-            // The setter also starts tracking and a status refresh; the week needs only the value.
-            var current = typeof(AccountManager).GetField("_currentAccount", BindingFlags.NonPublic | BindingFlags.Instance);
-            var previous = current.GetValue(AccountManager.Instance);
-            current.SetValue(AccountManager.Instance, new Account { OrgCon = orgCon });
+            var previous = InProcessApp.SetCurrentAccount(new Account { OrgCon = orgCon });
             var wednesday = new DateTime(2026, 12, 16);
             try
             {
@@ -85,7 +81,7 @@ namespace NorriNo.Tests
             }
             finally
             {
-                current.SetValue(AccountManager.Instance, previous);
+                InProcessApp.SetCurrentAccount(previous);
             }
         }
     }
