@@ -22,23 +22,11 @@ namespace NorriNo.Tests
             return screen;
         }
 
-        // Once the sign-in page closes, the start page loads the accounts again and opens the clock
-        // page a second time; what is typed before that is lost. Waits until a typed report is gone.
-        static void SignedInAndSettled(AppHost app, string username, string password)
-        {
-            app.SignIn(username, password);
-            app.Screen("type Report settling");
-            for (var until = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < until && app.Screen("show").Contains("Editor Report: settling"); Thread.Sleep(200))
-            {
-            }
-            app.Screen("type Report");
-        }
-
         [Fact]
         public void ClockInWithJobItemAndFieldsAfterAGeofenceWarning_ThenClockOutReportsTheTimeWorked()
         {
             using var app = new AppHost();
-            SignedInAndSettled(app, "eddie@acme.example", "worker1");
+            app.SignIn("eddie@acme.example", "worker1");
             // The Roofing-only item is left out while no job is chosen; the chosen item stays when the job changes.
             Assert.DoesNotContain("Shingle Patch", Shown(app.Screen("tap \"Service Item\"", "wait \"Select Service Item\" 10")));
             app.Screen("select 2", "gps 45.6 -73.5673 10", "tap selectTitle", "wait \"Select Job\" 10", "select 4");
@@ -58,7 +46,7 @@ namespace NorriNo.Tests
         public void StrictOrg_RequiresJobAndReport_BlocksOutsideTheGeofence_AndTakesThePhotoInside()
         {
             using var app = new AppHost();
-            SignedInAndSettled(app, "stan@strict.example", "strict1");
+            app.SignIn("stan@strict.example", "strict1");
             Shown(app.Screen("tap Clock In", "wait \"Job is required\" 10"));
             Shown(app.Screen("answer Ok", "tap selectTitle", "wait \"Select Job\" 10", "select 1", "tap Clock In", "wait \"Report is required\" 10"));
 
