@@ -70,14 +70,7 @@ namespace NorriNo.Business
                     StartConnectivityCheck();
                 }
                 // The menu's status label is bound, so the app hears of it on the main thread.
-                if (Xamarin.Forms.Application.Current != null)
-                {
-                    NotificationCenter.SendOnMainThread(ConnectivityStatusChangedNotification);
-                }
-                else
-                {
-                    NotificationCenter.Send(ConnectivityStatusChangedNotification);
-                }
+                NotificationCenter.SendOnMainThread(ConnectivityStatusChangedNotification);
             }
         }
 
