@@ -52,7 +52,7 @@ namespace NorriNo.Tests
             return previous;
         }
 
-        class TestPlatformInfo : IPlatformInfo
+        public class TestPlatformInfo : IPlatformInfo
         {
             public void LogDeviceTelemetry() { }
             public ClientPlatform GetClientPlatform() => ClientPlatform.Android;
@@ -61,7 +61,8 @@ namespace NorriNo.Tests
             public string GetDeviceName() => "test";
             public string GetDeviceOsVersion() => "14";
             public Task<bool> CheckLocationPermission() => Task.FromResult(true);
-            public void OpenPermissionSettings(bool goToAppSettings) { }
+            public static bool? OpenedSettings;
+            public void OpenPermissionSettings(bool goToAppSettings) => OpenedSettings = goToAppSettings;
         }
 
         class MemoryAccountStore : IAccountDataStore

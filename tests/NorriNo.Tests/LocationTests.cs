@@ -40,6 +40,17 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void MapPagesLocationSettingsButton_OpensTheDevicesLocationSettings()
+        {
+            InProcessApp.TestPlatformInfo.OpenedSettings = null;
+            var button = new NorriNo.Pages.MapPage().FindByName<Button>("LocationSettingsButton");
+
+            ((IButtonController)button).SendClicked();
+
+            Assert.False(InProcessApp.TestPlatformInfo.OpenedSettings);
+        }
+
+        [Fact]
         public void ManualGeofenceCheck_ExitsOnlyBeyondOneAndAHalfRadiiPlusTwiceTheAccuracyWithAccuracyUpTo100m()
         {
             var account = Fenced(new GeofenceSettings { ClockInWarnIfNotIn = true }, out _);

@@ -114,7 +114,7 @@ namespace NorriNo.Pages
 
 		void OnLocationSettingsButtonClicked(object sender, EventArgs args)
 		{
-			DependencyService.Get<IPlatformInfo>();
+			DependencyService.Get<IPlatformInfo>().OpenPermissionSettings(false);
 		}
 
 		void OnLastKnownLocationChanged(object sender)
