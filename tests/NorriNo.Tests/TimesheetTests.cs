@@ -61,6 +61,18 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void ReadOnlyEventForm_ListFieldOpensNoChooser()
+        {
+            var form = new ClockInOutFormViewModel { IsEnabled = false };
+            var weather = new ListCustomFieldValueViewModel(new ListCustomField { Name = "Weather" }, null);
+            form.AddViewModel(weather);
+
+            Assert.False(weather.SelectItemCommand.CanExecute(null));
+            form.IsEnabled = true;
+            Assert.True(weather.SelectItemCommand.CanExecute(null));
+        }
+
+        [Fact]
         public void SelectedWeekDate_GivesTheWeekFromTheCompanysWeekStartDay()
         {
             Forms.Init(null, null);

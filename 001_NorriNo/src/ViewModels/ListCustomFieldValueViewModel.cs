@@ -71,7 +71,15 @@ namespace NorriNo.ViewModels
         await Navigation.PushModalAsync(new VCNavigationPage(itemSearchPage));
 
         ClearBusy();
-      });
+      }, () => IsEnabled);
+    }
+
+    protected override void OnPropertyChanged(string propertyName = null)
+    {
+      base.OnPropertyChanged(propertyName);
+      // A read-only field opens no chooser; the base constructor sets IsEnabled before the command exists.
+      if (propertyName == nameof(IsEnabled))
+        (SelectItemCommand as Command)?.ChangeCanExecute();
     }
   }
 }
