@@ -22,7 +22,7 @@ namespace NorriNo.Tests
         {
             using var app = new AppHost();
             app.SignIn("lee@easy.example", "easy1");
-            app.Screen("wait Update 10", "answer Later", "menu About", "select 6", "wait Include Debug Logs");
+            app.Screen("menu About", "select 6", "wait Include Debug Logs");
             var screen = app.Screen("type Feedback The clock in button is slow", "tap Send Feedback", "wait successfully 20");
 
             Assert.Contains("Feedback sent successfully.", screen);

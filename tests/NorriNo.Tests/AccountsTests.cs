@@ -33,6 +33,7 @@ namespace NorriNo.Tests
 
             app.Restart();
             Assert.DoesNotContain("wait failed", app.Screen("wait Clock In 60"));
+            app.AnswerUpdateLater();
             var menu = app.Screen("menu");
             Assert.Contains("Sam Shared", menu);
             Assert.Contains("easyco.norrino.com", menu);

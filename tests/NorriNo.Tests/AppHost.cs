@@ -3,7 +3,8 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
-// The app's singletons and each host program share this machine's two cores: tests run one at a time.
+// The app's singletons allow one app per process, and each job's test drives its own host program and server:
+// tests run one at a time so that no two of them share the singletons or wait on each other's host.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NorriNo.Tests
@@ -56,7 +57,8 @@ namespace NorriNo.Tests
         // Signs a seed user in from the first Sign In page; returns the screen once the app has settled. The
         // Sign In page closing makes the start page under it appear again (as Xamarin.Forms does on Android),
         // which loads the accounts a second time and then opens the clock page anew: the app's log line of
-        // that second load is awaited, so it does not replace a page the test opens next.
+        // that second load is awaited, so it does not replace a page the test opens next. Then the run's
+        // optional update prompt is answered, since an open alert keeps every command from the page.
         public string SignIn(string username, string password, string landsOn = "Clock In")
         {
             Screen("wait Forgot Your Password 60");
@@ -65,8 +67,11 @@ namespace NorriNo.Tests
             for (var until = DateTime.UtcNow.AddSeconds(30); LastLogId("Load complete, %going to %") <= before; Thread.Sleep(100))
                 if (DateTime.UtcNow >= until)
                     throw new TimeoutException("the start page's second load did not end\n" + output);
-            return Screen("show");
+            return AnswerUpdateLater();
         }
+
+        // The seed's current client version is above the app's: once a run, the app offers the update.
+        public string AnswerUpdateLater() => Screen("wait \"client is available\" 10", "answer Later");
 
         // The id of the app's newest log line (Log.db in its databases folder) whose message is like the pattern.
         long LastLogId(string like)

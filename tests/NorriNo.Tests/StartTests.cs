@@ -16,6 +16,7 @@ namespace NorriNo.Tests
 
             var signedIn = app.Screen("answer Ok", "type password easy1", "tap Sign In", "wait Clock In 30");
             Assert.Contains("=== Clock In ===", signedIn);
+            app.AnswerUpdateLater();
             // The start page opens the clock page once more after Sign In closes, which closes the menu.
             Assert.Contains(Enumerable.Range(0, 4).Select(_ => app.Screen("menu")), menu => menu.Contains("Lee Lenient"));
         }

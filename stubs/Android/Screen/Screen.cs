@@ -315,6 +315,10 @@ namespace AndroidStandIn
         {
             if (ended)
                 return null;
+            // An open alert or action sheet is modal: the page under it takes no touch until `answer` or
+            // `back` closes it (the open date dialog takes `date yyyy-MM-dd`).
+            if (PageCommands.Contains(word) && popups?.Showing().Count > 0 && !(word == "date" && LastWord(rest).target.Length == 0))
+                return word + ": an alert is open (answer it, or back)";
             switch (word)
             {
                 case "show":
@@ -364,6 +368,8 @@ namespace AndroidStandIn
                     return "unknown command: " + word + " (show, type, tap, select, hold, pick, date, time, toggle, menu, back, link, answer, gps, permission, wait, sleep, resume, quit)";
             }
         }
+
+        static readonly string[] PageCommands = { "type", "tap", "select", "hold", "pick", "date", "time", "toggle", "menu", "link" };
 
         static bool Same(string a, string b)
         {

@@ -54,6 +54,7 @@ namespace AndroidStandIn
         public bool MenuOpen;
 
         string lastLabel;
+        int datePickers, timePickers;
         static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object> drawnCells = new System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object>();
 
         public string Text
@@ -238,11 +239,12 @@ namespace AndroidStandIn
                     return;
                 case DatePicker date:
                     output.Add("DatePicker" + Named(date) + ": " + date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                    Add(date);
+                    // Each date or time picker is also reached as the Nth of its kind ("TimePicker 2").
+                    Add(date, "DatePicker " + ++datePickers);
                     return;
                 case TimePicker time:
                     output.Add("TimePicker" + Named(time) + ": " + new DateTime(2000, 1, 1).Add(time.Time).ToString("HH:mm", CultureInfo.InvariantCulture));
-                    Add(time);
+                    Add(time, "TimePicker " + ++timePickers);
                     return;
                 case ListView list:
                     WalkList(list, output);
