@@ -3,7 +3,10 @@ using System.Collections.Generic;
 
 using Newtonsoft.Json;
 
+using Plugin.FileUploader.Abstractions;
 using Plugin.Geofence.Abstractions;
+using Plugin.Settings;
+using Plugin.Settings.Abstractions;
 
 using NorriNo.Models;
 using NorriNo.Notifications;

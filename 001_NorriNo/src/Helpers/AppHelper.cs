@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Plugin.Geofence;
+using Plugin.Geofence.Abstractions;
 using NorriNo.Business;
 using static NorriNo.Controls.ItemSearchPage;
 using PelbeRa.Core.Models;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using vcSettings = Plugin.Settings.CrossSettings;
+using Xamarin.Essentials;
 
 namespace NorriNo.Models
 {

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Plugin.Settings.Abstractions;
 
 namespace NorriNo.Models
 {

@@ -11,6 +11,7 @@ using NorriNo.Toolkit;
 using NorriNo.Toolkit.ValueConverters;
 using PelbeRa.Core.Models;
 using PelbeRa.Toolkit.Extensions;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels

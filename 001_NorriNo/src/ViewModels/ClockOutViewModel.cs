@@ -10,6 +10,7 @@ using NorriNo.Toolkit;
 using PelbeRa;
 using PelbeRa.Core.Exceptions;
 using PelbeRa.Core.Models;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels

@@ -8,6 +8,7 @@ using NorriNo.Models;
 using NorriNo.Pages;
 using NorriNo.Toolkit;
 using PelbeRa.Core.Exceptions;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels
