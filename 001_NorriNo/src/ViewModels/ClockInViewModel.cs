@@ -184,7 +184,7 @@ namespace NorriNo.ViewModels
                 // initialize custom fields
                 InitializeCustomFields();
 
-                // The report editor is hidden only when the setting is NotAvailable.
+                // The report editor is hidden only when the setting is Disabled.
                 ClockFormViewModel.ClockReportViewModel.IsVisible = account.OrgCon.GetClockInReportSetting() != PelbeRa.ClockReportSetting.Disabled;
 
                 // set geofences

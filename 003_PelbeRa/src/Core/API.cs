@@ -24,7 +24,7 @@ namespace PelbeRa.Core
     public class API
     {
         /// <summary>
-        /// Route of each method; the stand-in server keeps the same table.
+        /// Route of each method.
         /// </summary>
         private static readonly Dictionary<string, string> Routes = new Dictionary<string, string>
         {
