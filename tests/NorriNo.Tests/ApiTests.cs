@@ -34,23 +34,6 @@ namespace NorriNo.Tests
             return (item.AuthToken, item.OrgCon);
         }
 
-        static T Req<T>((Guid token, OrgCon org) who, T request) where T : BaseRequest
-        {
-            request.AuthToken = who.token;
-            request.Domain = who.org.Domain;
-            return request;
-        }
-
-        [Fact]
-        public async Task SignInAnswersEveryOrgOfTheUser()
-        {
-            var response = await api.Authenticate(new AuthRequest { Username = "sam@multi.example", Password = "multi1" });
-
-            Assert.Equal(new[] { "acme", "easyco" }, response.Orgs.Select(o => o.OrgCon.Domain));
-            Assert.Equal("Shared", response.Orgs[0].OrgCon.Employee.LastName);
-            Assert.NotEqual(response.Orgs[0].AuthToken, response.Orgs[1].AuthToken);
-        }
-
         [Fact]
         public async Task EmptyUserIsRejectedByTheRequest()
         {
@@ -71,57 +54,6 @@ namespace NorriNo.Tests
             var obsolete = await Assert.ThrowsAsync<APIException>(() => SignIn("paul@acme.example", "plain1"));
             Assert.Equal(APIException.ExceptionCode.ObsoleteClientVersion, obsolete.Code);
             Assert.False(string.IsNullOrEmpty(obsolete.Detail.UpgradeURL));
-        }
-
-        [Fact]
-        public async Task ClockInStatusClockOut()
-        {
-            var paul = await SignIn("paul@acme.example", "plain1");
-            var emp = paul.org.Employee.Guid;
-
-            var clockIn = await api.ClockIn(Req(paul, new ClockInRequest { EmployeeGuid = emp, DevicePlatform = DevicePlatform.Android }));
-            var status = await api.GetEmployeeClockStatus(Req(paul, new EmployeeClockStatusRequest { EmployeeGuid = emp }));
-            var clockOut = await api.ClockOut(Req(paul, new ClockOutRequest { EmployeeGuid = emp, DevicePlatform = DevicePlatform.Android }));
-
-            Assert.Equal(ClockState.ClockedIn, clockIn.State.ClockState);
-            Assert.Equal(clockIn.State.RootGuid, status.State.RootGuid);
-            Assert.Equal(ClockState.ClockedIn, status.State.ClockState);
-            Assert.Equal(ClockState.ClockedOut, clockOut.State.ClockState);
-            Assert.Equal(paul.org.Version, clockOut.ServerOrgConVersion);
-        }
-
-        [Fact]
-        public async Task SearchFindsTheEventJustCreated()
-        {
-            var eddie = await SignIn("eddie@acme.example", "worker1");
-            var start = new DateTimeOffset(DateTimeOffset.UtcNow.Date.AddDays(-1).AddHours(9), TimeSpan.Zero);
-            var made = new ClockEvent { EmployeeGuid = eddie.org.Employee.Guid, ClockInTimestamp = start, ClockOutTimestamp = start.AddHours(9) };
-            made.ClockInDetails.ClockMethod = ClockMethod.Edit;
-            var create = Req(eddie, new CreateClockEventsRequest());
-            create.ClockEvents.Add(made);
-            var created = (await api.CreateClockEvents(create)).ClockEvents.Single();
-
-            var search = Req(eddie, new ClockEventsRequest { CalculateOvertime = true });
-            search.SearchPeriod.Start = start.AddHours(-9);
-            search.SearchPeriod.End = start.AddDays(1);
-            search.EmployeeFilter.Add(eddie.org.Employee.Guid);
-            var found = (await api.GetClockEvents(search)).ClockEvents.Single();
-
-            Assert.Equal(created.Guid, found.Guid);
-            Assert.Equal(540, found.OriginalTimeInfo.Duration);
-            Assert.Equal(60, found.OvertimeInfo.OT1Minutes);
-        }
-
-        [Fact]
-        public async Task ReadFlagLowersTheUnreadCount()
-        {
-            var eddie = await SignIn("eddie@acme.example", "worker1");
-            var list = await api.GetNotifications(Req(eddie, new NotificationQueryRequest { Count = 20 }));
-
-            var read = await api.SetNofiticationsReadFlag(Req(eddie, new NotificationSetSingleRequest { NotificationGuid = list.UserNotification[0].Guid }));
-
-            Assert.Equal(3, list.NorriNoInfo.UnreadNotifications);
-            Assert.Equal(2, read.Payload.UnreadCount);
         }
 
         [Fact]

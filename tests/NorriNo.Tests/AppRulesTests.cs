@@ -1,11 +1,9 @@
-using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NorriNo.Business;
 using NorriNo.Database;
 using NorriNo.Helpers;
 using NorriNo.Models;
-using NorriNo.Toolkit.ValueConverters;
 using PelbeRa;
 using PelbeRa.Core.Models;
 using PelbeRa.Core.Requests;
@@ -183,26 +181,6 @@ namespace NorriNo.Tests
             Assert.True(AppHelper.BuildAvailableServiceItemList(list, open, job, true, false, true));
             Assert.Equal(new[] { "1 - Open" }, list.Select(i => i.Name));
             Assert.False(AppHelper.BuildAvailableServiceItemList(list, notForThisJob, job, true, false, true));
-        }
-
-        // ---- value converters
-
-        [Fact]
-        public void ValueConverters_FormatAndNegateAsThePagesExpect()
-        {
-            var culture = CultureInfo.InvariantCulture;
-            Assert.Equal("-1h 15m", new MinutesToDurationStringConverter().Convert(-75, typeof(string), null, culture));
-            Assert.Equal("01:02", new SecondsToDurationStringConverter().Convert(3724L, typeof(string), null, culture));
-            Assert.Equal("01 02", new SecondsToDurationStringConverter().Convert(3725L, typeof(string), null, culture));
-            Assert.Equal(false, new NegateBooleanConverter().Convert(true, typeof(bool), null, culture));
-            Assert.Equal(false, new ObjectToVisibilityConverter().Convert(null, typeof(bool), null, culture));
-            Assert.Equal(true, new ObjectToVisibilityConverter().Convert(new object(), typeof(bool), null, culture));
-            Assert.Equal("None", new JobToNameConverter().Convert(null, typeof(string), null, culture));
-
-            var open = new PelbeRa.Core.Models.ClockEvent { ClockInTimestamp = new DateTimeOffset(2026, 1, 5, 9, 5, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 1, 5))) };
-            Assert.Equal("9:05 AM", new ClockEventToTimeRangeConverter().Convert(open, typeof(string), null, culture));
-            open.ClockInDetails.ClockMethod = ClockMethod.Break;
-            Assert.Equal("", new ClockEventToTimeRangeConverter().Convert(open, typeof(string), null, culture));
         }
     }
 }

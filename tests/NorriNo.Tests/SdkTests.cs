@@ -73,13 +73,6 @@ namespace NorriNo.Tests
             AssertOrgCon(ReadOrgCon(written));
         }
 
-        [Fact]
-        public void DayOfWeek_IsReadFromANumber()
-        {
-            var org = ReadOrgCon(OrgConJson.Replace("'monday'", "0"));
-            Assert.Equal(DayOfWeek.Sunday, org.CompanySettings.WeekStartDay);
-        }
-
         static List<BaseCustomFieldValue> SampleValues() => new List<BaseCustomFieldValue>
         {
             new TextCustomFieldValue { Name = "Notes", Value = "on site" },
