@@ -156,7 +156,7 @@ namespace NorriNo
                     if (await MainPage.DisplayAlert("Update", $"An update for your NorriNo client is available.  Download now?", "Update", "Later")) {
 
                         try {
-                            Launcher.OpenAsync (url);
+                            await Launcher.OpenAsync (url);
                         } catch (Exception ex) {
                             Logger.LogError ("Exception while attempting to Xamarin.Essentials.Launcher.OpenAsync");
                             Logger.LogException (ex);

@@ -29,6 +29,29 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void DebugPagesIdEntries_TakeTextThatIsNoNumber()
+        {
+            using var app = new AppHost();
+            app.SignIn("lee@easy.example", "easy1");
+            app.Screen("menu About", "select 6", "type Feedback primate debug unlock", "tap Send Feedback", "wait \"Force Offline Mode\" 20");
+
+            var screen = app.Screen("type \"Clock Event Id\" 12x", "type \"GPS Event Id\" \"\"", "show");
+
+            Assert.Contains("=== Debug Options ===", screen);
+        }
+
+        [Fact]
+        public void ClockInLinkWithAJobIdThatIsNoGuid_OpensTheClockPageWithoutAJob()
+        {
+            using var app = new AppHost();
+            app.SignIn("dana@dev.example", "dev1");
+
+            var screen = app.Screen("menu Break Room", "wait Break Room 10", "link norrinoclockin:?jobGuid=1234", "wait \"=== Clock In ===\" 20");
+
+            Assert.DoesNotContain("wait failed", screen);
+        }
+
+        [Fact]
         public void DebugMenu_UnlocksOnlyAfterTheWholeTapSequenceWhereverItStarts()
         {
             using var server = InProcessApp.StartWithServer();
@@ -57,14 +80,14 @@ namespace NorriNo.Tests
             var orgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid(), CanViewOwnTimesheet = true }, AppSettings = new AppSettings() };
             WebExtension Ext(string name, int location, bool auth = false, string replace = null) =>
                 new WebExtension { Title = name, MenuName = new Dictionary<string, string> { ["en"] = name }, location = location, Auth = auth, replaceMenu = replace, Url = "https://x.example/" + name };
-            orgCon.Settings.WebExtensions.AddRange(new[] { Ext("Portal", 1), Ext("Breaks", -2), Ext("Secret", 0, auth: true), Ext("Kiosk", 0, replace: "clockInOut") });
+            orgCon.Settings.WebExtensions.AddRange(new[] { Ext("Portal", 1), Ext("Breaks", -2), Ext("Secret", 0, auth: true), Ext("Kiosk", 0, replace: "clockInOut"), Ext("Far", 99) });
             InProcessApp.SetCurrentAccount(new Account { OrgCon = orgCon });
             try
             {
                 var menu = new NavigationViewModel();
                 menu.SetLoggedInMenu();
 
-                Assert.Equal(new[] { "Kiosk", "Events", "Portal", "Notifications", "Job/Service Item Info", "Sync Events", "Manage Accounts", "Breaks", "About" }, menu.MenuItems.Select(m => m.Name));
+                Assert.Equal(new[] { "Kiosk", "Events", "Portal", "Notifications", "Job/Service Item Info", "Sync Events", "Manage Accounts", "Breaks", "About", "Far" }, menu.MenuItems.Select(m => m.Name));
                 Assert.Equal("Kiosk", Navigation.GetPageReplacementWebExtension("clockInOut").Title);
 
                 // With the access key, the authenticated extension counts too.

@@ -129,6 +129,32 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void UpdateOrgCon_AClockStateThatChangedResetsTheGeofenceWarning()
+        {
+            var employee = Guid.NewGuid();
+            var account = MakeAccount(employee);
+            account.GeofenceWarning = true;
+            var refreshed = MakeAccount(employee).OrgCon;
+            refreshed.CurrentState = new State { ClockState = ClockState.ClockedIn, RootGuid = Guid.NewGuid() };
+
+            account.UpdateOrgCon(refreshed);
+
+            Assert.False(account.GeofenceWarning);
+        }
+
+        [Fact]
+        public void SavedAccount_KeepsItsLocalClockInTimeWhenReadBack()
+        {
+            var clockIn = new DateTimeOffset(2026, 12, 14, 8, 30, 0, TimeSpan.FromHours(-5));
+            var account = MakeAccount(Guid.NewGuid());
+            account.LocalClockInTime = clockIn;
+
+            var read = JsonConvert.DeserializeObject<Account>(JsonConvert.SerializeObject(account));
+
+            Assert.Equal(clockIn, read.LocalClockInTime);
+        }
+
+        [Fact]
         public void UpdateLocalStateFromOrgCon_AddsMainUserStateAndSyncsManagedEmployeesBothWays()
         {
             var employee = Guid.NewGuid();

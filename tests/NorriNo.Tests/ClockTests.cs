@@ -90,6 +90,15 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public void CustomFieldList_TakesNoCollectionAfterHavingOne()
+        {
+            Forms.Init(null, null);
+            var list = new CustomFieldListView { CustomFieldValueViewModels = new System.Collections.ObjectModel.ObservableCollection<BaseCustomFieldValueViewModel>() };
+
+            Assert.Null(Record.Exception(() => list.CustomFieldValueViewModels = null));
+        }
+
+        [Fact]
         public void CustomFieldPairs_CarryEachFilledFieldsValueByNameAndLeaveBlankOnesEmpty()
         {
             Forms.Init(null, null);

@@ -58,17 +58,21 @@ namespace NorriNo.Tests
         [Fact]
         public void OfflineGroupStatus_IsBuiltFromTheCachedGroupsWithTheLocalRootGuids()
         {
-            Employee inside = Person("In"), outside = Person("Out");
+            Employee inside = Person("In"), outside = Person("Out"), other = Person("Other");
             var account = new Account { OrgCon = new OrgCon { Employee = new Employee { Guid = Guid.NewGuid() } } };
-            account.OrgCon.ManagedGroups.Add(new Group { Employees = new List<Employee> { inside, outside } });
+            var crew = new Group { Guid = Guid.NewGuid(), Employees = new List<Employee> { inside, outside } };
+            account.OrgCon.ManagedGroups.Add(crew);
+            account.OrgCon.ManagedGroups.Add(new Group { Guid = Guid.NewGuid(), Employees = new List<Employee> { inside, other } });
             var root = Guid.NewGuid();
             account.UpdateEmployeesClockInState(new List<KeyValuePair<Guid, Guid?>> { new KeyValuePair<Guid, Guid?>(inside.Guid, root) });
             InProcessApp.SetCurrentAccount(account);
 
-            var status = NorriNoService.Instance.GetOfflineGroupStatus(null);
+            var status = NorriNoService.Instance.GetOfflineGroupStatus(crew.Guid);
 
             Assert.Equal(new (Guid, ClockState, Guid?)[] { (inside.Guid, ClockState.ClockedIn, root), (outside.Guid, ClockState.ClockedOut, null) },
                          status.Select(s => (s.EmployeeGuid, s.ClockState, s.RootGuid)));
+            // Every group: an employee of two groups is listed once.
+            Assert.Equal(new[] { inside.Guid, outside.Guid, other.Guid }, NorriNoService.Instance.GetOfflineGroupStatus(null).Select(s => s.EmployeeGuid));
         }
 
         static Employee Person(string name) => new Employee { Guid = Guid.NewGuid(), FirstName = name };

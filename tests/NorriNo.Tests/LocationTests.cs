@@ -63,7 +63,12 @@ namespace NorriNo.Tests
             Assert.False(account.GeofenceWarning);
             listener.ManualGeofenceCheck(45 + Metres(1000), -73, 101);
             Assert.False(account.GeofenceWarning);
+            // The device still records the fence as Entered; its own location does not cancel the exit.
+            var region = LocationService.Instance.GetActiveGeofences(account)[0].CircularRegion;
+            Plugin.Geofence.CrossGeofence.Current.StartMonitoring(region);
+            StandIn.Device.SetPosition(45, -73, 10);
             listener.ManualGeofenceCheck(45 + Metres(175), -73, 10);
+            Plugin.Geofence.CrossGeofence.Current.StopMonitoring(region.Id);
             Assert.True(account.GeofenceWarning);
         }
 
@@ -108,6 +113,33 @@ namespace NorriNo.Tests
             await NorriNoService.Instance.SendStoredLocationsAsync();
             Assert.Empty(LocationDatabase.GetLocations(out _));
             Assert.False(account.GetClockState().IsClockedIn());
+        }
+
+        [Fact]
+        public async Task GeofenceClockOut_OfAnAccountThatIsNotTheCurrentOneClocksThatAccountOut()
+        {
+            await using var server = InProcessApp.StartWithServer();
+            AccountManager.Instance.RemoveAllAccounts();
+            var paul = (await NorriNoService.Instance.Authenticate("paul@acme.example", "plain1"))[0];
+            var lee = (await NorriNoService.Instance.Authenticate("lee@easy.example", "easy1"))[0];
+            AccountManager.Instance.AddAccount(paul);
+            AccountManager.Instance.AddAccount(lee);
+            var previous = InProcessApp.SetCurrentAccount(lee);
+            try
+            {
+                var clockIn = await NorriNoService.Instance.API.ClockIn(new ClockInRequest { AuthToken = paul.AuthToken, Domain = paul.OrgCon.Domain, EmployeeGuid = paul.EmployeeGuid, DevicePlatform = DevicePlatform.Android });
+                paul.UpdateClockState(clockIn.State);
+
+                NotificationCenter.Send("GeofenceClockOutOnExit", new Notifications.GeofenceViolationNotification { account = paul, location = Point(), message = "" });
+
+                for (var until = DateTime.UtcNow.AddSeconds(20); paul.GetClockState().IsClockedIn() && DateTime.UtcNow < until; await Task.Delay(100)) { }
+                Assert.False(paul.GetClockState().IsClockedIn());
+            }
+            finally
+            {
+                InProcessApp.SetCurrentAccount(previous);
+                AccountManager.Instance.RemoveAllAccounts();
+            }
         }
 
         [Fact]

@@ -34,6 +34,18 @@ namespace NorriNo.Tests
         }
 
         [Fact]
+        public async Task WithTheServerGone_TheInboxStopsLoadingAfterTheError()
+        {
+            using var app = new AppHost();
+            app.SignIn("paul@acme.example", "plain1");
+            await app.server.StopAsync();
+
+            app.Screen("menu Notifications", "wait \"Internet Unavailable\" 30");
+
+            Assert.DoesNotContain("Loading...", app.Screen("answer Ok"));
+        }
+
+        [Fact]
         public async Task PendingReadAndDeleteOverrideTheServerListAndAreSentOnTheNextRefresh()
         {
             await using var server = InProcessApp.StartWithServer();

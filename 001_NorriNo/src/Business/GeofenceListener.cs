@@ -118,7 +118,7 @@ namespace NorriNo.Business
                                         foreach (Guid locationGuid in geofence.GeofenceSettings.locationGuids)
                                         {
                                             GeofenceResult localResult;
-                                            if (localResults.TryGetValue(locationGuid.ToString(), out localResult))
+                                            if (locationGuid != exitedGuid && localResults.TryGetValue(locationGuid.ToString(), out localResult))
                                             {
                                                 if (localResult.Transition == GeofenceTransition.Entered)
                                                 {

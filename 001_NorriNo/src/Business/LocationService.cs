@@ -658,8 +658,8 @@ namespace NorriNo.Business
         /// <returns>Returns a position with Latitude, Longitude, Accuracy, Age (time). Or null if no location within the milliseconds is found.</returns>
         public async Task<Location> GetLocationAsync(int timeoutMilliseconds)
         {
-            // The token source is not disposed.
-            var source = new System.Threading.CancellationTokenSource(timeoutMilliseconds);
+            // The token source, with its timer, is disposed when the method returns.
+            using var source = new System.Threading.CancellationTokenSource(timeoutMilliseconds);
             IGeolocator locator = CrossGeolocator.Current;
             if (!locator.IsGeolocationAvailable)
             {

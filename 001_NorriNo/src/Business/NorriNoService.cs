@@ -772,6 +772,9 @@ namespace NorriNo.Business
             {
                 var request = new ClockOutRequest();
                 SetCommonClockParams(request, report, customFieldData, location);
+                // A geofence clock out can be for an account other than the current one.
+                request.AuthToken = account.AuthToken;
+                request.Domain = account.OrgCon.Domain;
                 request.Flags = flags;
 
                 if (account.GeofenceWarning == true)
@@ -1030,10 +1033,15 @@ namespace NorriNo.Business
             if (account != null)
             {
                 // Managed groups is the root of all trees in the company, directly the client side of db->API->db group table.
+                // A group guid keeps the status to that group's employees; each employee is listed once.
                 foreach (var g in account.OrgCon.ManagedGroups)
                 {
+                    if (groupGuid.HasValue && g.Guid != groupGuid.Value)
+                        continue;
                     foreach (var e in g.Employees)
                     {
+                        if (groupStatus.Exists(s => s.EmployeeGuid == e.Guid))
+                            continue;
                         var item = new GroupStatusResponseItem() { EmployeeGuid = e.Guid, ClockState = e.ClockState };
                         if (e.IsClockedIn())
                         {

@@ -22,10 +22,13 @@ namespace NorriNo.Controls
                 typeof(CustomFieldListView), null, BindingMode.OneWay, null,
                 (bindable, oldValue, newValue) =>
                 {
-                    // The new value is cast without a null check, so binding null throws here.
+                    // A null collection leaves the control empty.
                     var control = (CustomFieldListView)bindable;
-                    ((ObservableCollection<BaseCustomFieldValueViewModel>)newValue).CollectionChanged +=
-                        control.OnCustomFieldValueViewModelsCollectionChanged;
+                    if (newValue != null)
+                    {
+                        ((ObservableCollection<BaseCustomFieldValueViewModel>)newValue).CollectionChanged +=
+                            control.OnCustomFieldValueViewModelsCollectionChanged;
+                    }
                     // Unsubscribing the old collection stops it from still rebuilding this control
                     // after it is replaced.
                     if (oldValue != null)
@@ -48,6 +51,8 @@ namespace NorriNo.Controls
                 // Rebuilds everything on every change, so entries lose their state and focus
                 // instead of being updated in place.
                 Children.Clear();
+                if (CustomFieldValueViewModels == null)
+                    return;
                 foreach (var vm in CustomFieldValueViewModels)
                 {
                     // Exact type match: a subclass of these view models gets no entry, and unknown

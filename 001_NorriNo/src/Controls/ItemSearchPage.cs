@@ -56,6 +56,7 @@ namespace NorriNo.Controls
 		{
 			Device.BeginInvokeOnMainThread(() =>
 			{
+				_listItems = listItems;
 				_filteredListItems.Clear();
 				_filteredListItems = new ObservableCollection<SearchableItem>(listItems);
 				ItemList.ItemsSource = _filteredListItems;
@@ -72,10 +73,12 @@ namespace NorriNo.Controls
 
 		void startSearch(string searchText)
 		{
-			// Empty text shows the full list directly, without a background task. Rows with
-			// IgnoreForSearch set appear here, though a filtered result never includes them.
+			// Empty text shows the full list directly, without a background task, and cancels a
+			// search still running. Rows with IgnoreForSearch set appear here, though a filtered
+			// result never includes them.
 			if (searchText == "")
 			{
+				searchCancellationTokenSource?.Cancel();
 				ItemList.ItemsSource = _listItems;
 				return;
 			}
@@ -84,8 +87,8 @@ namespace NorriNo.Controls
 				searchCancellationTokenSource.Cancel();
 			}
 
-			// Cancelling the previous source stops the earlier scan at its next item check, so
-			// only the newest search keeps running to the end of the list.
+			// Cancelling the previous source stops the earlier scan at its next item check, and a
+			// cancelled scan posts no results, so only the newest search fills the list.
 			searchCancellationTokenSource = new CancellationTokenSource();
 			var token = searchCancellationTokenSource.Token;
 
@@ -110,9 +113,11 @@ namespace NorriNo.Controls
 						}
 					}
 					// The scan runs off the UI thread, so the bound collection is only replaced on
-					// the main thread.
+					// the main thread, where the searches are cancelled too.
 					Device.BeginInvokeOnMainThread(() =>
 					{
+						if (token.IsCancellationRequested)
+							return;
 						_filteredListItems.Clear();
 						_filteredListItems = new ObservableCollection<SearchableItem>(foundItems);
 						ItemList.ItemsSource = _filteredListItems;
@@ -217,7 +222,7 @@ namespace NorriNo.Controls
 
 			ToolbarItem closeButton = new ToolbarItem
 			{
-				Text = "add",
+				Text = "close",
 				IconImageSource = "ic_close_white.png",
 				Order = ToolbarItemOrder.Primary,
 				Priority = 0

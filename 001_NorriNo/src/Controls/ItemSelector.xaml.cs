@@ -22,7 +22,7 @@ namespace NorriNo.Controls
         public static readonly BindableProperty HasDescriptionProperty = BindableProperty.Create(nameof(HasDescription), typeof(bool), typeof(ItemSelector), default(bool), propertyChanged: (bindable, oldValue, newValue) =>
         {
             ((ItemSelector)bindable).SelectorIcon.Source = (ImageSource)((bool)newValue ? "ic_info_outline_black.png" : "ic_chevron_right_black.png");
-            ((ItemSelector)bindable).OnSelectItemCommandChanged();
+            ((ItemSelector)bindable).UpdateSelectorIconVisibility();
         });
         public bool HasDescription { get => (bool)GetValue(HasDescriptionProperty); set => SetValue(HasDescriptionProperty, value); }
 

@@ -37,8 +37,8 @@ namespace NorriNo.Database
         private SQLiteConnection _connection;
 
         /// <summary>
-        /// If opening or creating tables throws, the exception is only logged and the connection
-        /// may stay null, so later calls would fail.
+        /// If opening or creating tables throws, the exception is logged and thrown on, so no
+        /// instance is kept with a missing connection.
         /// </summary>
         public NorriNoDatabase(string path)
         {
@@ -59,6 +59,7 @@ namespace NorriNo.Database
                 catch (Exception ex)
                 {
                     Logger.LogException(ex);
+                    throw;
                 }
             }
         }

@@ -358,9 +358,9 @@ namespace NorriNo.Helpers
                         var endTagLength = "</address>".Length;
 
                         var linkText = description.Substring(index + startTagLength, resultsAndTags[matchIndex].Length - startTagLength - endTagLength);
-                        //The url encode is optional...
+                        //The query is url encoded, so an &, # or + stays part of the address
                         //https: //developers.google.com/maps/documentation/urls/get-started
-                        var linkUrl = "https://maps.google.com/?q=" + linkText.Replace(" ", "+");
+                        var linkUrl = "https://maps.google.com/?q=" + System.Net.WebUtility.UrlEncode(linkText);
                         formattedString.Spans.Add(new NorriNo.Controls.HyperlinkSpan()
                         {
                             Text = linkText,

@@ -40,6 +40,11 @@ namespace NorriNo.JsonConverters
                 if (DateTimeHelper.TryParse(strData, out result))
                     return result;
             }
+            else if (reader.TokenType == JsonToken.Date)
+            {
+                // A reader that parses dates itself hands the ISO 8601 string over as a date.
+                return (DateTimeOffset)jsonToken;
+            }
             // Unparseable strings and other token types give null, not an error.
             return null;
         }

@@ -268,12 +268,13 @@ namespace NorriNo.Models
 
         /// <summary>
         /// The lock is re-entered in UpdateOrgConCurrentState; C# lock is reentrant on the same
-        /// thread.
+        /// thread. The new state is compared with the stored one before the org replaces it.
         /// </summary>
         public void UpdateOrgCon(PelbeRa.Core.Models.OrgCon orgCon)
         {
             lock (_dataLock)
             {
+                UpdateTransistionStates(orgCon.CurrentState);
                 OrgCon = orgCon;
                 UpdateOrgConCurrentState(orgCon.CurrentState);
             }

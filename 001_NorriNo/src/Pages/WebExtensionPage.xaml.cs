@@ -63,8 +63,8 @@ namespace NorriNo.Pages
 
 				var url = args.Url;
 
-				// Either id stays null when its parameter is absent, and the clock page then gets
-				// no preselection for it.
+				// Either id stays null when its parameter is absent or not a GUID, and the clock
+				// page then gets no preselection for it.
 				Guid? jobGuid = null, serviceItemGuid = null;
 
 				var jobGuidStr = String.Empty;
@@ -75,18 +75,19 @@ namespace NorriNo.Pages
 
 				if (jobIdx > -1)
 				{
-					// The 8 skips the "jobGuid=" prefix; exactly 36 characters are taken, so a
-					// shorter value throws from Substring and a malformed one from Guid.Parse.
-					jobGuidStr = url.Substring(jobIdx + 8, 36);
-					jobGuid = Guid.Parse(jobGuidStr);
+					// The 8 skips the "jobGuid=" prefix; at most 36 characters are taken.
+					jobGuidStr = url.Substring(jobIdx + 8, Math.Min(36, url.Length - jobIdx - 8));
+					if (Guid.TryParse(jobGuidStr, out Guid parsedJobGuid))
+						jobGuid = parsedJobGuid;
 				}
 
 				if (serviceItemIdx > -1)
 				{
-					// The 16 skips "serviceItemGuid="; the same 36-character rule and exceptions
-					// apply as for jobGuid.
-					serviceItemGuidStr = url.Substring(serviceItemIdx + 16, 36);
-					serviceItemGuid = Guid.Parse(serviceItemGuidStr);
+					// The 16 skips "serviceItemGuid="; the same 36-character rule applies as for
+					// jobGuid.
+					serviceItemGuidStr = url.Substring(serviceItemIdx + 16, Math.Min(36, url.Length - serviceItemIdx - 16));
+					if (Guid.TryParse(serviceItemGuidStr, out Guid parsedServiceItemGuid))
+						serviceItemGuid = parsedServiceItemGuid;
 				}
 
 				// Open clock page in clock in mode

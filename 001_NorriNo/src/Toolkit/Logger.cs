@@ -147,10 +147,10 @@ namespace NorriNo.Toolkit
                 var index = filePath.IndexOf("Xamarin/NorriNo", StringComparison.CurrentCultureIgnoreCase);
                 if (index != -1)
                 {
-                    // Skips the 17-character marker "Xamarin/NorriNo" plus its trailing
+                    // Skips the 15-character marker "Xamarin/NorriNo" plus its trailing
                     // separator. For example, ".../Xamarin/NorriNo/Toolkit/Logger.cs" becomes
                     // "Toolkit/Logger.cs".
-                    result += filePath.Substring(index + 17);
+                    result += filePath.Substring(index + 16);
                 }
                 else
                 {

@@ -242,6 +242,15 @@ namespace NorriNo.ViewModels
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         var totals = new List<ClockEventCustomOtTypes>();
+                        // A column that an older event needs and the newest event lacks is added
+                        // at the end.
+                        ClockEventCustomOtTypes Total(string displayName)
+                        {
+                            var total = totals.Find(obj => obj.DisplayName == displayName);
+                            if (total == null)
+                                totals.Add(total = new ClockEventCustomOtTypes() { DisplayName = displayName, Minutes = 0 });
+                            return total;
+                        }
                         int totalMinutes = 0;
                         int totalBreakMinutes = 0;
                         lock (_clockEventsLock)
@@ -301,8 +310,8 @@ namespace NorriNo.ViewModels
                                     if (clockEvent.OvertimeInfo.CustomOtTypes != null && clockEvent.OvertimeInfo.CustomOtTypes.Count > 0)
                                     {
                                         // The first event that reaches here is the newest one, and
-                                        // it fixes which total columns exist and their order.
-                                        // Later events only add to the columns by DisplayName.
+                                        // it fixes which total columns come first and their order.
+                                        // Later events add to the columns by DisplayName.
                                         if (totals.Count == 0)
                                         {
                                             foreach (ClockEventCustomOtTypes customOtType in clockEvent.OvertimeInfo.CustomOtTypes)
@@ -314,7 +323,7 @@ namespace NorriNo.ViewModels
                                         {
                                             // The (int) cast truncates fractional minutes for each
                                             // event before summing.
-                                            totals.Find(obj => obj.DisplayName == customOtType.DisplayName).Minutes += (int)customOtType.Minutes;
+                                            Total(customOtType.DisplayName).Minutes += (int)customOtType.Minutes;
                                         }
                                     }
                                     else
@@ -329,9 +338,9 @@ namespace NorriNo.ViewModels
                                             totals.Add(new ClockEventCustomOtTypes() { DisplayName = "OT1", Minutes = 0 });
                                             totals.Add(new ClockEventCustomOtTypes() { DisplayName = "OT2", Minutes = 0 });
                                         }
-                                        totals.Find(obj => obj.DisplayName == "Reg").Minutes += (int)clockEvent.OvertimeInfo.RegularMinutes;
-                                        totals.Find(obj => obj.DisplayName == "OT1").Minutes += (int)clockEvent.OvertimeInfo.OT1Minutes;
-                                        totals.Find(obj => obj.DisplayName == "OT2").Minutes += (int)clockEvent.OvertimeInfo.OT2Minutes;
+                                        Total("Reg").Minutes += (int)clockEvent.OvertimeInfo.RegularMinutes;
+                                        Total("OT1").Minutes += (int)clockEvent.OvertimeInfo.OT1Minutes;
+                                        Total("OT2").Minutes += (int)clockEvent.OvertimeInfo.OT2Minutes;
                                     }
                                 } 
                                 else
@@ -343,7 +352,7 @@ namespace NorriNo.ViewModels
                                         totals.Add(new ClockEventCustomOtTypes() { DisplayName = "Reg", Minutes = 0 });
                                     }
 
-                                    totals.Find(obj => obj.DisplayName == "Reg").Minutes += (int)clockEvent.OriginalTimeInfo.Duration;
+                                    Total("Reg").Minutes += (int)clockEvent.OriginalTimeInfo.Duration;
                                 }
 
                                 ClockEventViewModel viewModel = new ClockEventViewModel( clockEvent );

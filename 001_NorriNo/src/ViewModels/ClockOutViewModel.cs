@@ -111,6 +111,7 @@ namespace NorriNo.ViewModels
                     Account currentAccount = AccountManager.Instance.CurrentAccount;
                     if (currentAccount == null)
                     {
+                        HideLoadingText();
                         return;
                     }
 

@@ -65,8 +65,8 @@ namespace NorriNo.ViewModels
         private void RefreshLogsView(bool loadLogs = false)
         {
             ShowLoadingText("Loading. Please wait...");
-            // Loading and formatting run on a background thread. LogsText is set from that thread,
-            // and only hiding the loading text goes back to the main thread.
+            // Loading and formatting run on a background thread. Setting LogsText and hiding the
+            // loading text go back to the main thread.
             Task.Run(() =>
             {
                 if (loadLogs)
@@ -87,10 +87,9 @@ namespace NorriNo.ViewModels
                     }
                 }
 
-                LogsText = logsStringBuilder.ToString();
-
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    LogsText = logsStringBuilder.ToString();
                     HideLoadingText();
                 });
             });

@@ -25,7 +25,6 @@ namespace NorriNo.ViewModels
         {
             get { return _testInProgress; }
             // Each command's CanExecute reads this flag, so every command must be re-queried here.
-            // A command added to the page but left out of this list keeps its stale enabled state.
             set
             {
                 _testInProgress = value;
@@ -39,6 +38,8 @@ namespace NorriNo.ViewModels
                 ((Command)DisableMainAccountCommand).ChangeCanExecute();
                 ((Command)TestOfflineIntervalCheck).ChangeCanExecute();
                 ((Command)ClearRecentJobList).ChangeCanExecute();
+                ((Command)GPSGeofenceWarn).ChangeCanExecute();
+                ((Command)GPSGeofenceAlert).ChangeCanExecute();
             }
         }
 
@@ -47,13 +48,13 @@ namespace NorriNo.ViewModels
         public string ClockEventIdText
         {
             get { return _clockEventIdText; }
-            // int.Parse throws on empty or non-numeric text, so clearing the entry or typing a
-            // letter raises FormatException from the binding. The text is stored before parsing,
-            // so on failure ClockEventId keeps its previous value.
+            // The text is stored before parsing; empty or non-numeric text leaves ClockEventId at
+            // its previous value.
             set
             {
                 SetProperty(ref _clockEventIdText, value);
-                ClockEventId = int.Parse(_clockEventIdText);
+                if (int.TryParse(_clockEventIdText, out int clockEventId))
+                    ClockEventId = clockEventId;
             }
         }
 
@@ -61,11 +62,12 @@ namespace NorriNo.ViewModels
         {
             get { return _gpsIdText; }
             // Same parsing rule as ClockEventIdText: the text is stored first, and empty or
-            // non-numeric input throws while GpsId keeps its old value.
+            // non-numeric input leaves GpsId at its old value.
             set
             {
                 SetProperty(ref _gpsIdText, value);
-                GpsId = int.Parse(_gpsIdText);
+                if (int.TryParse(_gpsIdText, out int gpsId))
+                    GpsId = gpsId;
             }
         }
 

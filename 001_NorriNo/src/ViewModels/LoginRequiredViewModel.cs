@@ -211,12 +211,13 @@ namespace NorriNo.ViewModels
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                // This guard makes both the prompt and the navigation happen once. Resume events
-                // that arrive afterwards do nothing.
+                // This guard makes both the prompt and the navigation happen once. It is set before
+                // the prompt is awaited, so resume events that arrive afterwards do nothing.
                 if (permissionAsked)
                 {
                     return;
                 }
+                permissionAsked = true;
 
                 //If any of the accounts have GPS Clocking on, lets ask for location permission. Only need to do once, it tracks on all accounts
                 if (AccountManager.Instance.IsLocationTrackingNeeded())
@@ -243,10 +244,6 @@ namespace NorriNo.ViewModels
                     Logger.LogInfo("Load complete, going to clock page");
                     Navigation.NavigateToClockPage();
                 }
-
-                // Set only after navigation. A resume that runs while the prompt is still awaited
-                // can pass the guard and navigate a second time.
-                permissionAsked = true;
             });
         }
 

@@ -98,14 +98,21 @@ namespace NorriNo.ViewModels
 
                         var itemSearchPage = new ItemSearchPage(items, async (item) =>
                         {
-                            //prevent crashing when the modal stack is already empty
-                            if (Application.Current.MainPage.Navigation.ModalStack.Count == 0)
+                            try
                             {
-                                return;
+                                //prevent crashing when the modal stack is already empty
+                                if (Application.Current.MainPage.Navigation.ModalStack.Count == 0)
+                                {
+                                    return;
+                                }
+                                await Application.Current.MainPage.Navigation.PopModalAsync();
+                                Models.Account selectedAccount = (Models.Account)item.Value;
+                                await AddAccount(selectedAccount);
                             }
-                            await Application.Current.MainPage.Navigation.PopModalAsync();
-                            Models.Account selectedAccount = (Models.Account)item.Value;
-                            await AddAccount(selectedAccount);
+                            catch (Exception ex)
+                            {
+                                NotificationCenter.Send("Error", ex);
+                            }
                         }, "Account");
                         itemSearchPage.Title = "Select Account";
 
@@ -129,13 +136,11 @@ namespace NorriNo.ViewModels
                 }
             }, () => !IsLoading);
 
-            NewSignUpCommand = new Command(() =>
+            NewSignUpCommand = new Command(async () =>
             {
                 try
                 {
-                    // The task is not awaited, so the catch only sees exceptions thrown
-                    // synchronously while starting the launch.
-                    Xamarin.Essentials.Launcher.OpenAsync("https://www.timeclock.example/freetrial");
+                    await Xamarin.Essentials.Launcher.OpenAsync("https://www.timeclock.example/freetrial");
                 }
                 catch (Exception ex)
                 {

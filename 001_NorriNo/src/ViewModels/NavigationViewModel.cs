@@ -443,11 +443,15 @@ namespace NorriNo.ViewModels
                     location = MenuItems.Count + webExtension.location + 1;
                 }
 
-                // A negative value larger than the list is clamped to the top. Large positive
-                // values are not clamped, so Insert throws when location exceeds Count.
+                // A negative value larger than the list is clamped to the top, and a positive one
+                // past the end is appended.
                 if (location < 0)
                 {
                     location = 0;
+                }
+                else if (location > MenuItems.Count)
+                {
+                    location = MenuItems.Count;
                 }
 
                 var menuItem = new NavigationMenuItem(

@@ -24,7 +24,7 @@ namespace NorriNo.ViewModels
             set
             {
                 _subject = value;
-                HasSubject = true;
+                HasSubject = !string.IsNullOrEmpty(value);
             }
         }
 
@@ -50,7 +50,7 @@ namespace NorriNo.ViewModels
 
         public NotificationDetailsViewModel(NotificationViewModel.NotificationItem notificationItem)
         {
-            // Must come before the Subject assignment, whose setter sets HasSubject to true.
+            // Must come before the Subject assignment, whose setter sets HasSubject.
             HasSubject = false;
             From = notificationItem.From;
             Message = notificationItem.Message;
@@ -108,8 +108,15 @@ namespace NorriNo.ViewModels
                 catch (APIException ex)
                 {
                     // After an API error the call is repeated with the second argument set to
-                    // true.
-                    await NorriNoService.Instance.SetNotificationReadFlag(notificationItem.userNotification, true);
+                    // true; a failure of that one is logged too.
+                    try
+                    {
+                        await NorriNoService.Instance.SetNotificationReadFlag(notificationItem.userNotification, true);
+                    }
+                    catch (Exception retryEx)
+                    {
+                        Logger.LogException(retryEx);
+                    }
                 }
                 catch (Exception ex)
                 {

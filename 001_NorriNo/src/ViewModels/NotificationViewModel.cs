@@ -31,8 +31,10 @@ namespace NorriNo.ViewModels
             get { return _isRefreshing; }
             set
             {
-                // Any write, even false, sends paging back to the first page.
-                pageToLoad = 0;
+                // Any write, even false, sends paging back to the first page, unless a page is
+                // still being fetched: that page's results then keep their place in the list.
+                if (!_refreshing)
+                    pageToLoad = 0;
                 _isRefreshing = value;
                 OnPropertyChanged("IsRefreshing");
             }
@@ -83,7 +85,7 @@ namespace NorriNo.ViewModels
             }
         }
 
-        public async void itemTapped(NotificationItem notificationItem)
+        public async Task itemTapped(NotificationItem notificationItem)
         {
             await Navigation.PushAsync(new NorriNo.Pages.NotificationDetailsPage(notificationItem), true);
         }
@@ -187,9 +189,15 @@ namespace NorriNo.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    // On failure the busy flag is still cleared below, but the loading indicator
-                    // and pull-to-refresh are left as they were.
+                    // On failure the busy flag is still cleared below, and the loading indicator and
+                    // pull-to-refresh are ended.
                     NotificationCenter.SendOnMainThread("Error", ex);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        _listView.EndRefresh();
+                        HideLoadingText();
+                        IsLoading = false;
+                    });
                 }
 
                 lock (_refreshLock)
@@ -287,8 +295,8 @@ namespace NorriNo.ViewModels
                 set
                 {
                     _subject = value;
-                    // Any assignment, even null or empty, marks the item as having a subject.
-                    HasSubject = true;
+                    // Only a non-empty subject marks the item as having a subject.
+                    HasSubject = !string.IsNullOrEmpty(value);
                 }
             }
 
@@ -366,7 +374,7 @@ namespace NorriNo.ViewModels
                 Unread = true;
                 Template = "default";
 
-                this.TapCommand = new Command(parameter =>
+                this.TapCommand = new Command(async parameter =>
                 {
                     // SetBusy returning false means a tap is already being handled, which stops a
                     // double tap from opening the page twice.
@@ -374,7 +382,7 @@ namespace NorriNo.ViewModels
                     {
                         return;
                     }
-                    this.ViewModel.itemTapped(parameter as NotificationItem);
+                    await this.ViewModel.itemTapped(parameter as NotificationItem);
                     this.ClearBusy();
                 });
             }
@@ -396,8 +404,15 @@ namespace NorriNo.ViewModels
                 catch (APIException ex)
                 {
                     // After an API error the delete is repeated with the second argument set to
-                    // true.
-                    await NorriNoService.Instance.DeleteNotification(item.userNotification, true);
+                    // true; a failure of that one is logged too.
+                    try
+                    {
+                        await NorriNoService.Instance.DeleteNotification(item.userNotification, true);
+                    }
+                    catch (Exception retryEx)
+                    {
+                        Logger.LogException(retryEx);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -106,9 +106,9 @@ namespace NorriNo.ViewModels
         execute: (args) =>
         {
           // Only clock and location rows carry an OfflineEvent; server sync and note rows have
-          // none, so this would throw for them.
+          // none, so they are left to the toolbar's Delete.
           EventViewModel eventView = args as EventViewModel;
-          if (eventView != null) {
+          if (eventView?.OfflineEvent != null) {
             // One row can stand for several stored events, so every unique id in the group is
             // deleted.
             OfflineEventDatabase.DeleteEvents(eventView.OfflineEvent.GetEventUniqueIds());
@@ -208,6 +208,7 @@ namespace NorriNo.ViewModels
       Device.BeginInvokeOnMainThread(() =>
       {
         ((Command)SyncCommand).ChangeCanExecute();
+        ((Command)DeleteEventsCommand).ChangeCanExecute();
         ((Command)DeleteEventCommand).ChangeCanExecute();
         ((Command)EventSelectedCommand).ChangeCanExecute();
       });
@@ -223,6 +224,7 @@ namespace NorriNo.ViewModels
       Device.BeginInvokeOnMainThread(() =>
       {
         ((Command)SyncCommand).ChangeCanExecute();
+        ((Command)DeleteEventsCommand).ChangeCanExecute();
         ((Command)DeleteEventCommand).ChangeCanExecute();
         ((Command)EventSelectedCommand).ChangeCanExecute();
         RefreshOfflineEvents();

@@ -455,7 +455,9 @@ namespace NorriNo.ViewModels
           SettingsText = getAlwaysAllowAdroidMessage() ;
         }
       } else if (result == LocationService.PermssionCheckEnum.NeedsHighAccuracy) {
-        // This message is used on both platforms.
+        // This message is used on both platforms; on Android the button opens the system
+        // location settings.
+        goToAppSettings = false;
         SettingsText = getHighAccuracyIOSMessage() ;
       } else if (result == LocationService.PermssionCheckEnum.NeedsPermission) {
         if (Device.RuntimePlatform == Device.iOS) {

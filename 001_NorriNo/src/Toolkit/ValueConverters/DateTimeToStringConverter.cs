@@ -25,7 +25,7 @@ namespace NorriNo.Toolkit.ValueConverters
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (!string.IsNullOrEmpty(value as string))
-                return DateTimeOffset.ParseExact(value as string, (string)parameter, culture);
+                return parameter == null ? DateTimeOffset.Parse(value as string, culture) : DateTimeOffset.ParseExact(value as string, (string)parameter, culture);
             else
                 return null;
         }
