@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -31,7 +32,7 @@ namespace NorriNo.Tests
                 'reportRequiredForClockIn': 'required', 'gpsSetting': 'enabled', 'gpsAccuracyMeters': 20 },
   'currentState': { 'clockedIn': 'clockedIn' },
   'availableJobs': [ { 'guid': '22222222-2222-2222-2222-222222222222', 'code': 1, 'name': 'Paint', 'status': 'active' } ],
-  'availableServiceItems': [ { 'guid': '33333333-3333-3333-3333-333333333333', 'name': 'Sand', 'status': 'active', 'jobAccessControl': 'blockUnassigned' } ],
+  'availableServiceItems': [ { 'guid': '33333333-3333-3333-3333-333333333333', 'serviceItemCode': null, 'name': 'Sand', 'status': 'active', 'jobAccessControl': 'blockUnassigned' } ],
   'customFields': [
     { 'guid': 'aaaaaaaa-0000-0000-0000-000000000001', 'name': 'Notes', 'type': 'string', 'clockInEnabled': true },
     { 'guid': 'aaaaaaaa-0000-0000-0000-000000000002', 'name': 'Miles', 'type': 'number', 'minValue': 0, 'maxValue': 500 },
@@ -54,6 +55,7 @@ namespace NorriNo.Tests
             Assert.True(org.IsLocationTrackingEnabled());
             Assert.Equal(20, org.GetGpsAccuracy());
             Assert.Equal(JobAcccessControlType.BlockUnassigned, org.AvailableServiceItems[0].JobAccessControl);
+            Assert.Null(org.AvailableServiceItems[0].Code);
             var number = Assert.IsType<NumberCustomField>(org.CustomFields[1]);
             Assert.Equal(500, number.MaxValue);
             var list = Assert.IsType<ListCustomField>(org.CustomFields[2]);
@@ -104,6 +106,23 @@ namespace NorriNo.Tests
             var eventJson = JObject.FromObject(offline);
             Assert.Equal("Red", eventJson["customFieldData"][2]["listItemName"].ToString());
             AssertValues(eventJson.ToObject<OfflineClockEvent>().CustomFieldData);
+
+            // A number typed where the decimal separator is a comma goes out, and comes back, as 1.5.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                request.CustomFieldValues = new List<BaseCustomFieldValue> { new NumberCustomFieldValue { Name = "Miles", ValueString = "1,5" } };
+                body = JObject.Parse(request.ToOfflineEventJsonString());
+                Assert.Equal("1.5", body["customFieldData"]["Miles"]["value"].ToString());
+                Assert.Equal(1.5, Assert.IsType<NumberCustomFieldValue>(body.ToObject<ClockInRequest>().CustomFieldValues[0]).Value);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         static OrgCon RulesOrgCon(JobSetting jobSetting, ServiceItemSetting serviceItemSetting) => new OrgCon
@@ -161,6 +180,8 @@ namespace NorriNo.Tests
             Assert.Equal("Report is required",
                 Assert.Throws<ValidationException>(() => ReportValidator.ValidateReport(ClockReportSetting.Required, 1000, "")).Message);
             Assert.Throws<ValidationException>(() => ReportValidator.ValidateReport(ClockReportSetting.Optional, 1000, new string('x', 65536)));
+            Assert.Equal("Report must not exceed 500 characters",
+                Assert.Throws<ValidationException>(() => ReportValidator.ValidateReport(ClockReportSetting.Optional, 500, new string('x', 501))).Message);
             ReportValidator.ValidateReport(ClockReportSetting.Optional, 1000, null);
 
             FeedbackValidator.ValidateFeedbackMessage(new string('x', 1000));
@@ -174,27 +195,40 @@ namespace NorriNo.Tests
             var root = Guid.NewGuid();
             var response = new GroupStatusResponse($@"{{ 'clockStatus': {{
                 '{EmpGuid}': {{ 'status': 'clockedIn', 'jobGuid': null, 'clockedInRootId': 9, 'clockInRootGuid': '{root}' }},
-                '{other}': {{ 'status': 'clockedOut' }} }} }}");
+                '{other}': {{ 'status': 'clockedOut', 'clockedInRootId': null, 'clockInTime': null }} }} }}");
 
             var ann = response.GroupStatus.Single(s => s.EmployeeGuid == EmpGuid);
             Assert.Equal(ClockState.ClockedIn, ann.ClockState);
             Assert.Null(ann.JobGuid);
             Assert.Equal(9, ann.RootId);
             Assert.Equal(root, ann.RootGuid);
-            Assert.Equal(ClockState.ClockedOut, response.GroupStatus.Single(s => s.EmployeeGuid == other).ClockState);
+            var bob = response.GroupStatus.Single(s => s.EmployeeGuid == other);
+            Assert.Equal((ClockState.ClockedOut, null, null), (bob.ClockState, bob.RootId, bob.ClockInTime));
         }
 
         [Fact]
         public void GroupClockInAndOutResponses_ReadEachEmployeesResult()
         {
             var root = Guid.NewGuid();
-            var clockIn = new GroupClockInResponse($@"{{ 'clockedIn': {{ '{EmpGuid}': {{ 'clockedIn': true, 'clockedInRootId': 5, 'clockedInRootGuid': '{root}' }} }} }}");
-            var item = Assert.Single(clockIn.ClockedIn);
+            var other = Guid.NewGuid();
+            var clockIn = new GroupClockInResponse($@"{{ 'clockedIn': {{ '{EmpGuid}': {{ 'clockedIn': true, 'clockedInRootId': 5, 'clockedInRootGuid': '{root}' }},
+                '{other}': {{ 'clockedIn': false, 'clockedInRootId': null }} }} }}");
+            var item = clockIn.ClockedIn.Single(i => i.EmployeeGuid == EmpGuid);
             Assert.Equal((EmpGuid, true, 5L, root), (item.EmployeeGuid, item.ClockedIn, item.RootId.Value, item.RootGuid.Value));
+            var notIn = clockIn.ClockedIn.Single(i => i.EmployeeGuid == other);
+            Assert.Equal((false, null, null), (notIn.ClockedIn, notIn.RootId, notIn.RootGuid));
 
             var clockOut = new GroupClockOutResponse($@"{{ 'clockedOut': {{ '{EmpGuid}': false }} }}");
             var outItem = Assert.Single(clockOut.ClockedOut);
             Assert.Equal((EmpGuid, false), (outItem.EmployeeGuid, outItem.ClockedOut));
+        }
+
+        [Fact]
+        public void UpdateLookupPositionRequest_SendsTheLocationsAltitude()
+        {
+            var request = new UpdateLookupPositionRequest { Location = new Location { Altitude = 120, Accuracy = 8 } };
+            var location = JObject.Parse(JsonConvert.SerializeObject(request))["location"];
+            Assert.Equal((120.0, 8.0), ((double)location["altitude"], (double)location["accuracy"]));
         }
 
         [Fact]

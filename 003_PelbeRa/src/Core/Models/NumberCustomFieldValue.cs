@@ -1,3 +1,4 @@
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 
 namespace PelbeRa.Core.Models
@@ -15,8 +16,8 @@ namespace PelbeRa.Core.Models
             set
             {
                 _value = value;
-                // Uses the current culture's number format, and the text form is what goes into
-                // JSON.
+                // Uses the current culture's number format, the same as typed text; the JSON
+                // methods turn it into the invariant form.
                 ValueString = _value.ToString();
             }
         }
@@ -46,19 +47,20 @@ namespace PelbeRa.Core.Models
         }
 
         /// <summary>
-        /// The value goes out as the text form, not a JSON number.
+        /// The value goes out as text, not a JSON number; a number in the current culture's
+        /// format goes out in the invariant culture's (1,5 as 1.5), any other text as it is.
         /// </summary>
         public override JObject ToJson()
         {            
             var jObj = base.ToJson();            
-            jObj.Add("value", new JValue(ValueString));
+            jObj.Add("value", new JValue(double.TryParse(ValueString, out var number) ? number.ToString(CultureInfo.InvariantCulture) : ValueString));
             return jObj;
         }
 
         public override JObject ToClockEventJson()
         {
             var jObj = base.ToClockEventJson();            
-            jObj.Add("value", new JValue(ValueString));
+            jObj.Add("value", new JValue(double.TryParse(ValueString, out var number) ? number.ToString(CultureInfo.InvariantCulture) : ValueString));
             return jObj;
         }
     }

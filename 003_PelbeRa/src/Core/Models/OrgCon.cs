@@ -682,7 +682,7 @@ namespace PelbeRa.Core.Models
         {
             if (Settings.ServiceItemOrder == ServiceItemOrder.IdAsc)
             {
-                serviceItemList.Sort((x, y) => x.Code.CompareTo(y.Code));
+                serviceItemList.Sort((x, y) => Nullable.Compare(x.Code, y.Code));
             }
             else if (Settings.ServiceItemOrder == ServiceItemOrder.Name)
             {

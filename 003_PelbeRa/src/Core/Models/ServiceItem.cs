@@ -21,7 +21,7 @@ namespace PelbeRa.Core.Models
         /// Preset service item code, or null to use the device generated ID; per organization.
         /// </summary>
         [JsonProperty("serviceItemCode")]
-        public int Code { get; set; }
+        public int? Code { get; set; }
 
         /// <summary>
         /// Given name of the service item - readonly when syncing from server.

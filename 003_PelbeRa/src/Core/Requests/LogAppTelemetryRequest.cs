@@ -21,16 +21,15 @@ namespace PelbeRa.Core.Requests
 		public JArray events { get; set; }
 
 		/// <summary>
-		/// events is never initialized, so Validate throws NullReferenceException rather than
-		/// ArgumentException when it is unset.
+		/// events is never initialized, so Validate rejects it when it is unset.
 		/// </summary>
 		public override void Validate()
 		{
 			//Do nested validations
 			base.Validate();
 
-			// An empty array is rejected; array entries are not inspected.
-			if (events.Count == 0)
+			// An unset or empty array is rejected; array entries are not inspected.
+			if (events == null || events.Count == 0)
 			{
 				throw new ArgumentException("At least one app telemetry event is required for this operation");
 			}

@@ -22,14 +22,14 @@ namespace PelbeRa.Core.Responses
             {
                 // Each property value must be an object; a scalar here makes the cast throw.
                 var item = (JObject)pair.First;
-                // RootId is read as a non-null long, so a missing or null "clockedInRootId" fails
-                // conversion even though the property is nullable.
+                // An employee not clocked in may send a null root id and Guid, or none; both read
+                // as null.
                 this.ClockedIn.Add(new GroupClockInResponseItem
                 {
                     EmployeeGuid = GuidHelper.ParseString(pair.Name),
                     ClockedIn = item.Value<bool>("clockedIn"),
-                    RootId = item.Value<long>("clockedInRootId"),
-                    RootGuid = GuidHelper.ParseString(item.Value<string>("clockedInRootGuid"))
+                    RootId = item.Value<long?>("clockedInRootId"),
+                    RootGuid = GuidHelper.ParseStringIfExists(item.Value<string>("clockedInRootGuid"))
                 });
             }
         }

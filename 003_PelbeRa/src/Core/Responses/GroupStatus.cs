@@ -41,9 +41,8 @@ namespace PelbeRa.Core.Responses
 
                 if (item["clockedInRootId"] != null)
                 {
-                    // The key is tested for presence only; a present JSON null here makes the long
-                    // conversion throw.
-                    status.RootId = item.Value<long>("clockedInRootId");
+                    // A present JSON null reads as null.
+                    status.RootId = item.Value<long?>("clockedInRootId");
                 }
 
                 // Reads "clockInRootGuid", while the group clock-in response uses
@@ -57,7 +56,7 @@ namespace PelbeRa.Core.Responses
                 {
                     // The JSON time is converted to DateTime, with the Kind following Json.NET's
                     // date parsing.
-                    status.ClockInTime = item.Value<DateTime>("clockInTime");
+                    status.ClockInTime = item.Value<DateTime?>("clockInTime");
                 }
 
                 this.GroupStatus.Add(status);

@@ -8,8 +8,8 @@ namespace PelbeRa.Core.Validators
         public const int MaxReportLength = 65535;
 
         /// <summary>
-        /// The length check uses the MaxReportLength constant, and the maxLength argument is not
-        /// read here.
+        /// The length check uses the maxLength argument, which the callers below take from the
+        /// org's settings.
         /// </summary>
         public static void ValidateReport(ClockReportSetting setting, int maxLength, string report)
         {
@@ -18,11 +18,11 @@ namespace PelbeRa.Core.Validators
                 throw new ValidationException("Report is required");
             }
 
-            // The length limit holds even when the report is optional; 65535 chars passes and
-            // 65536 throws.
-            if (!string.IsNullOrEmpty(report) && (report.Length > MaxReportLength))
+            // The length limit holds even when the report is optional; with a limit of 1000, 1000
+            // chars passes and 1001 throws.
+            if (!string.IsNullOrEmpty(report) && (report.Length > maxLength))
             {
-                throw new ValidationException(string.Format("Report must not exceed {0} characters", MaxReportLength));
+                throw new ValidationException(string.Format("Report must not exceed {0} characters", maxLength));
             }
         }
 

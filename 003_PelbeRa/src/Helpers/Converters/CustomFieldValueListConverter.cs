@@ -2,6 +2,7 @@ namespace PelbeRa.Helpers.Converters
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using PelbeRa.Core.Models;
@@ -39,7 +40,9 @@ namespace PelbeRa.Helpers.Converters
                 }
                 else if (value is NumberCustomFieldValue number)
                 {
-                    number.ValueString = item.Value<string>("value");
+                    // The JSON holds the invariant form (see NumberCustomFieldValue.ToJson).
+                    var valueText = item.Value<string>("value");
+                    number.ValueString = double.TryParse(valueText, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed.ToString() : valueText;
                 }
                 else if (item["value"] != null)
                 {

@@ -37,8 +37,7 @@ namespace PelbeRa.Helpers.Converters
                 locationObject.Add("latitude", request.Location.Latitude);
                 locationObject.Add("longitude", request.Location.Longitude);
                 locationObject.Add("accuracy", request.Location.Accuracy);
-                // altitude is filled from Location.Accuracy, so both keys carry the same number.
-                locationObject.Add("altitude", request.Location.Accuracy);
+                locationObject.Add("altitude", request.Location.Altitude);
                 // The timestamp goes out as an ISO 8601 string through DateTimeHelper.
                 locationObject.Add("gpsTime", DateTimeHelper.GetISO8601String(request.Location.Timestamp));
                 // The status enum goes out as its integer value, not its name.
