@@ -274,7 +274,7 @@ namespace NorriNo.Droid
             Logger.LogInfo(">>>>>> MainActivity::OnStop");
 
             // Runs on every stop, even when no subscription to this name exists.
-            NotificationCenter.Unsubscribe((object)this, "CurrentAccountChangedNotification");
+            NotificationCenter.Unsubscribe(this, "CurrentAccountChangedNotification");
 
             NotificationCenter.Send("OnAppStopNotification");
 
