@@ -86,9 +86,7 @@ namespace NorriNo.Droid
             RequestPermissions(requiredPermission, REQUEST_MEDIA_FOR_CAMERA);
 
             // Completes in OnRequestPermissionsResult under REQUEST_MEDIA_FOR_CAMERA.
-            bool result = await _tcsCameraPermission.Task;
-
-            return result;
+            return await _tcsCameraPermission.Task;
         }
         #endregion
 
@@ -137,7 +135,7 @@ namespace NorriNo.Droid
                 var listener = new NotificationHelper();
                 // The token or failure arrives later on the listener. The catch below covers only
                 // exceptions thrown synchronously here.
-                var task = FirebaseMessaging.Instance.GetToken()
+                FirebaseMessaging.Instance.GetToken()
                                            .AddOnCompleteListener(this, listener)
                                            .AddOnFailureListener(this, listener);
             }
@@ -441,8 +439,7 @@ namespace NorriNo.Droid
         /// <param name="sender"></param>
         void OnActionLogDeviceTelemetry(object sender)
         {
-            PlatformInfo platformInfo = new PlatformInfo();
-            platformInfo.LogDeviceTelemetry();
+            new PlatformInfo().LogDeviceTelemetry();
         }
 
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
