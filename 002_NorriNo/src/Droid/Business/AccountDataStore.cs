@@ -33,9 +33,7 @@ namespace NorriNo.Droid.Business
         /// </summary>
         private Account getSecretData()
         {
-            var savedAccount = AccountStore.Create(Android.App.Application.Context, AccountStorePassword).FindAccountsForService(KeyStoreName).FirstOrDefault();
-
-            return savedAccount;
+            return AccountStore.Create(Android.App.Application.Context, AccountStorePassword).FindAccountsForService(KeyStoreName).FirstOrDefault();
         }
 
         /// <summary>
