@@ -165,7 +165,7 @@ namespace NorriNo.Droid.Business
                     else
                     {
                         // Version missing or unreadable
-                        Logger.LogError("accountData loaded, but version key missing!"); ;
+                        Logger.LogError("accountData loaded, but version key missing!");
                     }
                 }
             }
