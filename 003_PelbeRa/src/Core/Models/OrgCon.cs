@@ -444,17 +444,17 @@ namespace PelbeRa.Core.Models
         /// <returns>CustomField if it is found, null if not</returns>
         public BaseCustomField GetCustomField(string name)
         {
-            BaseCustomField customFieldNameObj = null;
+            BaseCustomField foundCustomField = null;
             // Compares with ordinal, case-sensitive Equals; a field with a null Name throws here.
-            foreach (var customFieldName in CustomFields)
+            foreach (var customField in CustomFields)
             {
-                if (customFieldName.Name.Equals(name))
+                if (customField.Name.Equals(name))
                 {
-                    customFieldNameObj = customFieldName;
+                    foundCustomField = customField;
                     break;
                 }
             }
-            return customFieldNameObj;
+            return foundCustomField;
         }
 
         /// <summary>
@@ -723,14 +723,14 @@ namespace PelbeRa.Core.Models
             // Iterate through all the custom fields and sort them alone with their lists
             for (var i = 0; i < CustomFields.Count; i++)
             {
-                var fields = CustomFields[i];
+                var field = CustomFields[i];
                 // Only list-type fields have items to reorder; the fields themselves keep their
                 // order.
-                if (fields.Type == CustomFieldType.List)
+                if (field.Type == CustomFieldType.List)
                 {
                     // Relies on every field of type List having been built as a ListCustomField,
                     // or the cast throws.
-                    var listCF = (ListCustomField)fields;
+                    var listCF = (ListCustomField)field;
                     if (Settings.CustomFieldOrder == CustomFieldOrder.IdAsc)
                     {
                         listCF.ListItems.Sort((x, y) => x.Code.CompareTo(y.Code));
