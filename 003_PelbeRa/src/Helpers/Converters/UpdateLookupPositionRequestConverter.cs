@@ -23,7 +23,7 @@ namespace PelbeRa.Helpers.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var request = (UpdateLookupPositionRequest)value;
-            var t = new JObject
+            var jObject = new JObject
             {
                 { "employeeGuid", request.EmployeeGuid },
                 { "customerGuid", request.CustomerGuid },
@@ -55,8 +55,8 @@ namespace PelbeRa.Helpers.Converters
                 locationObject.Add("status", (int)request.Status);
             }
 
-            t.Add("location", locationObject);
-            t.WriteTo(writer);
+            jObject.Add("location", locationObject);
+            jObject.WriteTo(writer);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace PelbeRa.Helpers.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var request = (UpdatePositionRequest)value;
-            var t = new JArray();
+            var jArray = new JArray();
             // Locations must not be null; an empty list writes an empty array.
             foreach (var l in request.Locations)
             {
@@ -43,10 +43,10 @@ namespace PelbeRa.Helpers.Converters
                     location.Add("violatedGeofenceGuid", new JValue((object)l.ViolatedGeofenceGuid));
                 }
 
-                t.Add(location);
+                jArray.Add(location);
             }
 
-            t.WriteTo(writer);
+            jArray.WriteTo(writer);
         }
     }
 }
