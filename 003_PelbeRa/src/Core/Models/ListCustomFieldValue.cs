@@ -20,7 +20,7 @@ namespace PelbeRa.Core.Models
             {
                 // JObject.Add throws if the base JSON already holds a key with the same name.
                 json.Add("list_name", new JValue(Value.Name));
-                json.Add("value", new JValue((long)Value.Code));
+                json.Add("value", new JValue(Value.Code));
             }
             return json;
         }
@@ -32,7 +32,7 @@ namespace PelbeRa.Core.Models
             {
                 json.Add("listItemGuid", Value.Guid);
                 json.Add("listItemName", new JValue(Value.Name));
-                json.Add("listItemValue", new JValue((long)Value.Code));
+                json.Add("listItemValue", new JValue(Value.Code));
             }
             return json;
         }

@@ -39,8 +39,7 @@ namespace PelbeRa.Helpers.Converters
                 // violated.
                 if (l.ViolatedGeofenceGuid != null)
                 {
-                    // The cast to object picks the JValue constructor that takes any value.
-                    location.Add("violatedGeofenceGuid", new JValue((object)l.ViolatedGeofenceGuid));
+                    location.Add("violatedGeofenceGuid", new JValue(l.ViolatedGeofenceGuid));
                 }
 
                 jArray.Add(location);
