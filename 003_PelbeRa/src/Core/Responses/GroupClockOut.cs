@@ -25,11 +25,11 @@ namespace PelbeRa.Core.Responses
             {
                 // A non-boolean value, or a null, makes this cast throw and aborts the whole
                 // parse.
-                var item = (bool)((JValue)pair.First);
+                var clockedOut = (bool)((JValue)pair.First);
                 this.ClockedOut.Add(new GroupClockOutResponseItem
                     (
                         GuidHelper.ParseString(pair.Name),
-                        item
+                        clockedOut
                     ));
             }
         }
