@@ -98,14 +98,14 @@ namespace PelbeRa.Core.Validators
             {
                 // The selection is matched by Guid. A Guid that is not in ListItems is not
                 // rejected, because the loop just ends without a match.
-                foreach (ListCustomFieldItem selectionCriteria in customField.ListItems)
+                foreach (ListCustomFieldItem configuredItem in customField.ListItems)
                 {
-                    if (selectionCriteria.Guid.Equals(selectedListItem.Guid))
+                    if (configuredItem.Guid.Equals(selectedListItem.Guid))
                     {
                         // Name and Code must both match the configured item that has the same
                         // Guid, so a stale copy of a renamed item is rejected.
-                        if (!selectionCriteria.Name.Equals(selectedListItem.Name)
-                            || selectionCriteria.Code != selectedListItem.Code)
+                        if (!configuredItem.Name.Equals(selectedListItem.Name)
+                            || configuredItem.Code != selectedListItem.Code)
                         {
                             throw new ValidationException("Field " + customField.Name + "\'s selected item name does not match");
                         }
