@@ -31,11 +31,8 @@ namespace PelbeRa.Core.Models
         /// </summary>
         public override string ToString()
         {     
-            DateTimeOffset tempDate = this.Date;
-            tempDate = tempDate.ToLocalTime();
-            string formattedDate = tempDate.ToString("h:mm:ss.fff tt");                        
-            string stringRepresentation = formattedDate + ": " + this.Message;
-            return stringRepresentation;
+            string formattedDate = this.Date.ToLocalTime().ToString("h:mm:ss.fff tt");
+            return formattedDate + ": " + this.Message;
         }
     }
 }
