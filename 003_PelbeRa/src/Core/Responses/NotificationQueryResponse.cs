@@ -12,10 +12,10 @@ namespace PelbeRa.Core.Responses
         /// </summary>
         public List<UserNotification> UserNotification { get; protected set; }
 
-        public NotificationQueryResponse(List<UserNotification> events)
+        public NotificationQueryResponse(List<UserNotification> notifications)
             : base()
         {
-            UserNotification = events;
+            UserNotification = notifications;
         }
     }
 }
