@@ -25,7 +25,7 @@ namespace PelbeRa.Helpers.Converters
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var request = (UpdatePositionRequest)value;
-            var t = new JArray();
+            var jArray = new JArray();
             // Locations must not be null; an empty list writes an empty array.
             foreach (var l in request.Locations)
             {
@@ -39,14 +39,13 @@ namespace PelbeRa.Helpers.Converters
                 // violated.
                 if (l.ViolatedGeofenceGuid != null)
                 {
-                    // The cast to object picks the JValue constructor that takes any value.
-                    location.Add("violatedGeofenceGuid", new JValue((object)l.ViolatedGeofenceGuid));
+                    location.Add("violatedGeofenceGuid", new JValue(l.ViolatedGeofenceGuid));
                 }
 
-                t.Add(location);
+                jArray.Add(location);
             }
 
-            t.WriteTo(writer);
+            jArray.WriteTo(writer);
         }
     }
 }
