@@ -313,8 +313,8 @@ namespace NorriNo.Business
                             var listLocation = locationList[j];
 
                             //check for aged out
-                            var age2 = (DateTimeOffset.UtcNow - listLocation.Timestamp).TotalSeconds;
-                            if (age2 > _appSettings.FixMaxAcceptableAge)
+                            var listLocationAge = (DateTimeOffset.UtcNow - listLocation.Timestamp).TotalSeconds;
+                            if (listLocationAge > _appSettings.FixMaxAcceptableAge)
                             {
                                 locationList.RemoveAt(j);
                                 if (locationList.Count == 0)
@@ -367,9 +367,9 @@ namespace NorriNo.Business
                     //if not, then create a new base
                     if (!foundClose)
                     {
-                        List<Location> new2 = new List<Location>();
-                        new2.Add(LastKnownLocation);
-                        highPowerLocations.Add(new2);
+                        List<Location> newCluster = new List<Location>();
+                        newCluster.Add(LastKnownLocation);
+                        highPowerLocations.Add(newCluster);
                     }
 
                     //if we have enough close points, then switch power modes.
@@ -393,14 +393,14 @@ namespace NorriNo.Business
                 // we need to save and update on everything - shifts for job + shifts for break + activities
 
                 //save to local store
-                Location theP2 = ConvertPosition(e.Position);
+                Location trackedLocation = ConvertPosition(e.Position);
 
                 // A fix that is too old is not stored, but the upload below can still run.
-                if (IsLocationValidForContinuousTracking(theP2))
+                if (IsLocationValidForContinuousTracking(trackedLocation))
                 {
-                    LocationDatabase.SaveLocation(theP2);
-                    LocationDatabase.SaveShiftLocation(theP2);
-                    PreviousContinuousTrackingLocation = theP2;
+                    LocationDatabase.SaveLocation(trackedLocation);
+                    LocationDatabase.SaveShiftLocation(trackedLocation);
+                    PreviousContinuousTrackingLocation = trackedLocation;
 
                     //notify
                     NotificationCenter.Send(NewLocationSavedNotification);
@@ -1027,7 +1027,7 @@ namespace NorriNo.Business
             foreach (var region in regions)
             {
                 // Check if region is still valid/needed
-                bool remove = false;
+                bool stillNeeded = false;
                 foreach (var kvp in activeGeofences)
                 {
                     foreach (var geofence in kvp.Value)
@@ -1036,13 +1036,13 @@ namespace NorriNo.Business
                         // matching active geofence are stopped.
                         if (geofence.LocationId == region.Value.Id)
                         {
-                            remove = true;
+                            stillNeeded = true;
                             break;
                         }
                     }
                 }
 
-                if (!remove)
+                if (!stillNeeded)
                 {
                     // Remove region if not needed anymore
                     removeRegions.Add(region.Value.Id);
