@@ -583,8 +583,7 @@ namespace NorriNo.Business
             }
 
             //settings
-            ListenerSettings ls = null;
-            ls = new ListenerSettings()
+            ListenerSettings ls = new ListenerSettings()
             {
                 AllowBackgroundUpdates = true,                                   //iOS only
                 PauseLocationUpdatesAutomatically = false,                       //iOS Only
@@ -1280,8 +1279,7 @@ namespace NorriNo.Business
             double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Sin(dLon / 2) * Math.Sin(dLon / 2) * Math.Cos(lat1) * Math.Cos(lat2);
             double c = 2 * Math.Asin(Math.Sqrt(a));
 
-            var ret = R * c * 1000.0;
-            return ret;
+            return R * c * 1000.0;
         }
 
         public NorriNo.Models.Geofence CheckClockInOutGeofences(Account account)
@@ -1350,15 +1348,13 @@ namespace NorriNo.Business
         public void checkAndNotifyHighPrecisionModeChanged()
         {
             HighPrecisionState lastState = AppTelemetryManager.Instance.getLastSeenHighPrecisionState();
-            // The cast relies on OnOff.Off being 0 and On being 1.
-            OnOff currentState = (OnOff)(CrossGeolocator.Current.IsHighAccuracyAuthorized() == true ? 1 : 0);
+            OnOff currentState = CrossGeolocator.Current.IsHighAccuracyAuthorized() ? OnOff.On : OnOff.Off;
             
             // The first sighting is only stored, so nothing is sent on the first run.
             if (lastState == null)
             {
-                OnOff initialState = currentState;
-                Logger.LogInfo($"XX:HighPrecisionModeChange - storing initial state with: {initialState}");
-                AppTelemetryManager.Instance.updateLastSeenHighPrecisionState(initialState);
+                Logger.LogInfo($"XX:HighPrecisionModeChange - storing initial state with: {currentState}");
+                AppTelemetryManager.Instance.updateLastSeenHighPrecisionState(currentState);
             }
             else if (!CrossGeolocator.Current.IsHighAccuracyAuthorized() &&  lastState.state == OnOff.On)
             {

@@ -1,7 +1,7 @@
 namespace NorriNo.Business
 {
     /// <summary>
-    /// Values are fixed: callers cast 0 and 1 to this type.
+    /// Values are fixed: stored and sent JSON holds them as the numbers 0 and 1.
     /// </summary>
     public enum OnOff
     {
