@@ -293,15 +293,15 @@ namespace NorriNo.Business
                     await Instance.SendStoredLocationsAsync();
 
                     Location location = await LocationService.Instance.GetLastKnownLocation();
-                    // Flag 32768 is sent with a clock out triggered by leaving a geofence.
+                    // Flags_geofenceClockOut is sent with a clock out triggered by leaving a geofence.
                     // Validation is skipped because no report or custom fields are collected here.
-                    await Instance.ClockOutGeneric(notification.account, true, "", new CustomFieldPairList(), location, 32768);
+                    await Instance.ClockOutGeneric(notification.account, true, "", new CustomFieldPairList(), location, BaseClockRequest.Flags_geofenceClockOut);
                 }
                 catch (APIException apiEx)
                 {
                     failed = true;
                     // A failed automatic clock out sets GeofenceWarning and saves it, so the next
-                    // clock out for this account sends flag 65536 (see ClockOutGeneric).
+                    // clock out for this account sends Flags_geofenceWarning (see ClockOutGeneric).
                     notification.account.GeofenceWarning = true;
                     AccountManager.Instance.Save();
                     if (apiEx.Code == APIException.ExceptionCode.OfflineUnavailable)
@@ -779,9 +779,9 @@ namespace NorriNo.Business
 
                 if (account.GeofenceWarning == true)
                 {
-                    // 65536 is ORed in on top of the caller's flags, so a geofence clock out after
+                    // Flags_geofenceWarning is ORed in on top of the caller's flags, so a geofence clock out after
                     // an earlier failed attempt sends 32768 | 65536 = 98304.
-                    request.Flags |= 65536;
+                    request.Flags |= BaseClockRequest.Flags_geofenceWarning;
                 }
                 request.EmployeeGuid = account.EmployeeGuid;
 
@@ -1337,12 +1337,11 @@ namespace NorriNo.Business
                     foreach (var r in response.Results)
                     {
                         // Reverse lookup the first offline event in an offline event batch.
-                        var uniqueId = r.UniqueId;
                         // The server echoes back the index assigned above, so r.UniqueId is a
                         // position in this events list; a result for an index outside 0..Count-1
                         // throws ArgumentOutOfRangeException, which the APIException handler below
                         // does not catch.
-                        ProcessedOfflineEvent evt = events[uniqueId];
+                        ProcessedOfflineEvent evt = events[r.UniqueId];
 
                         if (string.IsNullOrEmpty(r.Error))
                         {
