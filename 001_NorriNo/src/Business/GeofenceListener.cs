@@ -242,9 +242,9 @@ namespace NorriNo.Business
 
                     foreach (Geofence geofence in geofences)
                     {
-                        double lat = (double)geofence.CircularRegion.Latitude;
-                        double lon = (double)geofence.CircularRegion.Longitude;
-                        double radius = (double)geofence.CircularRegion.Radius;
+                        double lat = geofence.CircularRegion.Latitude;
+                        double lon = geofence.CircularRegion.Longitude;
+                        double radius = geofence.CircularRegion.Radius;
 
                         // When a last known location exists, it replaces the region's own centre
                         // and radius as the reported position and accuracy.
