@@ -9,6 +9,7 @@ using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Xamarin.Forms;
 using PelbeRa.Core.Models;
+using PelbeRa.Core.Validators;
 using NorriNo.Business;
 using NorriNo.Database;
 using NorriNo.Exceptions;
@@ -55,8 +56,7 @@ namespace NorriNo.ViewModels
         public BaseClockInOutViewModel()
         {
             ClockFormViewModel.ClockReportViewModel.EditorLabel = "Report";
-            // 65535 is the report editor's character limit.
-            ClockFormViewModel.ClockReportViewModel.CharLimit = 65535;
+            ClockFormViewModel.ClockReportViewModel.CharLimit = ReportValidator.MaxReportLength;
 
             var currentAccount = AccountManager.Instance.CurrentAccount;
             var orgCon = currentAccount.OrgCon;

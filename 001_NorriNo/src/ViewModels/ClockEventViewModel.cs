@@ -8,6 +8,7 @@ using NorriNo.Models;
 using NorriNo.Toolkit;
 using PelbeRa;
 using PelbeRa.Core.Models;
+using PelbeRa.Core.Validators;
 using Xamarin.Forms;
 
 namespace NorriNo.ViewModels
@@ -344,10 +345,10 @@ namespace NorriNo.ViewModels
             SetCustomFields(ClockOutFormViewModel, orgCon.GetCustomFields(false, employeeGuid, SelectedJob?.Guid, SelectedServiceItem?.Guid, orgCon.MemberOfGroups, true));
 
             ClockInFormViewModel.ClockReportViewModel.EditorLabel = "Report";
-            ClockInFormViewModel.ClockReportViewModel.CharLimit = 65535;
+            ClockInFormViewModel.ClockReportViewModel.CharLimit = ReportValidator.MaxReportLength;
             ClockInFormViewModel.ClockReportViewModel.IsVisible = orgCon.GetClockInReportSetting() != ClockReportSetting.Disabled;
             ClockOutFormViewModel.ClockReportViewModel.EditorLabel = "Report";
-            ClockOutFormViewModel.ClockReportViewModel.CharLimit = 65535;
+            ClockOutFormViewModel.ClockReportViewModel.CharLimit = ReportValidator.MaxReportLength;
             ClockOutFormViewModel.ClockReportViewModel.IsVisible = orgCon.GetClockOutReportSetting() != ClockReportSetting.Disabled;
         }
 
