@@ -283,8 +283,8 @@ namespace NorriNo.ViewModels
                 }
                 else if (cf.GetType() == typeof(ListCustomField))
                 {
-                    var loginTask = AccountManager.Instance.CurrentAccount?.OrgCon;
-                    var val = new ListCustomFieldValueViewModel(cf as ListCustomField, loginTask.Settings.CustomFieldDisplayFormat);
+                    var orgCon = AccountManager.Instance.CurrentAccount?.OrgCon;
+                    var val = new ListCustomFieldValueViewModel(cf as ListCustomField, orgCon.Settings.CustomFieldDisplayFormat);
                     if (pair != null && pair.CustomFieldValue != null)
                     {
                         val.SelectedItem = (pair.CustomFieldValue as ListCustomFieldValue).Value;
@@ -295,13 +295,13 @@ namespace NorriNo.ViewModels
         }
 
         /// <summary>
-        /// Resolves true straight away when permissions are as expected (result 0) or when the org
+        /// Resolves true straight away when permissions are as expected (Correct) or when the org
         /// neither warns nor forces. Otherwise it waits for the user's answer in the warning
         /// dialog.
         /// </summary>
         Task<bool> CheckLocationPermissions(Account currentAccount)
         {
-			if (LocationService.Instance.ArePermissionsSetCorrectly() != 0)
+			if (LocationService.Instance.ArePermissionsSetCorrectly() != LocationService.PermssionCheckEnum.Correct)
 			{
                 var tcs = new TaskCompletionSource<bool>();
                 AppSettings settings = currentAccount.OrgCon.AppSettings;
@@ -337,8 +337,7 @@ namespace NorriNo.ViewModels
                 }
 
                 // Start location gathering
-                Location lastKnownLocation = await LocationService.Instance.GetLastKnownLocation();
-                location = lastKnownLocation;
+                location = await LocationService.Instance.GetLastKnownLocation();
                 double lastLocationAge = TimeSpan.FromHours(1).TotalSeconds;
                 // A cached fix that already meets the clock criteria is returned at once, with no
                 // countdown.
