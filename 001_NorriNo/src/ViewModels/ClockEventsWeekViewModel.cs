@@ -321,9 +321,7 @@ namespace NorriNo.ViewModels
                                         }
                                         foreach (ClockEventCustomOtTypes customOtType in clockEvent.OvertimeInfo.CustomOtTypes)
                                         {
-                                            // The (int) cast truncates fractional minutes for each
-                                            // event before summing.
-                                            Total(customOtType.DisplayName).Minutes += (int)customOtType.Minutes;
+                                            Total(customOtType.DisplayName).Minutes += customOtType.Minutes;
                                         }
                                     }
                                     else
@@ -338,9 +336,9 @@ namespace NorriNo.ViewModels
                                             totals.Add(new ClockEventCustomOtTypes() { DisplayName = "OT1", Minutes = 0 });
                                             totals.Add(new ClockEventCustomOtTypes() { DisplayName = "OT2", Minutes = 0 });
                                         }
-                                        Total("Reg").Minutes += (int)clockEvent.OvertimeInfo.RegularMinutes;
-                                        Total("OT1").Minutes += (int)clockEvent.OvertimeInfo.OT1Minutes;
-                                        Total("OT2").Minutes += (int)clockEvent.OvertimeInfo.OT2Minutes;
+                                        Total("Reg").Minutes += clockEvent.OvertimeInfo.RegularMinutes;
+                                        Total("OT1").Minutes += clockEvent.OvertimeInfo.OT1Minutes;
+                                        Total("OT2").Minutes += clockEvent.OvertimeInfo.OT2Minutes;
                                     }
                                 } 
                                 else
@@ -352,7 +350,7 @@ namespace NorriNo.ViewModels
                                         totals.Add(new ClockEventCustomOtTypes() { DisplayName = "Reg", Minutes = 0 });
                                     }
 
-                                    Total("Reg").Minutes += (int)clockEvent.OriginalTimeInfo.Duration;
+                                    Total("Reg").Minutes += clockEvent.OriginalTimeInfo.Duration;
                                 }
 
                                 ClockEventViewModel viewModel = new ClockEventViewModel( clockEvent );
