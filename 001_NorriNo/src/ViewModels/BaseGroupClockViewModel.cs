@@ -55,13 +55,13 @@ namespace NorriNo.ViewModels
                 foreach (Employee employee in group.Employees)
                 {
                     bool found = false;
-                    foreach (Employee employee2 in _selectedEmployees)
+                    foreach (Employee selectedEmployee in _selectedEmployees)
                     {
-                        if (employee.Guid.Equals(employee2.Guid))
+                        if (employee.Guid.Equals(selectedEmployee.Guid))
                         {
-                            // employee2 is added rather than employee so the Contains check below
+                            // selectedEmployee is added rather than employee so the Contains check below
                             // matches the same instances taken from _selectedEmployees.
-                            groupEmployeesSelected.Add(employee2);
+                            groupEmployeesSelected.Add(selectedEmployee);
                             found = true;
                             break;
                         }
