@@ -382,14 +382,13 @@ namespace NorriNo.ViewModels
 
       // Get geofence settings from accout.
       bool ForceGPSPermissions = false;
-      bool TosAccepted = true;
+      bool TosPending = true;
       bool IsContinuousTrackingEnabled = false;
       Account account = AccountManager.Instance.CurrentAccount ;
       if ( account != null ) {
         ForceGPSPermissions = account.OrgCon.AppSettings.ForceGPSPermissions ;
-        // Despite its name, this local is true when the account has not yet accepted the terms;
-        // with no account it stays true.
-        TosAccepted = !account.TosAccepted;
+        // True while the account has not yet accepted the terms; with no account it stays true.
+        TosPending = !account.TosAccepted;
         IsContinuousTrackingEnabled = account.OrgCon.IsContinuousTrackingEnabled();
       }
       
@@ -397,7 +396,7 @@ namespace NorriNo.ViewModels
       mediumFont = (double)new FontSizeConverter().ConvertFromInvariantString("Medium");
       setInfoMessage(ForceGPSPermissions);
 
-      if(!TosAccepted) {
+      if(!TosPending) {
         TosVisible = false;
       } else {
         TosVisible = true;
@@ -411,7 +410,7 @@ namespace NorriNo.ViewModels
         DoneButton.Text = "Done";
         // While the terms are unaccepted and unchecked, the done button stays hidden so the user
         // cannot continue.
-        if(TosAccepted && !tosChecked) {
+        if(TosPending && !tosChecked) {
           DoneButton.IsVisible = false;
         } else {
           DoneButton.IsVisible = true;
@@ -422,7 +421,7 @@ namespace NorriNo.ViewModels
         PageTitle = "GPS Permission Misconfigured" ;
         // In check mode with terms pending, everything but the terms is hidden and no permission
         // check runs.
-        if(TosAccepted && !tosChecked) {
+        if(TosPending && !tosChecked) {
           SettingButtonIsVisible = false;
           DoneButton.IsVisible = false;
           BackButtonIsVisible = false;
@@ -522,13 +521,13 @@ namespace NorriNo.ViewModels
       Initialize();
       if(value) {
         // We want to scroll down a bit when we check the checkbox to show the continue button.
-        double vel = MainScrollView.ScrollY + 100;
+        double scrollTarget = MainScrollView.ScrollY + 100;
         if(!AskMode) {
           // In check mode the content above the button is taller, so it scrolls further: 100
           // points more, plus another 160.
-          vel += 160;
+          scrollTarget += 160;
         }
-        MainScrollView.ScrollToAsync(0, vel, true);
+        MainScrollView.ScrollToAsync(0, scrollTarget, true);
       }
       MainScrollView.ForceLayout();
     }
