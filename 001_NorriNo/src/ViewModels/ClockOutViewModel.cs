@@ -242,7 +242,7 @@ namespace NorriNo.ViewModels
                 string urlForBrowser = "https://" + baseUrl + "/members/apilogin?url=" +
                                        Uri.EscapeUriString("/members/activity/embeddedNotes");
                 
-                var av = new WebExtension
+                var webExtension = new WebExtension
                 {
                     Auth = true,
                     Title = "Activity Notes",
@@ -253,7 +253,7 @@ namespace NorriNo.ViewModels
                     location = TabPosition.Right,
                     cameraPermission = true
                 };
-                await Navigation.NavigateToWebExtension("Activity Notes", av);
+                await Navigation.NavigateToWebExtension("Activity Notes", webExtension);
             }, () => !IsLoading);
 
             SettingsCommand = new Command(() =>
