@@ -138,11 +138,11 @@ namespace NorriNo.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        var avEx = ex as APIException;
+                        var apiEx = ex as APIException;
                         // An unauthorized response ends startup here. initialized stays false, the
                         // loading text stays up and no navigation happens; the error handler owns
                         // what comes next.
-                        if (avEx != null && avEx.Code == APIException.ExceptionCode.AuthorizationRequired)
+                        if (apiEx != null && apiEx.Code == APIException.ExceptionCode.AuthorizationRequired)
                         {
                             NotificationCenter.SendOnMainThread("Error", ex);
                             return;
