@@ -57,9 +57,9 @@ namespace NorriNo.ViewModels
 
         private void LoadLogs()
         {
-            int rowCount;
+            int lastDbId;
 
-            _cachedLogs = LogDatabase.GetLogs(out rowCount);
+            _cachedLogs = LogDatabase.GetLogs(out lastDbId);
         }
 
         private void RefreshLogsView(bool loadLogs = false)
