@@ -154,12 +154,12 @@ namespace NorriNo.ViewModels
                 if (account != null)
                 {
                     TestInProgress = true;
-                    Guid orgConGuid = GuidHelper.ParseString(LocationLookupCustomer);
+                    Guid customerGuid = GuidHelper.ParseString(LocationLookupCustomer);
                     try
                     {
                         // 15 is passed unchanged as the first argument, and ClockEventId and GpsId
                         // come from the parsed text fields.
-                        await NotificationHandler.Instance.HandlePositionLookupAsync(15, orgConGuid, account.EmployeeGuid, ClockEventId, GpsId);
+                        await NotificationHandler.Instance.HandlePositionLookupAsync(15, customerGuid, account.EmployeeGuid, ClockEventId, GpsId);
 
                         NotificationCenter.Send("Alert", new AlertNotification { Title = "Success", Message = "Location lookup finished. Check your DB." });
                     }
