@@ -138,7 +138,7 @@ namespace NorriNo.ViewModels
                             // the server still returns them.
                             if (!notification.ToBeDeleted)
                             {
-                                var aux = new NotificationItem
+                                var item = new NotificationItem
                                 {
                                     ViewModel = this,
                                     From = notification.FromName,
@@ -152,10 +152,10 @@ namespace NorriNo.ViewModels
 
                                 if (notification.ReadDate != null)
                                 {
-                                    aux.Unread = false;
+                                    item.Unread = false;
                                 }
 
-                                newItems.Add(aux);
+                                newItems.Add(item);
                             }
                         }
                         
