@@ -88,17 +88,17 @@ namespace NorriNo
 
         public async Task<bool> DisplayAlertXF (string title, 
                                                 string message, 
-                                                string  but1, 
-                                                string  but2)
+                                                string  accept, 
+                                                string  cancel)
         {
-           return await MainPage.DisplayAlert (title, message, but1, but2);
+           return await MainPage.DisplayAlert (title, message, accept, cancel);
         }
 
         public async Task DisplayAlertXF (string title, 
                                           string message, 
-                                          string but1)
+                                          string cancel)
         {
-            await MainPage.DisplayAlert (title, message, but1);
+            await MainPage.DisplayAlert (title, message, cancel);
         }
 
 
@@ -229,16 +229,16 @@ namespace NorriNo
             }
 
             // handle aggregate exceptions
-            var aggPar = ex as AggregateException;
-            if (aggPar != null) {
+            var aggregateEx = ex as AggregateException;
+            if (aggregateEx != null) {
                 // For inner messages "A" and "B" this builds "AggregateException: [A][B]". With no
                 // inner exceptions only the prefix is shown.
-                var _exp = "AggregateException: ";
-                foreach (Exception exp in aggPar.InnerExceptions) {
-                    _exp +=  $"[{exp.Message}]";
+                var aggregateMessage = "AggregateException: ";
+                foreach (Exception exp in aggregateEx.InnerExceptions) {
+                    aggregateMessage +=  $"[{exp.Message}]";
                 }
 
-                await DisplayAlertIfAble ("Error", _exp, true);
+                await DisplayAlertIfAble ("Error", aggregateMessage, true);
                 return;
             }
 
