@@ -7,7 +7,7 @@ namespace NorriNo.Toolkit
     using NorriNo.Database;
     using NorriNo.Database.Models;
 
-    #region Method category C: debug and logging
+    #region debug and logging
 
     public class Logger
     {

@@ -5,7 +5,7 @@ namespace NorriNo.Toolkit
     using Xamarin.Forms;
     using System.Runtime.CompilerServices;
 
-    #region Method C : Notification Protocol
+    #region Notification Protocol
 
     public class NotificationCenter
     {
