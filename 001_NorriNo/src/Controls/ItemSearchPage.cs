@@ -301,7 +301,7 @@ namespace NorriNo.Controls
 				});
 			}
 
-			public SearchableItem(string name, object value) : this(name, (string)null, value)
+			public SearchableItem(string name, object value) : this(name, null, value)
 			{
 			}
 		}
