@@ -9,19 +9,19 @@ namespace NorriNo.Toolkit.ValueConverters
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // The value is a count of seconds, unboxed as long; a boxed int would throw here.
-            long ticks = (long)value;
-            long calculatedHours = ticks / 3600;
-            long calculatedMinutes = (ticks % 3600) / 60;
-            long calculatedSeconds = ticks - calculatedHours * 3600 - calculatedMinutes * 60;
-            string newValue = @" ";
+            long totalSeconds = (long)value;
+            long calculatedHours = totalSeconds / 3600;
+            long calculatedMinutes = (totalSeconds % 3600) / 60;
+            long calculatedSeconds = totalSeconds - calculatedHours * 3600 - calculatedMinutes * 60;
+            string separator = @" ";
             // The separator blinks between ":" on even seconds and a space on odd ones, for
             // example 3725 shows "01 02".
             if (calculatedSeconds % 2 == 0)
             {
-                newValue = @":";
+                separator = @":";
             }
 
-            return string.Format("{0:00}{2}{1:00}", calculatedHours, calculatedMinutes, newValue);
+            return string.Format("{0:00}{2}{1:00}", calculatedHours, calculatedMinutes, separator);
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
