@@ -37,7 +37,7 @@ namespace NorriNo.Pages
 
         void SetToolbarIcon()
         {
-            var doneToolbarItem = new ToolbarItem()
+            var closeButton = new ToolbarItem()
             {
                 Text = "close",
                 IconImageSource = "ic_close_white.png",
@@ -45,8 +45,8 @@ namespace NorriNo.Pages
                 Priority = 0
             };
 
-            doneToolbarItem.Clicked += OnCloseButtonClicked;
-            ToolbarItems.Add(doneToolbarItem);
+            closeButton.Clicked += OnCloseButtonClicked;
+            ToolbarItems.Add(closeButton);
         }
     }
 }
