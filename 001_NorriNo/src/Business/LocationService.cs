@@ -411,10 +411,10 @@ namespace NorriNo.Business
                     return;
 
                 //see if enough time has elapsed
-                double needed = (DateTimeOffset.UtcNow - NextPositionUpdateTime).TotalMilliseconds;
+                double overdueMs = (DateTimeOffset.UtcNow - NextPositionUpdateTime).TotalMilliseconds;
                 // NextPositionUpdateTime starts at construction time, so the first fix uploads
                 // straight away. After that, uploads are at most one minute apart.
-                if (needed > 0)
+                if (overdueMs > 0)
                 {
                     //set pending, calc next send.
                     PositionUpdatePending = true;
