@@ -296,9 +296,9 @@ namespace NorriNo.ViewModels
                                     // original span differing from the clock-in/out span, leaving
                                     // the break. For example, a 545-minute original span against a
                                     // 540-minute clock span gives 5, so 60 - 5 = 55 break minutes.
-                                    int BreakTime = (int)((clockEvent.OriginalTimeInfo.End.Value - clockEvent.OriginalTimeInfo.Start).TotalMinutes - 
+                                    int SpanDifference = (int)((clockEvent.OriginalTimeInfo.End.Value - clockEvent.OriginalTimeInfo.Start).TotalMinutes - 
                                                     (clockEvent.ClockOutTimestamp.Value - clockEvent.ClockInTimestamp).TotalMinutes);
-                                    totalBreakMinutes += OTAndBreaktime - BreakTime;
+                                    totalBreakMinutes += OTAndBreaktime - SpanDifference;
                                 }
                                 else
                                 {
