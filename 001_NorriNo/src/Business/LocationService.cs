@@ -313,8 +313,8 @@ namespace NorriNo.Business
                             var listLocation = locationList[j];
 
                             //check for aged out
-                            var age2 = (DateTimeOffset.UtcNow - listLocation.Timestamp).TotalSeconds;
-                            if (age2 > _appSettings.FixMaxAcceptableAge)
+                            var listLocationAge = (DateTimeOffset.UtcNow - listLocation.Timestamp).TotalSeconds;
+                            if (listLocationAge > _appSettings.FixMaxAcceptableAge)
                             {
                                 locationList.RemoveAt(j);
                                 if (locationList.Count == 0)
@@ -367,9 +367,9 @@ namespace NorriNo.Business
                     //if not, then create a new base
                     if (!foundClose)
                     {
-                        List<Location> new2 = new List<Location>();
-                        new2.Add(LastKnownLocation);
-                        highPowerLocations.Add(new2);
+                        List<Location> newCluster = new List<Location>();
+                        newCluster.Add(LastKnownLocation);
+                        highPowerLocations.Add(newCluster);
                     }
 
                     //if we have enough close points, then switch power modes.
@@ -393,14 +393,14 @@ namespace NorriNo.Business
                 // we need to save and update on everything - shifts for job + shifts for break + activities
 
                 //save to local store
-                Location theP2 = ConvertPosition(e.Position);
+                Location trackedLocation = ConvertPosition(e.Position);
 
                 // A fix that is too old is not stored, but the upload below can still run.
-                if (IsLocationValidForContinuousTracking(theP2))
+                if (IsLocationValidForContinuousTracking(trackedLocation))
                 {
-                    LocationDatabase.SaveLocation(theP2);
-                    LocationDatabase.SaveShiftLocation(theP2);
-                    PreviousContinuousTrackingLocation = theP2;
+                    LocationDatabase.SaveLocation(trackedLocation);
+                    LocationDatabase.SaveShiftLocation(trackedLocation);
+                    PreviousContinuousTrackingLocation = trackedLocation;
 
                     //notify
                     NotificationCenter.Send(NewLocationSavedNotification);
@@ -411,10 +411,10 @@ namespace NorriNo.Business
                     return;
 
                 //see if enough time has elapsed
-                double needed = (DateTimeOffset.UtcNow - NextPositionUpdateTime).TotalMilliseconds;
+                double overdueMs = (DateTimeOffset.UtcNow - NextPositionUpdateTime).TotalMilliseconds;
                 // NextPositionUpdateTime starts at construction time, so the first fix uploads
                 // straight away. After that, uploads are at most one minute apart.
-                if (needed > 0)
+                if (overdueMs > 0)
                 {
                     //set pending, calc next send.
                     PositionUpdatePending = true;
@@ -583,8 +583,7 @@ namespace NorriNo.Business
             }
 
             //settings
-            ListenerSettings ls = null;
-            ls = new ListenerSettings()
+            ListenerSettings ls = new ListenerSettings()
             {
                 AllowBackgroundUpdates = true,                                   //iOS only
                 PauseLocationUpdatesAutomatically = false,                       //iOS Only
@@ -1027,7 +1026,7 @@ namespace NorriNo.Business
             foreach (var region in regions)
             {
                 // Check if region is still valid/needed
-                bool remove = false;
+                bool stillNeeded = false;
                 foreach (var kvp in activeGeofences)
                 {
                     foreach (var geofence in kvp.Value)
@@ -1036,13 +1035,13 @@ namespace NorriNo.Business
                         // matching active geofence are stopped.
                         if (geofence.LocationId == region.Value.Id)
                         {
-                            remove = true;
+                            stillNeeded = true;
                             break;
                         }
                     }
                 }
 
-                if (!remove)
+                if (!stillNeeded)
                 {
                     // Remove region if not needed anymore
                     removeRegions.Add(region.Value.Id);
@@ -1280,8 +1279,7 @@ namespace NorriNo.Business
             double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Sin(dLon / 2) * Math.Sin(dLon / 2) * Math.Cos(lat1) * Math.Cos(lat2);
             double c = 2 * Math.Asin(Math.Sqrt(a));
 
-            var ret = R * c * 1000.0;
-            return ret;
+            return R * c * 1000.0;
         }
 
         public NorriNo.Models.Geofence CheckClockInOutGeofences(Account account)
@@ -1350,15 +1348,13 @@ namespace NorriNo.Business
         public void checkAndNotifyHighPrecisionModeChanged()
         {
             HighPrecisionState lastState = AppTelemetryManager.Instance.getLastSeenHighPrecisionState();
-            // The cast relies on OnOff.Off being 0 and On being 1.
-            OnOff currentState = (OnOff)(CrossGeolocator.Current.IsHighAccuracyAuthorized() == true ? 1 : 0);
+            OnOff currentState = CrossGeolocator.Current.IsHighAccuracyAuthorized() ? OnOff.On : OnOff.Off;
             
             // The first sighting is only stored, so nothing is sent on the first run.
             if (lastState == null)
             {
-                OnOff initialState = currentState;
-                Logger.LogInfo($"XX:HighPrecisionModeChange - storing initial state with: {initialState}");
-                AppTelemetryManager.Instance.updateLastSeenHighPrecisionState(initialState);
+                Logger.LogInfo($"XX:HighPrecisionModeChange - storing initial state with: {currentState}");
+                AppTelemetryManager.Instance.updateLastSeenHighPrecisionState(currentState);
             }
             else if (!CrossGeolocator.Current.IsHighAccuracyAuthorized() &&  lastState.state == OnOff.On)
             {
