@@ -169,7 +169,7 @@ namespace NorriNo.ViewModels
                 extraSearchGuids.Add(groupGuid);
             }
 
-            var customFields = account.OrgCon.GetCustomFields(clockIn: true, employeeGuids: account.EmployeeGuid, jobGuid: SelectedJob?.Guid, serviceItemGuid: SelectedServiceItem?.Guid, groupGuids: extraSearchGuids, ignoreAdminOnlyFields: true);
+            var customFields = account.OrgCon.GetCustomFields(clockIn: true, employeeGuid: account.EmployeeGuid, jobGuid: SelectedJob?.Guid, serviceItemGuid: SelectedServiceItem?.Guid, groupGuids: extraSearchGuids, ignoreAdminOnlyFields: true);
             SetCustomFields(customFields);
         }
 

@@ -140,7 +140,7 @@ namespace NorriNo.ViewModels
 
             // Unlike clock-in, these fields do not depend on a job or service item, and a personal
             // report is not required.
-            var customFields = account.OrgCon.GetCustomFields(clockIn: false, employeeGuids: account.OrgCon.Employee.Guid, jobGuid: null, serviceItemGuid: null, groupGuids: account.OrgCon.MemberOfGroups, ignoreAdminOnlyFields: true);
+            var customFields = account.OrgCon.GetCustomFields(clockIn: false, employeeGuid: account.OrgCon.Employee.Guid, jobGuid: null, serviceItemGuid: null, groupGuids: account.OrgCon.MemberOfGroups, ignoreAdminOnlyFields: true);
             SetCustomFields(customFields);
         }
     }

@@ -560,7 +560,7 @@ namespace PelbeRa.Core.Models
         /// <summary>
         /// Get the Custom Fields that apply to this employees
         /// </summary>
-        public List<BaseCustomField> GetCustomFields(bool clockIn, Guid employeeGuids, Guid? jobGuid, Guid? serviceItemGuid, List<Guid> groupGuids, bool ignoreAdminOnlyFields = false)
+        public List<BaseCustomField> GetCustomFields(bool clockIn, Guid employeeGuid, Guid? jobGuid, Guid? serviceItemGuid, List<Guid> groupGuids, bool ignoreAdminOnlyFields = false)
         {
             var collectedCustomFields = new List<BaseCustomField>();
 
@@ -574,7 +574,7 @@ namespace PelbeRa.Core.Models
 
                 // A field must be web enabled, assigned and enabled for this direction; for
                 // example, a field enabled only for clock-out is skipped when clockIn is true.
-                if (customField.WebEnabled && isCustomFieldAssigned(customField, employeeGuids, groupGuids, jobGuid, serviceItemGuid, CompanySettings.Prefs.CustomFieldServiceItemAssignmentsEnabled))
+                if (customField.WebEnabled && isCustomFieldAssigned(customField, employeeGuid, groupGuids, jobGuid, serviceItemGuid, CompanySettings.Prefs.CustomFieldServiceItemAssignmentsEnabled))
                 {
                     if ((clockIn && customField.ClockInEnabled) || (!clockIn && customField.ClockOutEnabled))
                     {
